@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         try
         {
             using var source = new HttpPayloadSource(_args.ManifestUrl);
-            manifest = await source.GetManifestAsync().ConfigureAwait(true);
+            manifest = await source.GetManifestAsync(default).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -98,9 +98,10 @@ public class UpdateEngine
                 var dest = System.IO.Path.Combine(payload,
                     file.Path.Replace('/', System.IO.Path.DirectorySeparatorChar).Replace('\\', System.IO.Path.DirectorySeparatorChar));
                 Report(request, "download", i + 1, plan.Count, 0);
-                // i is declared by the for statement, so a callback that runs after the loop has
-                // moved on reports a later index.
-                var progress = new Progress<int>(p => Report(request, "download", i + 1, plan.Count, p));
+                // The index is copied, so a callback that runs after the loop has moved on still
+                // reports this file.
+                var completed = i + 1;
+                var progress = new Progress<int>(p => Report(request, "download", completed, plan.Count, p));
                 await request.Source.DownloadAsync(file, dest, progress, cancellationToken).ConfigureAwait(false);
                 downloaded.Add(file.Path);
                 var hash = Hashing.File(dest);

@@ -13,6 +13,12 @@ public sealed class UpdateManifest
 
     [JsonPropertyName("files")]
     public List<UpdateFileEntry> Files { get; set; } = new();
+
+    [JsonPropertyName("published_at")]
+    public string? PublishedAt { get; set; }
+
+    [JsonPropertyName("mandatory_after")]
+    public string? MandatoryAfter { get; set; }
 }
 
 /// <summary>
@@ -41,6 +47,18 @@ public sealed class UpdateState
 
     [JsonPropertyName("lastAttemptUtc")]
     public string LastAttemptUtc { get; set; } = "";
+
+    /// <summary>
+    /// The time of the last attempt as a value; it reads and writes <see cref="LastAttemptUtc"/>,
+    /// the only one of the two kept in the state file.
+    /// </summary>
+    [JsonIgnore]
+    public DateTimeOffset? LastFailedUtc
+    {
+        get => DateTimeOffset.TryParse(LastAttemptUtc, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null;
+        set => LastAttemptUtc = value?.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ") ?? "";
+    }
 }
 
 public sealed class UpdateProgress

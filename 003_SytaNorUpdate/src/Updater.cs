@@ -92,6 +92,8 @@ public sealed class HttpPayloadSource : IPayloadSource, IDisposable
                 percent?.Report((int)Math.Min(100, read * 100 / total));
         }
 
+        // Closed before the rename: an open file cannot be moved on Windows.
+        await output.DisposeAsync().ConfigureAwait(false);
         File.Move(partial, destination, overwrite: true);
     }
 
