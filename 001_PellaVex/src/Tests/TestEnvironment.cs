@@ -22,6 +22,7 @@ public sealed class TestEnvironment
     [OneTimeTearDown]
     public void RemoveTemp()
     {
+        StandIn.Stop();
         try { Directory.Delete(DataHome, true); } catch { }
     }
 }

@@ -1,0 +1,32 @@
+using Microsoft.AspNetCore.Builder;
+using PosApiServer;
+
+namespace PellaVex.Tests;
+
+/// <summary>
+/// The stand-in REST server, started once per run on 127.0.0.1 and a free port; the app's code
+/// finds it through PELLAVEX_API_URL, as a user would point it there.
+/// </summary>
+public static class StandIn
+{
+    public const string UserId = "demo";
+    public const string Password = "demo1234";
+
+    private static readonly Lazy<WebApplication> App = new(() =>
+    {
+        var app = StubApp.Create(["--urls", "http://127.0.0.1:0"]);
+        app.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable(PellaVex.Services.RestApiService.ApiUrlVariable, app.Urls.First());
+        return app;
+    });
+
+    public static string Url => App.Value.Urls.First();
+
+    public static void Start() => _ = App.Value;
+
+    public static void Stop()
+    {
+        if (App.IsValueCreated)
+            App.Value.StopAsync().GetAwaiter().GetResult();
+    }
+}
