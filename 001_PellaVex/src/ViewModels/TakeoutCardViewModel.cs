@@ -27,7 +27,7 @@ public sealed class TakeoutCardViewModel : ViewModelBase
     public string AmountText => Money.FormatRm(OrderCalc.GetRoundedDue(Takeout.Order.AmountDue));
 
     public string StatusText =>
-        Takeout.Status == OrderStatus.Paid
+        Takeout.Status == EnumTableStatus.Paid
             ? "PAID"
             : (Takeout.Order.Items.Count > 0 ? "ORDERED" : "NEW");
 
@@ -162,9 +162,9 @@ public sealed class TicketCardViewModel : ViewModelBase
     public IReadOnlyList<PellaVex.Models.PosOrderItem> Items => Ticket.Order.Items;
 
     public string StatusText =>
-        Ticket.Status == OrderStatus.Paid ? "PAID" : (Ticket.Order.Items.Count > 0 ? "ORDERED" : "NEW");
+        Ticket.Status == EnumTableStatus.Paid ? "PAID" : (Ticket.Order.Items.Count > 0 ? "ORDERED" : "NEW");
 
-    public bool ShowPaidBadge => Ticket.Status == OrderStatus.Paid;
+    public bool ShowPaidBadge => Ticket.Status == EnumTableStatus.Paid;
 
     // takeout 卡片显示复选框，有菜品后才能勾选切换运送/自提；运送时卡片名字变红。
     public bool ShowDeliveryCheck => Kind == "takeout";
@@ -180,11 +180,11 @@ public sealed class TicketCardViewModel : ViewModelBase
     public bool ShowAmount => HasItems || Ticket.Order.AmountDue > 0m;
 
     // 清台按钮：未支付显示 "Not paid"，已支付显示 "Complete"。
-    public bool ShowComplete => Ticket.Status == OrderStatus.Paid && Kind == "takeout";
+    public bool ShowComplete => Ticket.Status == EnumTableStatus.Paid && Kind == "takeout";
     /// <summary>
     /// Only reachable as "Complete" on screen, since ShowComplete already needs Paid.
     /// </summary>
-    public string CompleteLabel => Ticket.Status == OrderStatus.Paid ? "Complete" : "Not paid";
+    public string CompleteLabel => Ticket.Status == EnumTableStatus.Paid ? "Complete" : "Not paid";
 
     /// <summary>取号，显示为 # 加每日序号。</summary>
     public string DailyIdText => Ticket.Order.DailyId > 0
