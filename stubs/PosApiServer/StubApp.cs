@@ -26,6 +26,9 @@ public static class StubApp
 
         var app = builder.Build();
         app.MapAuthEndpoints();
+        app.MapSaleEndpoints();
+        app.MapCashupEndpoints();
+        app.MapLocalDataEndpoints();
         return app;
     }
 }
