@@ -293,7 +293,7 @@ public sealed partial class LocalPosRepository
             Id = HasColumn(reader, "ticketId") ? ReadInt(reader, "ticketId") : ReadInt(reader, "id"),
             Name = ReadString(reader, "name"),
             OrderId = ReadInt(reader, "orderId"),
-            Status = ReadInt(reader, "status"),
+            Status = TicketStatusOf(reader),
         };
         TryRead(reader, "phone", v => ticket.Phone = v);
         TryRead(reader, "contactName", v => ticket.ContactName = v);

@@ -361,10 +361,9 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
         return await _db.ExecuteAsync(conn =>
         {
             using var cmd = conn.CreateCommand();
-            // b.* follows the takeout columns, so names such as id, name, status and orderId
-            // appear twice; GetOrdinal returns the first match, so ReadInt on "status" and
-            // "orderId" reads the takeout's values, which is why the takeout id is aliased to
-            // takeoutId.
+            // b.* follows the takeout columns, so id and status appear twice; GetOrdinal returns
+            // the last match, so the takeout id is aliased to takeoutId and its status is read
+            // by position (TicketStatusOf).
             cmd.CommandText = """
                 SELECT a.id AS takeoutId, a.name, a.orderId, a.status,
                        IFNULL(a.phone,'') phone,
@@ -732,7 +731,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             Id = ReadInt(reader, "takeoutId"),
             Name = ReadString(reader, "name"),
             OrderId = ReadInt(reader, "orderId"),
-            Status = ReadInt(reader, "status"),
+            Status = TicketStatusOf(reader),
             Phone = ReadString(reader, "phone"),
             ExternalOrderId = ReadString(reader, "externalOrderId"),
             OrderSn = ReadInt(reader, "orderSn"),
@@ -756,6 +755,20 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             takeout.Order = new PosOrder { RefId = takeout.Id, RefName = takeout.Name, Takeout = true };
         }
         return takeout;
+    }
+
+    /// <summary>
+    /// The ticket's own status in a join with b.*: GetOrdinal("status") gives the last column of
+    /// that name, the order's, so the ticket's is read as the first.
+    /// </summary>
+    private static int TicketStatusOf(SqliteDataReader reader)
+    {
+        for (var i = 0; i < reader.FieldCount; i++)
+        {
+            if (string.Equals(reader.GetName(i), "status", StringComparison.OrdinalIgnoreCase))
+                return reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i), CultureInfo.InvariantCulture);
+        }
+        return 0;
     }
 
     private static PosOrder MapOrderRow(SqliteDataReader reader) => new()

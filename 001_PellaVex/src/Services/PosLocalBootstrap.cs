@@ -64,7 +64,7 @@ public sealed class PosLocalBootstrap
         JoinedTables = joined;
         FloorData = _tableData.Compose(joined.Select(x => x.Table).ToList());
         var lastSale = await _sales.GetLastSequenceSaleAsync(cancellationToken).ConfigureAwait(false);
-        _sequence.Seed(lastSale, 0);
+        _sequence.Seed(lastSale, resource?.LastSequenceSale ?? 0);
         var unsynced = await _unsynced.TrySyncAsync(_session.AccessToken, cancellationToken).ConfigureAwait(false);
         UnsyncedCount = unsynced;
     }

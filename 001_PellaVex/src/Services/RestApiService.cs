@@ -36,7 +36,9 @@ public sealed class RestApiService
     }
 
     /// <summary>A few endpoints are mounted on v2 only.</summary>
-    public static string BaseUrlV2 => BaseUrl + "/v2";
+    public const string V2Prefix = "/v2";
+
+    public static string BaseUrlV2 => BaseUrl + V2Prefix;
 
     public Task<ApiResponse> GetAsync(string path, string? accessToken, CancellationToken ct = default) =>
         SendAsync(HttpMethod.Get, BaseUrl + path, null, accessToken, ct, null);

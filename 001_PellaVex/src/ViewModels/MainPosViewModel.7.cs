@@ -67,8 +67,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // addition each leave gaps or out-of-order lines.
         TableOps.ReAlignLines(fromOrder);
         TableOps.ReAlignLines(destOrder);
-        _orders.Recalc(fromOrder, Branch, _options, taxMode: 0, _resource.Items);
-        _orders.Recalc(destOrder, Branch, _options, taxMode: 0, _resource.Items);
+        _orders.Recalc(fromOrder, Branch, _options, tab: 0, _resource.Items);
+        _orders.Recalc(destOrder, Branch, _options, tab: 0, _resource.Items);
         // The in-memory map is updated before the save and the broadcast, so a sync callback
         // arriving in between already sees the new order.
         _ordersByTable[dest.Id] = destOrder;
@@ -148,7 +148,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         TableOps.ReAlignLines(sourceOrder);
         TableOps.ReAlignLines(splitOrder);
         // Only the source is recalculated, because the split order is cancelled right after.
-        _orders.Recalc(sourceOrder, Branch, _options, taxMode: 0, _resource.Items);
+        _orders.Recalc(sourceOrder, Branch, _options, tab: 0, _resource.Items);
 
         _ordersByTable[source.Id] = sourceOrder;
         await _local.SaveTableOrderAsync(source, sourceOrder).ConfigureAwait(true);

@@ -524,7 +524,7 @@ public sealed class MiniMartViewModel : ViewModelBase
             var miniMartTable = new PosTable { Id = 0, OrderId = order.Id };
 
             var outcome = await _payment.CompleteAsync(order, miniMartTable, paymentMethod, payData,
-                0m, _session.AccessToken, 0, _branch.CloseTime, CancellationToken.None, orderSource: "M");
+                0m, _session.AccessToken, 0, _branch.CloseTime, CancellationToken.None, serviceType: "M");
 
             if (_print is not null && !payData.SkipReceiptPrint)
             {

@@ -1,0 +1,267 @@
+using NUnit.Framework;
+using PellaVex.Models;
+using PellaVex.Services;
+
+namespace PellaVex.Tests;
+
+/// <summary>
+/// The local data jobs: the POS's SQLite file in a temp folder, the services joined as App joins
+/// them, and the stand-in server on loopback.
+/// </summary>
+[TestFixture]
+public sealed class LocalDataTests
+{
+    private string _dbPath = "";
+    private SessionService _session = null!;
+    private RestApiService _api = null!;
+    private DatabaseService _db = null!;
+    private LocalPosRepository _local = null!;
+    private SaleRepository _sales = null!;
+    private SaleApiService _saleApi = null!;
+    private PosLocalBootstrap _bootstrap = null!;
+    private MenuResource _menu = null!;
+
+    [SetUp]
+    public async Task SetUp()
+    {
+        StandIn.Start();
+        _dbPath = Path.Combine(TestEnvironment.DataHome, "db_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
+        _session = new SessionService();
+        _api = new RestApiService(new HttpClient(), _session);
+        var auth = new AuthService(_api, _session, new DeviceIdService());
+        Assert.That((await auth.LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
+
+        // As App.OnStartup joins them, but with the schema from the built-in copy, not the net.
+        _db = new DatabaseService(_dbPath, null, null, allowRemoteDownload: false);
+        _local = new LocalPosRepository(_db);
+        _sales = new SaleRepository(_db);
+        _saleApi = new SaleApiService(_api);
+        _bootstrap = new PosLocalBootstrap(_db, _local, new MenuLocalSyncService(_db),
+            new TableDataService(new LayoutStoreService()), _sales, new SaleSequenceService(),
+            new UnsyncedSaleService(_sales, _saleApi), _saleApi, _session);
+        await _bootstrap.InitializeAsync(_menu);
+    }
+
+    [TearDown]
+    public void TearDown() => _db.Dispose();
+
+    private Task<string> ScalarAsync(string sql) =>
+        _db.ExecuteAsync(conn =>
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            return Convert.ToString(cmd.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        });
+
+    private PosOrder Order(params (string Name, decimal Price, int Count)[] lines)
+    {
+        var order = new PosOrder();
+        var orders = new OrderService();
+        foreach (var (name, price, count) in lines)
+        {
+            var menu = _menu.Items.First(m => m.ResolvedName == name);
+            var item = orders.CreateOrderItem(menu, _session.CurrentBranch!, count, takeout: false);
+            item.Price = price;
+            OrderCalc.ApplyTax(item, false);
+            order.Items.Add(item);
+        }
+        orders.Recalc(order, _session.CurrentBranch!, SystemOption.CreateDefault(), 0, _menu.Items);
+        return order;
+    }
+
+    private async Task<(PosTable Table, PosOrder Order)> SeatAsync(int tableId, PosOrder order)
+    {
+        var table = (await _local.GetTablesAsync()).Single(t => t.Table.Id == tableId).Table;
+        await _local.SaveTableOrderAsync(table, order);
+        return (table, order);
+    }
+
+    private Task<PaymentOutcome> PayCashAsync(PosTable table, PosOrder order) =>
+        new PaymentService(_sales, _local, _saleApi, _bootstrap.Sequence).CompleteAsync(
+            order, table, "Cash",
+            new PaymentPayData { AmountDue = order.AmountDue, AmountTendered = 100m, ChangeDue = 100m - OrderCalc.GetRoundedDue(order.AmountDue), PaymentMethod = "Cash" },
+            (decimal)_session.CurrentBranch!.ServiceCharge, _session.AccessToken);
+
+    [Test]
+    public async Task BootstrapCreatesTheDatabaseAndMirrorsTheMenu()
+    {
+        Assert.That(File.Exists(_dbPath), Is.True);
+        Assert.That(await ScalarAsync("SELECT COUNT(1) FROM tb_items"), Is.EqualTo(_menu.Items.Count.ToString()));
+        Assert.That(await ScalarAsync("SELECT COUNT(1) FROM tb_categories"), Is.EqualTo(_menu.Categories.Count.ToString()));
+        Assert.That(await ScalarAsync("SELECT price FROM tb_items WHERE name = 'Chicken Rice'"), Is.EqualTo("10.9"));
+        Assert.That(_bootstrap.JoinedTables.Select(t => t.Table.Name), Does.Contain("Table19"));
+        Assert.That(_bootstrap.JoinedTables.Single(t => t.Table.Name == "Table5").Table.DisplayName, Is.EqualTo("T5"));
+    }
+
+    [Test]
+    public async Task ATableOrderIsSavedAndReadBackWhole()
+    {
+        var (_, order) = await SeatAsync(3, Order(("Fried Rice", 12.50m, 2), ("Iced Tea", 3.50m, 1)));
+
+        var back = (await _local.GetTablesAsync()).Single(t => t.Table.Id == 3);
+
+        Assert.That(back.Table.OrderId, Is.EqualTo(order.Id));
+        Assert.That(back.Table.Status, Is.EqualTo(EnumTableStatus.Ordered));
+        Assert.That(back.Order!.Items.Select(i => (i.Name, i.Count)), Is.EqualTo(new[] { ("Fried Rice", 2), ("Iced Tea", 1) }));
+        Assert.That(back.Order.AmountDue, Is.EqualTo(order.AmountDue));
+        Assert.That(back.Order.AmountServiceCharge, Is.GreaterThan(0m));
+    }
+
+    [Test]
+    public async Task TakeoutsAndTicketsKeepTheirOwnStatusApartFromTheOrders()
+    {
+        var takeout = new PosTakeout { Name = "T-1", Status = 0 };
+        await _local.AddTakeoutAsync(takeout);
+        await _local.SaveTakeoutOrderAsync(takeout, Order(("Fried Rice", 12.50m, 1)));
+        takeout.Status = EnumTableStatus.Paid;
+        await _local.UpdateTakeoutAsync(takeout);
+        var ticket = new PosTicket { Kind = "delivery", Name = "D-1", DeliveryType = "grab" };
+        await _local.AddTicketAsync(ticket);
+        await _local.SaveTicketOrderAsync(ticket, Order(("Iced Tea", 3.50m, 2)));
+        ticket.Status = EnumTableStatus.Paid;
+        await _local.UpdateTicketAsync(ticket);
+
+        var takeoutBack = (await _local.GetTakeoutsAsync()).Single(t => t.Name == "T-1");
+        var ticketBack = (await _local.GetTicketsAsync("delivery")).Single(t => t.Name == "D-1");
+
+        Assert.That(takeoutBack.Status, Is.EqualTo(EnumTableStatus.Paid));
+        Assert.That(takeoutBack.Order.Status, Is.EqualTo(EnumOrderStatus.Ordered));
+        Assert.That(takeoutBack.Order.Items.Single().Name, Is.EqualTo("Fried Rice"));
+        Assert.That(ticketBack.Status, Is.EqualTo(EnumTableStatus.Paid));
+        Assert.That(ticketBack.Order.Status, Is.EqualTo(EnumOrderStatus.Ordered));
+        Assert.That(ticketBack.Order.Delivery, Is.True);
+        Assert.That(ticketBack.DeliveryType, Is.EqualTo("grab"));
+    }
+
+    [Test]
+    public async Task ACashCheckoutWritesTheSaleAndCashupAndGetsTheServersSaleId()
+    {
+        var (table, order) = await SeatAsync(4, Order(("Fried Rice", 12.50m, 2)));
+
+        var outcome = await PayCashAsync(table, order);
+
+        Assert.That(outcome.Synced, Is.True, outcome.UploadError);
+        Assert.That(outcome.BackendSaleId, Is.GreaterThan(0));
+        var day = BusinessDay.GetToday(0);
+        var sale = (await _sales.GetSalesUnSyncedAsync()).Concat(await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59"))
+            .Single(s => s.Id == outcome.LocalSaleId);
+        Assert.That(sale.SaleId, Is.EqualTo(outcome.BackendSaleId));
+        Assert.That(sale.Synced, Is.EqualTo(1));
+        Assert.That(sale.Type, Is.EqualTo("Cash"));
+        Assert.That(sale.Items.Single().Count, Is.EqualTo(2));
+        var cashup = await _sales.GetCashupAsync(day);
+        Assert.That(cashup!.AmountCash, Is.EqualTo(order.AmountDue));
+        Assert.That(cashup.CountCash, Is.EqualTo(1));
+        var freed = (await _local.GetTablesAsync()).Single(t => t.Table.Id == 4).Table;
+        Assert.That(freed.OrderId, Is.EqualTo(0));
+    }
+
+    [Test]
+    public async Task ASaleMadeWhileTheServerIsDownIsUploadedByTheNextSync()
+    {
+        var (table, order) = await SeatAsync(5, Order(("Iced Tea", 3.50m, 3)));
+        var url = Environment.GetEnvironmentVariable(RestApiService.ApiUrlVariable);
+        Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, "http://127.0.0.1:1");
+        PaymentOutcome outcome;
+        try
+        {
+            outcome = await PayCashAsync(table, order);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, url);
+        }
+        Assert.That(outcome.Synced, Is.False);
+        Assert.That((await _sales.GetSalesUnSyncedAsync()).Select(s => s.Id), Does.Contain(outcome.LocalSaleId));
+
+        var left = await new UnsyncedSaleService(_sales, _saleApi).TrySyncAsync(_session.AccessToken);
+
+        Assert.That(left, Is.EqualTo(0));
+        var all = await _api.GetV2Async(BackupRecoveryService.SalesAllPath, _session.AccessToken);
+        var synced = (await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59")).Single(s => s.Id == outcome.LocalSaleId);
+        Assert.That(synced.SaleId, Is.GreaterThan(0));
+        Assert.That(all.Response.EnumerateArray().Select(r => r.GetProperty("sale_id").ToString()), Does.Contain(synced.SaleId.ToString()));
+        Assert.That(_sales.CashupResend.Read(), Is.Empty);
+    }
+
+    [Test]
+    public async Task ADayIsOpenedThenClosed()
+    {
+        var day = "2030-01-0" + Random.Shared.Next(1, 9);
+        var days = new CashupDayService(_sales, _saleApi);
+        var cashup = await _sales.GetOrCreateCashupAsync(day);
+        cashup.Open10Rm = 5;
+        cashup.Open1Rm = 3;
+
+        await days.OpenAsync(cashup, _session.AccessToken);
+        Assert.That((await _sales.GetCashupAsync(day))!.OpenAmountCash, Is.EqualTo(53m));
+        Assert.That(CashupDayService.IsBusinessClosed(day), Is.False);
+
+        var closed = await days.CloseAsync(cashup, _session.AccessToken);
+
+        Assert.That(closed.ClosedAmountCash, Is.EqualTo(53m));
+        Assert.That((await _sales.GetCashupAsync(day))!.CloseDate, Is.Not.Empty);
+        Assert.That(CashupDayService.IsBusinessClosed(day), Is.True);
+        Assert.That(_sales.CashupResend.Read().Select(p => p.Day), Does.Not.Contain(day));
+    }
+
+    private sealed class NoTables : ISaleRollbackHost
+    {
+        public PosTable FindTableByRefName(string refName) => null!;
+        public void ApplyRestoredTable(PosTable table, PosOrder order) { }
+    }
+
+    [Test]
+    public async Task AVoidedSaleReversesTheCashup()
+    {
+        var (table, order) = await SeatAsync(6, Order(("Fried Rice", 12.50m, 1)));
+        await PayCashAsync(table, order);
+        var day = BusinessDay.GetToday(0);
+        var before = (await _sales.GetCashupAsync(day))!;
+        var sale = (await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59")).Single(s => s.OrderId == order.Id);
+
+        var result = await new SaleCancelService(_sales, _local, _saleApi).VoidAsync([sale], before, _session.AccessToken);
+
+        Assert.That(result.Success, Is.True, result.Message);
+        var after = (await _sales.GetCashupAsync(day))!;
+        Assert.That(after.AmountCash, Is.EqualTo(before.AmountCash));
+        Assert.That(after.AmountCash, Is.EqualTo(0m));
+        Assert.That(after.CountCash, Is.EqualTo(0));
+        Assert.That((await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59")).Single(s => s.Id == sale.Id).Status, Is.EqualTo(2));
+        var rollback = await new SaleCancelService(_sales, _local, _saleApi).RollbackAsync(sale, new NoTables(), after, _session.AccessToken);
+        Assert.That(rollback.Success, Is.False);
+    }
+
+    [Test]
+    public async Task BackupThenRecoveryRestoresTheFiles()
+    {
+        var layout = AppPaths.GetFile("layout.json");
+        await File.WriteAllTextAsync(layout, """[{"zone":1}]""");
+        var (table, order) = await SeatAsync(7, Order(("Iced Tea", 3.50m, 1)));
+        await PayCashAsync(table, order);
+        await BackupRecoveryService.UploadAsync(_api, _local, _session.AccessToken);
+        File.Delete(layout);
+        await _sales.DeleteAllSalesAsync();
+
+        var result = await BackupRecoveryService.DownloadAsync(_api, _local, _sales, _session.AccessToken);
+
+        Assert.That(await File.ReadAllTextAsync(layout), Is.EqualTo("""[{"zone":1}]"""));
+        Assert.That(result.SalesImported, Is.EqualTo(result.SalesRemote));
+        Assert.That(await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59"), Is.Not.Empty);
+    }
+
+    [Test]
+    public async Task AHeldSaleIsRecalled()
+    {
+        var held = new HeldSale { ItemCount = 2, Total = 7m, Cart = new HeldCart { Lines = [new HeldCartLine { Name = "Iced Tea", Count = 2 }] } };
+
+        var id = await _local.AddHeldSaleAsync(held);
+        var recalled = (await _local.GetHeldSalesAsync()).Single(h => h.Id == id);
+        await _local.DeleteHeldSaleAsync(id);
+
+        Assert.That(recalled.Cart.Lines.Single().Name, Is.EqualTo("Iced Tea"));
+        Assert.That(recalled.Total, Is.EqualTo(7m));
+        Assert.That((await _local.GetHeldSalesAsync()).Select(h => h.Id), Does.Not.Contain(id));
+    }
+}
