@@ -91,14 +91,14 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     }
 
     public void ShowViewNotice(string message) => ShowNotice(message);
-    public bool IsTableTab => SelectedTab == TabId.Table;
-    public bool IsTakeoutTab => SelectedTab == TabId.Takeout;
-    public bool IsOrderTicketTab => SelectedTab is TabId.Takeout or TabId.Preorder or TabId.Outstanding or TabId.Delivery;
-    public bool IsReservationTab => SelectedTab == TabId.Reserve;
-    public bool IsQueueTab => SelectedTab == TabId.Queue;
-    public bool ShowTicketFabAdd => SelectedTab is TabId.Takeout or TabId.Preorder or TabId.Delivery;
-    public bool ShowTicketFabClear => SelectedTab == TabId.Takeout;
-    public bool ShowTicketFabHistory => SelectedTab == TabId.Preorder;
+    public bool IsTableTab => SelectedTab == EnumTab.Table;
+    public bool IsTakeoutTab => SelectedTab == EnumTab.Takeout;
+    public bool IsOrderTicketTab => SelectedTab is EnumTab.Takeout or EnumTab.PreOrder or EnumTab.Outstanding or EnumTab.Delivery;
+    public bool IsReservationTab => SelectedTab == EnumTab.Reservation;
+    public bool IsQueueTab => SelectedTab == EnumTab.Queue;
+    public bool ShowTicketFabAdd => SelectedTab is EnumTab.Takeout or EnumTab.PreOrder or EnumTab.Delivery;
+    public bool ShowTicketFabClear => SelectedTab == EnumTab.Takeout;
+    public bool ShowTicketFabHistory => SelectedTab == EnumTab.PreOrder;
     public bool ShowPlaceholderTab => !IsTableTab && !IsTicketTab;
     public bool ShowZoneBar => IsTableTab && Floor.ShowZoneBar;
     public bool HasTakeouts => Takeouts.Count > 0;
@@ -120,8 +120,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         }
     }
 
-    public bool IsMdSelected => SelectedMenuGroup == MenuGroupCodes.Menu;
-    public bool IsCpSelected => SelectedMenuGroup == MenuGroupCodes.Catering;
+    public bool IsMdSelected => SelectedMenuGroup == EnumMenuGroup.Restaurant;
+    public bool IsCpSelected => SelectedMenuGroup == EnumMenuGroup.ChickenPlus;
     public bool ShowGrabChannel => _resource.Categories.Any(c => CategoryChannel(c) == ChannelCodes.Grab);
     public bool ShowFoodpandaChannel => _resource.Categories.Any(c => CategoryChannel(c) == ChannelCodes.Foodpanda);
     public bool ShowMenuChannel => ShowGrabChannel || ShowFoodpandaChannel;
@@ -197,12 +197,12 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
 
     public string PlaceholderTabTitle => SelectedTab switch
     {
-        TabId.Takeout => UiText.Tr("COMMON.takeout"),
-        TabId.Outstanding => UiText.Tr("COMMON.outstanding"),
-        TabId.Delivery => UiText.Tr("COMMON.tab-delivery"),
-        TabId.Reserve => UiText.Tr("COMMON.reservation"),
-        TabId.Queue => UiText.Tr("COMMON.queue"),
-        TabId.Preorder => UiText.Tr("COMMON.tab-pre-order"),
+        EnumTab.Takeout => UiText.Tr("COMMON.takeout"),
+        EnumTab.Outstanding => UiText.Tr("COMMON.outstanding"),
+        EnumTab.Delivery => UiText.Tr("COMMON.tab-delivery"),
+        EnumTab.Reservation => UiText.Tr("COMMON.reservation"),
+        EnumTab.Queue => UiText.Tr("COMMON.queue"),
+        EnumTab.PreOrder => UiText.Tr("COMMON.tab-pre-order"),
         _ => "",
     };
 
@@ -214,13 +214,13 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     /// </summary>
     private void BuildTabs()
     {
-        AddTab(TabId.Table, "COMMON.table", _options.UseTable);
-        AddTab(TabId.Takeout, "COMMON.takeout", true);
-        AddTab(TabId.Outstanding, "COMMON.outstanding", _options.UseOutstanding);
-        AddTab(TabId.Delivery, "COMMON.tab-delivery", _options.UseDelivery);
-        AddTab(TabId.Reserve, "COMMON.reservation", _options.UseReserve);
-        AddTab(TabId.Queue, "COMMON.queue", _options.UseQueue);
-        AddTab(TabId.Preorder, "COMMON.tab-pre-order", _options.UsePreOrder);
+        AddTab(EnumTab.Table, "COMMON.table", _options.UseTable);
+        AddTab(EnumTab.Takeout, "COMMON.takeout", true);
+        AddTab(EnumTab.Outstanding, "COMMON.outstanding", _options.UseOutstanding);
+        AddTab(EnumTab.Delivery, "COMMON.tab-delivery", _options.UseDelivery);
+        AddTab(EnumTab.Reservation, "COMMON.reservation", _options.UseReserve);
+        AddTab(EnumTab.Queue, "COMMON.queue", _options.UseQueue);
+        AddTab(EnumTab.PreOrder, "COMMON.tab-pre-order", _options.UsePreOrder);
     }
 
     private void AddTab(int id, string title, bool visible)
@@ -280,7 +280,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // At a catering head office, drinks categories skip the market filter, so they appear
         // under both menu groups, still filtered by channel. They are placed after the market's
         // own categories, each part keeping its priority order.
-        if (string.Equals(hq, MenuGroupCodes.Catering, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(hq, EnumMenuGroup.ChickenPlus, StringComparison.OrdinalIgnoreCase))
         {
             var mi = visibleCategories.Where(c => MatchesMarket(c.Market, SelectedMenuGroup) && MatchesChannel(c) && !IsDrinks(c));
             var od = visibleCategories.Where(c => IsDrinks(c) && MatchesChannel(c));
@@ -346,7 +346,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // A category with a blank market belongs only to the Menu group. Otherwise the market must
         // equal the group code, ignoring case.
         if (string.IsNullOrWhiteSpace(market))
-            return group == MenuGroupCodes.Menu;
+            return group == EnumMenuGroup.Restaurant;
         return string.Equals(market, group, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -449,7 +449,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             order?.Items.Count ?? 0);
         if (choice == null)
             return;
-        switch (choice.Value.action)
+        switch (choice.Value.Action)
         {
             case "Cash":
                 _ = PayAsync("Cash");
@@ -467,8 +467,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             case "Delivery":
                 // A delivery payment needs a platform name; a blank detail closes the dialog
                 // without paying.
-                if (!string.IsNullOrWhiteSpace(choice.Value.detail))
-                    _ = PayAsync("Delivery", choice.Value.detail);
+                if (!string.IsNullOrWhiteSpace(choice.Value.Method))
+                    _ = PayAsync("Delivery", choice.Value.Method);
                 break;
             case "Print":
                 ReprintTableOrderAsync(slot);
@@ -499,7 +499,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             order?.Items.Count ?? 0);
         if (choice == null)
             return;
-        switch (choice.Value.action)
+        switch (choice.Value.Action)
         {
             case "Cash":
                 _ = PayAsync("Cash");
@@ -514,8 +514,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
                 _ = PayAsync("Prepaid");
                 break;
             case "Delivery":
-                if (!string.IsNullOrWhiteSpace(choice.Value.detail))
-                    _ = PayAsync("Delivery", choice.Value.detail);
+                if (!string.IsNullOrWhiteSpace(choice.Value.Method))
+                    _ = PayAsync("Delivery", choice.Value.Method);
                 break;
             case "Print":
                 ReprintTakeoutAsync(takeoutEntry);

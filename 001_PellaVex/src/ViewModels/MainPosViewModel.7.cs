@@ -194,7 +194,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // The slots are rebuilt so the new status shows up, and the same table is reselected
         // without a second floor refresh.
         Floor.RebuildSlots();
-        ApplyTableSelection(Floor.SelectTable(table.Id), refreshFloor: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
         ShowNotice("Reserved");
     }
 
@@ -207,7 +207,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         table.Reserved = "";
         await _local.UpdateTableMetaAsync(table).ConfigureAwait(true);
         Floor.RebuildSlots();
-        ApplyTableSelection(Floor.SelectTable(table.Id), refreshFloor: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
         ShowNotice("Reservation cancelled");
     }
 
@@ -577,7 +577,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             ZoneChips.Add(new ZoneChipViewModel(zone));
         SyncZoneChips();
         RaisePropertyChanged(nameof(ShowZoneBar));
-        if (IsTableTab) ApplyTableSelection(Floor.SelectedTable ?? Floor.SelectDefault(), refreshFloor: false);
+        if (IsTableTab) ApplyTableSelection(Floor.SelectedTable ?? Floor.SelectDefault(), fromUser: false);
         ShowNotice("Zones saved");
     }
 

@@ -71,7 +71,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             return;
         }
 
-        var order = GetCurrentOrder(createIfMissing: false);
+        var order = GetCurrentOrder(create: false);
         if (order is null || order.Id <= 0 || order.Items.Count == 0)
         {
             ShowNotice("There are no orders selected!!");
@@ -256,7 +256,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // OrderCancelRules.CanSave. Dismissing the dialog leaves the order untouched.
         if (DialogChrome.Show(window) != true || !OrderCancelRules.CanSave(window.PersonId)) return;
 
-        var order = GetCurrentOrder(createIfMissing: false);
+        var order = GetCurrentOrder(create: false);
         if (order is not null)
             _print.RemoveLastOrder(order.Id);
 

@@ -613,10 +613,10 @@ namespace PellaVex.ViewModels
                     SelectedSellerPersonId,
                     Branch.CloseTime).ConfigureAwait(true);
 
-                // After completion, exactly one source is settled: the takeout, the selected
-                // ticket on any tab other than 0, or else the table, which is emptied and
-                // broadcast as having no order.
-                if (order.Takeout && _selectedTakeout != null)
+                // After completion, exactly one source is settled: the takeout on the takeout tab,
+                // the selected ticket on any tab other than 0, or else the table, which is emptied
+                // and broadcast as having no order.
+                if (IsTakeoutTab && order.Takeout && _selectedTakeout != null)
                 {
                     _selectedTakeout.Status = 4;
                     await _local.UpdateTakeoutAsync(_selectedTakeout).ConfigureAwait(true);

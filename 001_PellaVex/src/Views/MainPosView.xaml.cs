@@ -521,7 +521,7 @@ public partial class MainPosView : UserControl
         {
             return;
         }
-        if (!CompactDockUx.ShouldCollapse(CartPending(vm), addMenu: false))
+        if (!CompactDockUx.ShouldCollapse(CartPending(vm), hitButton: false))
         {
             return;
         }

@@ -53,7 +53,7 @@ public partial class PaymentPrepaidWindow : Window
         // Pay is enabled only when the prepaid balance covers the whole amount due, because a
         // prepaid payment is never split. For example, a balance of RM 10.00 against RM 10.50 due
         // leaves Pay disabled.
-        PayButton.IsEnabled = Customer.Prepaid >= _amountDue;
+        PayButton.IsEnabled = (decimal)Customer.Prepaid >= _amountDue;
     }
 
     private void OnClose(object sender, RoutedEventArgs e)
@@ -66,7 +66,7 @@ public partial class PaymentPrepaidWindow : Window
     {
         // Pay is also the default button, so the balance rule is checked again here and not left
         // to IsEnabled.
-        if (Customer == null || Customer.Prepaid < _amountDue)
+        if (Customer == null || (decimal)Customer.Prepaid < _amountDue)
         {
             return;
         }
