@@ -801,8 +801,20 @@ namespace PellaVex.ViewModels
                 return;
             }
 
-            // Timers, sync, the printer keep-alive and the display are stopped before returning to
-            // login, so nothing keeps firing after sign-out.
+            Stop();
+            _auth.Logout();
+            _navigator.ShowLogin();
+        }
+
+        /// <summary>
+        /// Timers, sync, the printer keep-alive and the display are stopped before returning to
+        /// login, so nothing keeps firing after sign-out or a session expiry. Runs once.
+        /// </summary>
+        public void Stop()
+        {
+            if (_stopped)
+                return;
+            _stopped = true;
             _clock.Stop();
             _posSync.Stop();
             // The handler is detached so that the printer service no longer calls back into this
@@ -812,9 +824,9 @@ namespace PellaVex.ViewModels
             _staffCallRingTimer.Stop();
             StopOnlineSoundTimers();
             _customerDisplay.Dispose();
-            _auth.Logout();
-            _navigator.ShowLogin();
         }
+
+        private bool _stopped;
 
         private void TickClock()
         {

@@ -93,6 +93,9 @@ public sealed class ShellViewModel : ViewModelBase, IAppNavigator
     public void ShowLogin(string? message = null)
     {
         IsRestoring = false;
+        // A session that expires leaves the main screen without a logout: stop it the same way,
+        // or its timers keep running and its LAN server keeps its port.
+        (CurrentView as MainPosViewModel)?.Stop();
         CustomerDisplayController.Shutdown();
         var login = new LoginViewModel(_auth, _menuResource, this, _bootstrap);
         login.SetNotice(message);
