@@ -29,6 +29,8 @@ public static class StubApp
         app.MapSaleEndpoints();
         app.MapCashupEndpoints();
         app.MapLocalDataEndpoints();
+        app.MapStaffEndpoints();
+        app.MapReservationEndpoints();
         return app;
     }
 }

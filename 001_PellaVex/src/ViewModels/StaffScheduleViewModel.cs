@@ -130,6 +130,9 @@ public sealed class StaffScheduleViewModel : ViewModelBase
         _anchor = _anchor.AddDays(days);
         _monday = StaffScheduleCodec.IsoMonday(_anchor);
         RefreshWeek();
+        // The rows stay for the local overlay, but last week's shifts must not stand (and be
+        // saved) under the new week.
+        ClearAll();
         // Fire-and-forget: the headers are rebuilt at once and the staff rows arrive when the load
         // finishes; exceptions are caught inside LoadWeekAsync.
         _ = LoadWeekAsync();
