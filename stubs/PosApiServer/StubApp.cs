@@ -30,6 +30,8 @@ public static class StubApp
         app.MapCashupEndpoints();
         app.MapLocalDataEndpoints();
         app.MapQueueEndpoints();
+        app.MapStaffEndpoints();
+        app.MapReservationEndpoints();
         return app;
     }
 }
