@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using PosApiServer;
 
 namespace PellaVex.Tests;
@@ -23,6 +24,9 @@ public static class StandIn
     public static string Url => App.Value.Urls.First();
 
     public static void Start() => _ = App.Value;
+
+    /// <summary>The stand-in's data, for a test that sets up a state the app only reads.</summary>
+    public static StubStore Store => App.Value.Services.GetRequiredService<StubStore>();
 
     public static void Stop()
     {

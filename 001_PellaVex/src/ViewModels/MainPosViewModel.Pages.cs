@@ -207,7 +207,7 @@ namespace PellaVex.ViewModels
         private void TogglePosScreenPreview(string? size)
         {
             MoreMenuOpen = false;
-            if (System.Windows.Application.Current?.MainWindow is not Views.MainWindow main || !ShowScreenPreview)
+            if (System.Windows.Application.Current?.MainWindow is not PellaVex.MainWindow main || !ShowScreenPreview)
             {
                 return;
             }
