@@ -32,6 +32,7 @@ public static class StubApp
         app.MapQueueEndpoints();
         app.MapStaffEndpoints();
         app.MapReservationEndpoints();
+        app.MapBranchEndpoints();
         return app;
     }
 }
