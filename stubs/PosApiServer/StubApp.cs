@@ -29,6 +29,7 @@ public static class StubApp
         app.MapSaleEndpoints();
         app.MapCashupEndpoints();
         app.MapLocalDataEndpoints();
+        app.MapCustomerEndpoints();
         return app;
     }
 }

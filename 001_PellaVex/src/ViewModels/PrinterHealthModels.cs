@@ -14,7 +14,7 @@ public sealed class PaymentEPayViewModel : ViewModelBase
     /// persist its enabled flag, so renaming one here drops its saved setting. Kind "delivery"
     /// routes a method to the delivery list, and any other kind goes to the payment list.
     /// </summary>
-    private static readonly (string method, string kind, string icon)[] Catalog =
+    internal static readonly (string method, string kind, string icon)[] Catalog =
     [
         ("TouchNGo", "payment", "touchngo.png"),
         ("GrabPay", "payment", "grabpay.png"),
