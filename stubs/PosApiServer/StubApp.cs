@@ -33,6 +33,7 @@ public static class StubApp
         app.MapStaffEndpoints();
         app.MapReservationEndpoints();
         app.MapBranchEndpoints();
+        app.MapCustomerEndpoints();
         return app;
     }
 }
