@@ -88,10 +88,10 @@ public static class OrderOpsApplier
                 item.ItemId = itemId;
                 item.Name = ReadString(spec, "name");
                 if (string.IsNullOrWhiteSpace(item.Name)) item.Name = menu.ResolvedName;
-                item.Price = ReadDecimal(spec, "price", menu.ResolvedPrice);
+                item.Price = ReadDecimal(spec, "price", (decimal)menu.ResolvedPrice);
                 item.PriceNet = ReadDecimal(spec, "priceNet", item.PriceNet);
                 item.SstAmount = ReadDecimal(spec, "sstAmount", item.SstAmount);
-                item.Sst = ReadDecimal(spec, "sst", menu.Sst);
+                item.Sst = ReadDecimal(spec, "sst", (decimal)menu.Sst);
                 item.Count = Math.Max(1, ReadInt(spec, "count"));
                 item.Option = ReadString(spec, "option");
                 item.Selections = ReadString(spec, "selections");

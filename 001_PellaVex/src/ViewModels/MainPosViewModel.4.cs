@@ -65,7 +65,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         }
 
         Floor.SelectTable(to.Id);
-        ApplyTableSelection(Floor.SelectedTable, updateServiceInputs: true);
+        ApplyTableSelection(Floor.SelectedTable, fromUser: true);
         ShowNotice("Moved to " + to.DisplayName);
     }
     /// <summary>
@@ -240,7 +240,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         await _local.UpdateTableDisplayNameAsync(table.Id, name);
         Floor.RebuildSlots();
         _posSync.BroadcastSyncTable(table, GetOrderForTable(table.Id));
-        ApplyTableSelection(Floor.SelectTable(table.Id), updateServiceInputs: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
         ShowNotice(name);
     }
 
@@ -263,7 +263,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         table.TextColor = color;
         await _local.UpdateTableTextColorAsync(table.Id, color);
         Floor.RebuildSlots();
-        ApplyTableSelection(Floor.SelectTable(table.Id), updateServiceInputs: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
     }
 
     private async Task ChangeToTakeoutAsync(TableSlotViewModel? slot)
@@ -504,7 +504,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         }
         Floor.RebuildSlots();
         if (Floor.SelectedTable?.TableId == table.Id)
-            ApplyTableSelection(Floor.SelectTable(table.Id), updateServiceInputs: false);
+            ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
     }
 
     PosOrder IPosSyncHost.GetOrCreateOrder(PosTable table)
@@ -546,7 +546,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         => _resource.Items.FirstOrDefault(x => x.ResolvedId == itemId);
 
     PosOrderItem IPosSyncHost.CreateOrderItem(MenuItem menu)
-        => _orders.CreateOrderItem(menu, Branch);
+        => _orders.CreateOrderItem(menu, Branch, 1, false);
 
     async Task IPosSyncHost.PersistIncomingTableAsync(PosTable table, PosOrder order)
     {

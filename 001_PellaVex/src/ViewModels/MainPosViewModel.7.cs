@@ -54,7 +54,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // Percent discounts are copied after the items move, so the destination keeps the same
         // discount rate as the source.
         TableOps.SeparateItems(fromOrder, destOrder, win.Moved,
-            syncGroupId: true, autoRenumberGuests: false);
+            copyOpenMeta: true, realign: false);
         TableOps.CopyPercentDiscounts(fromOrder, destOrder);
 
         // These back-references are what UndoSplitAsync uses to find the source table and to check
@@ -141,10 +141,10 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             sourceOrder.DailyId = _dailySeq.Issue("order");
             TableOps.CopyPercentDiscounts(splitOrder, sourceOrder);
         }
-        // The group id is only synced into a new order. A reopened order keeps its existing
-        // grouping.
+        // The service charge flag and open time are only copied into a new order. A reopened
+        // order keeps its own.
         TableOps.SeparateItems(splitOrder, sourceOrder, moved,
-            syncGroupId: !reopenSourceOrder, autoRenumberGuests: false);
+            copyOpenMeta: !reopenSourceOrder, realign: false);
         TableOps.ReAlignLines(sourceOrder);
         TableOps.ReAlignLines(splitOrder);
         // Only the source is recalculated, because the split order is cancelled right after.
@@ -194,7 +194,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // The slots are rebuilt so the new status shows up, and the same table is reselected
         // without a second floor refresh.
         Floor.RebuildSlots();
-        ApplyTableSelection(Floor.SelectTable(table.Id), refreshFloor: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
         ShowNotice("Reserved");
     }
 
@@ -207,7 +207,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         table.Reserved = "";
         await _local.UpdateTableMetaAsync(table).ConfigureAwait(true);
         Floor.RebuildSlots();
-        ApplyTableSelection(Floor.SelectTable(table.Id), refreshFloor: false);
+        ApplyTableSelection(Floor.SelectTable(table.Id), fromUser: false);
         ShowNotice("Reservation cancelled");
     }
 
@@ -577,7 +577,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             ZoneChips.Add(new ZoneChipViewModel(zone));
         SyncZoneChips();
         RaisePropertyChanged(nameof(ShowZoneBar));
-        if (IsTableTab) ApplyTableSelection(Floor.SelectedTable ?? Floor.SelectDefault(), refreshFloor: false);
+        if (IsTableTab) ApplyTableSelection(Floor.SelectedTable ?? Floor.SelectDefault(), fromUser: false);
         ShowNotice("Zones saved");
     }
 

@@ -669,7 +669,7 @@ namespace PellaVex.ViewModels
                     // The local order cache for the table is dropped and the floor slot is reset
                     // to order 0, so the next item starts a fresh order.
                     _ordersByTable.Remove(table.Id);
-                    Floor.ApplyOrderSnapshot(table.Id, 0, false);
+                    Floor.ApplyOrderSnapshot(table.Id, 0, false, "");
                     _posSync.BroadcastSyncTable(table, PosSyncMapper.CreateEmptyOrder(table));
                     ReportTableStatus(table.Id, 0m);
                 }

@@ -487,7 +487,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // screen opens in mode 1.
         if (_options.UseTable)
         {
-            ApplyTableSelection(Floor.SelectDefault(), force: false);
+            ApplyTableSelection(Floor.SelectDefault(), fromUser: false);
         }
         else
         {

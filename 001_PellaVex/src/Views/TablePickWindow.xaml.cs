@@ -18,13 +18,13 @@ public partial class TablePickWindow : Window
     }
 
     /// <summary>
-    /// Returns null on cancel or close, otherwise the ids confirmed by the board model in merge or
-    /// split mode.
+    /// Returns null on cancel or close, otherwise the ids confirmed by the board model in join or
+    /// move mode.
     /// </summary>
     public static List<int>? Ask(TablePickPurpose purpose, int hostId, TableFloorViewModel floor)
     {
-        var mode = purpose == TablePickPurpose.Merge
-            ? HallBoardMode.Merge : HallBoardMode.Split;
+        var mode = purpose == TablePickPurpose.Join
+            ? HallBoardMode.Join : HallBoardMode.Move;
         var model = new HallBoardViewModel(floor, mode, hostId);
         // The owner may be null when no application or main window exists, and then the window
         // centres without a parent.
