@@ -138,7 +138,9 @@ public sealed class TableDataService
     }
 
     /// <summary>
-    /// Always one band with one untitled column, holding the same list as VisibleTables.
+    /// One band with one untitled column holding the VisibleTables list, unless the zone's layout
+    /// has dividers: then each horizontal divider starts a band and each vertical one a column, as
+    /// the relayout editor saved them. Split tables go at the end either way.
     /// </summary>
     public static List<FloorBand> VisibleBands(
         IReadOnlyList<PosTable> source,
@@ -146,19 +148,39 @@ public sealed class TableDataService
         int selectedZoneId,
         bool customMode)
     {
-        return
-        [
-            new FloorBand
+        var tables = VisibleTables(source, layouts, selectedZoneId, customMode);
+        var slots = layouts.FirstOrDefault(x => x.ZoneId == selectedZoneId)?.Zones ?? [];
+        if (!slots.Any(slot => slot.IsDivider))
+        {
+            return [new FloorBand { Columns = [new FloorColumn { Tables = tables }] }];
+        }
+
+        var bands = new List<FloorBand>();
+        var title = "";
+        var width = 0;
+        var current = new List<ZoneSlot>();
+        foreach (var slot in slots)
+        {
+            if (slot.IsDivider && !slot.Vertical)
             {
-                Columns =
-                [
-                    new FloorColumn
-                    {
-                        Tables = VisibleTables(source, layouts, selectedZoneId, customMode)
-                    }
-                ]
+                // An untitled width marker at the very start opens no empty band of its own.
+                if (current.Count > 0 || title.Length > 0)
+                {
+                    bands.Add(MakeBand(source, selectedZoneId, customMode, title, current, width));
+                }
+                title = slot.Name?.Trim() ?? "";
+                width = slot.Columns;
+                current = [];
             }
-        ];
+            else
+            {
+                current.Add(slot);
+            }
+        }
+
+        bands.Add(MakeBand(source, selectedZoneId, customMode, title, current, width));
+        bands[^1].Columns[^1].Tables.AddRange(tables.Where(t => t.Split != 0));
+        return bands;
     }
 
     /// <summary>

@@ -245,6 +245,29 @@ public sealed class LanTablesTests
         await other.ExpectAsync(200);
     }
 
+    [Test]
+    public void TheFloorDrawsTheDividersTheRelayoutSaved()
+    {
+        var tables = Enumerable.Range(1, 4).Select(id => new PosTable { Id = id, Name = "Table" + id })
+            .Append(new PosTable { Id = SplitTables.Ids[0], Split = 1, OrderId = 7, SplitFromTable = 1 }).ToList();
+        // As RelayoutViewModel stores a zone: a width marker, a vertical divider, a horizontal one.
+        var layout = new ZoneLayout
+        {
+            Zones =
+            [
+                new ZoneSlot { Divider = true, Columns = 2 }, new ZoneSlot { TableId = 1 }, new ZoneSlot { TableId = 2 },
+                new ZoneSlot { Divider = true, Vertical = true, Name = "Bar" }, new ZoneSlot { TableId = 3 },
+                new ZoneSlot { Divider = true, Name = "Patio" }, new ZoneSlot(), new ZoneSlot { TableId = 4 },
+            ],
+        };
+
+        var bands = TableDataService.VisibleBands(tables, [layout], 0, customMode: true);
+
+        var drawn = bands.Select(b => b.Title + ": " + string.Join(" | ", b.Columns.Select(c =>
+            $"{c.Title}[{c.GridColumns}] {string.Join(",", c.Tables.Select(t => t.Id))}")));
+        Assert.That(drawn, Is.EqualTo(new[] { ": [2] 1,2 | Bar[1] 3", "Patio: [2] 0,4,100001" }));
+    }
+
     // --- TableOps: moves, joins, separations and splits keep the money where it belongs ---
 
     private PosOrder Priced(params PosOrderItem[] items)

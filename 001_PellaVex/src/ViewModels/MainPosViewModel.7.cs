@@ -569,7 +569,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // the writes finish in the background.
         foreach (var t in vm.Tables)
             _ = _local.UpdateTableMetaAsync(t);
-        Floor.ReplaceSource(vm.Tables, vm.ResultZones);
+        // The split tables were not edited; they stay on the floor for the next split bill.
+        Floor.ReplaceSource(vm.Tables.Concat(Floor.GetAllTables().Where(t => t.Split != 0)).ToList(), vm.ResultZones);
         // The zone chips are rebuilt from Floor.Zones after ReplaceSource, so they match the new
         // zone list.
         ZoneChips.Clear();

@@ -17,7 +17,9 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         MoreMenuOpen = false;
         if (!CanRelayoutTables) return;
         var zoneId = Floor.SelectedZoneId;
-        var zones = Floor.Zones.ToList();
+        // With a single zone the floor shows zone 0 (every table), so the editor lays out zone 0
+        // too.
+        var zones = Floor.ShowZoneBar ? Floor.Zones.ToList() : [];
         // If the selected zone is no longer in the list, the first zone is used so the editor
         // opens on a real zone. An empty zone list keeps the selected id as it is.
         if (zones.Count > 0 && zones.All(z => z.Id != zoneId)) zoneId = zones[0].Id;

@@ -23,8 +23,9 @@ public sealed class RelayoutViewModel : ViewModelBase
     public ObservableCollection<PosTable> Unplaced { get; } = new();
     public RelayoutViewModel(int zoneId, IReadOnlyList<PosTable> tables, ZoneLayout? layout, int layoutMode, IReadOnlyList<TableZone>? zones = null, IReadOnlyList<ZoneLayout>? layouts = null)
     {
-        // Ids of 0 or less are left out, since slot TableId 0 means empty.
-        _tables = tables.Where(t => t.Id > 0).ToList(); _zones = zones?.Where(z => z.Id > 0).ToList() ?? new(); _layouts = layouts?.Select(CloneLayout).ToList() ?? new();
+        // Ids of 0 or less are left out, since slot TableId 0 means empty; split tables are never
+        // laid out on the floor.
+        _tables = tables.Where(t => t.Id > 0 && t.Split == 0).ToList(); _zones = zones?.Where(z => z.Id > 0).ToList() ?? new(); _layouts = layouts?.Select(CloneLayout).ToList() ?? new();
         // The passed layout overrides any copy of the same zone in `layouts`. Everything is
         // cloned, so edits never touch the caller's objects.
         if (layout is not null) { int index = _layouts.FindIndex(x => x.ZoneId == layout.ZoneId); if (index >= 0) _layouts[index] = CloneLayout(layout); else _layouts.Add(CloneLayout(layout)); }
@@ -680,10 +681,9 @@ public sealed class RelayoutViewModel : ViewModelBase
                 source = Enumerable.Range(0, _minSlots).Select(_ => new ZoneSlot()).ToList();
             }
         }
-        source = source.Where(slot => !slot.IsDivider).ToList();
-        // Trailing empty slots are trimmed. RestoreFullWidth later pads the rows back to full
-        // width.
-        while (source.Count > 0 && source[^1].TableId <= 0)
+        // Trailing empty slots are trimmed, dividers kept. RestoreFullWidth later pads the rows
+        // back to full width.
+        while (source.Count > 0 && source[^1].TableId <= 0 && !source[^1].IsDivider)
             source.RemoveAt(source.Count - 1);
         Bands.Clear();
         RelayoutBandViewModel? current = null;
