@@ -54,7 +54,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // Percent discounts are copied after the items move, so the destination keeps the same
         // discount rate as the source.
         TableOps.SeparateItems(fromOrder, destOrder, win.Moved,
-            syncGroupId: true, autoRenumberGuests: false);
+            copyOpenMeta: true, realign: false);
         TableOps.CopyPercentDiscounts(fromOrder, destOrder);
 
         // These back-references are what UndoSplitAsync uses to find the source table and to check
@@ -141,10 +141,10 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             sourceOrder.DailyId = _dailySeq.Issue("order");
             TableOps.CopyPercentDiscounts(splitOrder, sourceOrder);
         }
-        // The group id is only synced into a new order. A reopened order keeps its existing
-        // grouping.
+        // The service charge flag and open time are only copied into a new order. A reopened
+        // order keeps its own.
         TableOps.SeparateItems(splitOrder, sourceOrder, moved,
-            syncGroupId: !reopenSourceOrder, autoRenumberGuests: false);
+            copyOpenMeta: !reopenSourceOrder, realign: false);
         TableOps.ReAlignLines(sourceOrder);
         TableOps.ReAlignLines(splitOrder);
         // Only the source is recalculated, because the split order is cancelled right after.
@@ -569,7 +569,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // the writes finish in the background.
         foreach (var t in vm.Tables)
             _ = _local.UpdateTableMetaAsync(t);
-        Floor.ReplaceSource(vm.Tables, vm.ResultZones);
+        // The split tables were not edited; they stay on the floor for the next split bill.
+        Floor.ReplaceSource(vm.Tables.Concat(Floor.GetAllTables().Where(t => t.Split != 0)).ToList(), vm.ResultZones);
         // The zone chips are rebuilt from Floor.Zones after ReplaceSource, so they match the new
         // zone list.
         ZoneChips.Clear();
