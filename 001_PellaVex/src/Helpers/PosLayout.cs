@@ -74,8 +74,11 @@ public static class PosLayout
     /// <summary>104 at the default hall width of 980, scaled with the hall.</summary>
     public static double TableCompactCardHeight(double hallWidth) => Math.Max(80, Math.Round(hallWidth / 980.0 * 104));
 
-    /// <summary>Columns of the custom-layout editor: 6 for the small grid, 12 for the large.</summary>
-    public static int RelayoutColumns(int layoutMode) => layoutMode == 0 ? 6 : 12;
+    /// <summary>
+    /// Columns of the layout editor, as wide as the floor draws them: 10 for the custom layout,
+    /// 4 for the sequence layout.
+    /// </summary>
+    public static int RelayoutColumns(int layoutMode) => layoutMode == EnumLayout.Custom ? 10 : 4;
 
     public static int RelayoutFitColumns(double width) => Math.Max(1, (int)(width / 110));
 
