@@ -7,7 +7,7 @@ namespace PellaVex.Services;
 /// <summary>추가 출력처 N(<see cref="MenuItem.PlaceId2"/>)를 메뉴 id별로 보관하고, Rest 새로고침으로 덮어써진 값을 복원한다.</summary>
 public static class ExtraPrintPlaceStore
 {
-    public static void Apply(IList<MenuItem> items)
+    public static void Apply(IEnumerable<MenuItem> items)
     {
         Dictionary<string, int> store = Load();
 

@@ -8,7 +8,7 @@ public sealed class LanProbeStatus
 {
     public bool Ok { get; init; }
 
-    public string Error { get; init; }
+    public string? Error { get; init; }
 
     public string LastCheckedAt { get; init; } = "";
 

@@ -36,6 +36,8 @@ public sealed class MenuResourceService
             LastSequenceSale = root.TryGetProperty("lastSequenceSale", out var last)
                 ? last.Deserialize<int>(JsonOptions.Default) : 0,
         };
+        // A fresh menu carries no extra print place (PlaceId2); put back the ones kept locally.
+        ExtraPrintPlaceStore.Apply(resource.Items);
         return MenuResourceResult.Ok(resource);
     }
 

@@ -18,7 +18,7 @@ public sealed class PrintOrchestrator
     private readonly SaleRepository? _sales;
     private readonly IKitchenPrintBackup? _kitchenBackup;
 
-    public Func<PosOrder, PosTable?, OrderSlipTargets>? OrderSlipZoneResolver { get; set; }
+    public Func<PosOrder, PosTable?, OrderSlipTargets?>? OrderSlipZoneResolver { get; set; }
 
     public PrintOrchestrator(
         PrinterService printer,
@@ -190,22 +190,23 @@ public sealed class PrintOrchestrator
         PosOrder order,
         PosSale sale,
         SystemOption options,
-        Branch branch)
+        Branch branch,
+        string? sellerName = null)
     {
         try
         {
-        await _printer.PrintReceiptAsync(order, sale, options, branch, customerCopy: true).ConfigureAwait(false);
+        await _printer.PrintReceiptAsync(order, sale, options, branch, openCashDrawerIfCash: true, sellerName).ConfigureAwait(false);
 
         if (options.Print2TimesCardReceipt &&
             (sale.Type == "Credit Card" || sale.Type == "Debit"))
         {
-            await _printer.PrintReceiptAsync(order, sale, options, branch, customerCopy: false).ConfigureAwait(false);
+            await _printer.PrintReceiptAsync(order, sale, options, branch, openCashDrawerIfCash: false, sellerName).ConfigureAwait(false);
         }
 
         if (options.Print2TimesEcashReceipt &&
             sale.Type != "Cash" && sale.Type != "Debit" && sale.Type != "Credit Card")
         {
-            await _printer.PrintReceiptAsync(order, sale, options, branch, customerCopy: false).ConfigureAwait(false);
+            await _printer.PrintReceiptAsync(order, sale, options, branch, openCashDrawerIfCash: false, sellerName).ConfigureAwait(false);
         }
 
         // Dropping the last-order snapshot after payment means a later order with the same id
@@ -227,12 +228,12 @@ public sealed class PrintOrchestrator
         if (order != null && order.Items.Count > 0)
         {
             AppLog.Info("[reprint] print with ORDER");
-            await _printer.PrintReceiptAsync(order, sale, options, branch, customerCopy: false).ConfigureAwait(false);
+            await _printer.PrintReceiptAsync(order, sale, options, branch, openCashDrawerIfCash: false).ConfigureAwait(false);
             return;
         }
 
         AppLog.Info("[reprint] no local order → print by SALE only");
-        await _printer.PrintReceiptBySaleAsync(sale, options, branch, customerCopy: false).ConfigureAwait(false);
+        await _printer.PrintReceiptBySaleAsync(sale, options, branch, openCashDrawerIfCash: false).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -271,7 +272,7 @@ public sealed class PrintOrchestrator
         {
         // Tab 0 is passed so the second bar copy is never printed for a move.
         await PrintsKitchenAsync(order, "MOVE", menus, options, branch, 0, message).ConfigureAwait(false);
-        await _printer.PrintOrderSlipAsync("Cashier", order, 1, "MOVE", menus, options, branch, targets: ZoneTargets(order, "MOVE", destTable)).ConfigureAwait(false);
+        await _printer.PrintOrderSlipAsync("Cashier", order, 1, "MOVE", menus, options, branch, false, false, zoneTargets: ZoneTargets(order, "MOVE", destTable)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -309,7 +310,7 @@ public sealed class PrintOrchestrator
         {
         // A reprint always prints as NEW with prices and subtotal, whatever the customer-receipt
         // options say.
-        await _printer.PrintOrderSlipAsync("Order Slip", order, 1, "NEW", menus, options, branch, showSubtotal: true, itemWithPrice: true, extra: extra, targets: table != null ? ZoneTargets(order, "NEW", table) : null).ConfigureAwait(false);
+        await _printer.PrintOrderSlipAsync("Order Slip", order, 1, "NEW", menus, options, branch, showSubtotal: true, itemWithPrice: true, extra: extra, zoneTargets: table != null ? ZoneTargets(order, "NEW", table) : null).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -359,9 +360,9 @@ public sealed class PrintOrchestrator
         _kitchenBackup?.SendKitchenPrintBackup(printed, placeId, slipType, purpose, message);
         MarkupPrint(order, printed);
 
-        // For CANCEL, print is false, so the printer service gets the slip but is told not to
-        // print it.
-        await _printer.PrintKitchenAsync(purpose, printed, placeId, slipType, menus, options, branch, message, print: slipType != "CANCEL")
+        // CANCEL slips print without the retry prompt and error dialogs; their failures are still
+        // logged.
+        await _printer.PrintKitchenAsync(purpose, printed, placeId, slipType, menus, options, branch, message, alertOnFail: slipType != "CANCEL")
             .ConfigureAwait(false);
     }
 
@@ -405,7 +406,7 @@ public sealed class PrintOrchestrator
             if (addOrder.Items.Count > 0)
             {
                 await _printer.PrintOrderSlipAsync("Order Slip", addOrder, 1, slipType, menus, options, branch,
-                    showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, targets: ZoneTargets(order, slipType))
+                    showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, zoneTargets: ZoneTargets(order, slipType))
                     .ConfigureAwait(false);
             }
 
@@ -420,7 +421,7 @@ public sealed class PrintOrchestrator
         {
             var hasCancel = cancelOrder.Items.Count > 0;
             await _printer.PrintOrderSlipAsync("Order Slip", order, 1, slipType, menus, options, branch,
-                showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, targets: hasCancel ? null : ZoneTargets(order, slipType))
+                showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, zoneTargets: hasCancel ? null : ZoneTargets(order, slipType))
                 .ConfigureAwait(false);
         }
     }

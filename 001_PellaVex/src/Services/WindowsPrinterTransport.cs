@@ -75,6 +75,20 @@ public sealed class WindowsPrinterTransport
         return list;
     }
 
+    /// <summary>The Windows default printer, which a USB printer row left empty ("auto") prints to; "" when there is none.</summary>
+    public static string DefaultPrinterName()
+    {
+        try
+        {
+            return LocalPrintServer.GetDefaultPrintQueue()?.FullName ?? "";
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn($"[PRINT][WIN] default printer: {ex.Message}");
+            return "";
+        }
+    }
+
     private static PrinterSendResult Send(string printerName, byte[] content)
     {
         string name = (printerName ?? "").Trim();

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PellaVex.Helpers;
 using PellaVex.Models;
-using PellaVex.Printing;
 using PellaVex.Services;
 
 namespace PellaVex.ViewModels;

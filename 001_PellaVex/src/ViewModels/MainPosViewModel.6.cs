@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using PellaVex;
 using PellaVex.Helpers;
 using PellaVex.Models;
-using PellaVex.Printing;
 using PellaVex.Services;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -378,7 +377,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (_options.AutoQrOrder && QrOrderCount > 0 && !_autoQrRunning)
         {
             _autoQrRunning = true;
-            try { await PopupQrOrdersAsync(auto: true); }
+            try { await PopupQrOrdersAsync(isAuto: true); }
             catch (Exception ex) { AppLog.Error("[QR] auto: " + ex.Message); }
             finally { _autoQrRunning = false; }
         }

@@ -707,7 +707,8 @@ namespace PellaVex.ViewModels
                 {
                     if (!payData.SkipReceiptPrint)
                     {
-                        await _print.PrintReceiptAfterPaymentAsync(payOrder, outcome.Sale, _options, Branch)
+                        await _print.PrintReceiptAfterPaymentAsync(payOrder, outcome.Sale, _options, Branch,
+                            Sellers.FirstOrDefault(s => s.PersonId > 0 && s.PersonId == outcome.Sale.SellerPersonId)?.Name)
                             .ConfigureAwait(true);
                     }
                 }
