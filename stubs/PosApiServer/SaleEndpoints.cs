@@ -6,7 +6,8 @@ namespace PosApiServer;
 /// <summary>
 /// Sale upload and recovery (v2), and the cancel reports. The app keeps every sale locally first
 /// and uploads it with sale2, or later in batches with sync2; the server id it gets back marks the
-/// local row synced. /v2/Sales/all gives every sale back for a device restore.
+/// local row synced. /v2/Sales/all gives every sale back for a device restore; /v2/Sales/day and
+/// /v2/Sales/ids serve the sales list's day upload, download and check.
 /// </summary>
 public static class SaleEndpoints
 {
@@ -104,6 +105,65 @@ public static class SaleEndpoints
             lock (store.Gate)
             {
                 var rows = new JsonArray(store.Sales.Values.Select(s => (JsonNode)ToRecoveryRow(s)).ToArray());
+                return Reply.Ok(rows, rows.Count);
+            }
+        });
+
+        // The sales list's day tools: one business day replaced from the POS, read back by days,
+        // and single sales read back by id.
+        app.MapPost("/v2/Sales/day", async (HttpContext context, StubStore store) =>
+        {
+            if (!Reply.Authorized(context, store))
+                return Reply.Fail(Reply.ExpiredToken);
+            var form = await Reply.FormAsync(context.Request);
+            var day = form.Get("p_day").Trim();
+            if (!LocalDataJson.IsDay(day))
+                return Reply.Fail("p_day must be yyyy-MM-dd");
+            if (!LocalDataJson.TryParse(form.Get("p_sales"), out var salesNode) || salesNode is not JsonArray sales)
+                return Reply.Fail("p_sales must be an array of sales");
+            for (var i = 0; i < sales.Count; i++)
+            {
+                var error = sales[i] is JsonObject one ? SaleError(one) : "not a sale object";
+                if (error != null)
+                    return Reply.Fail($"p_sales[{i}]: {error}");
+            }
+
+            lock (store.Gate)
+            {
+                var mappings = new JsonArray(store.ReplaceDay(day, sales.Select(s => s!.AsObject()))
+                    .Select(m => (JsonNode)new JsonObject { ["id"] = m.Id, ["sale_id"] = m.SaleId }).ToArray());
+                return Reply.Ok(mappings, mappings.Count);
+            }
+        });
+
+        app.MapGet("/v2/Sales/day", (HttpContext context, StubStore store) =>
+        {
+            if (!Reply.Authorized(context, store))
+                return Reply.Fail(Reply.ExpiredToken);
+            var begin = context.Request.Query["p_begin"].ToString();
+            var end = context.Request.Query["p_end"].ToString();
+            if (!LocalDataJson.IsDay(begin) || !LocalDataJson.IsDay(end))
+                return Reply.Fail("p_begin and p_end must be yyyy-MM-dd");
+            lock (store.Gate)
+            {
+                var rows = new JsonArray(store.Sales.Values.Where(s => store.InDays(s, begin, end))
+                    .Select(s => (JsonNode)ToRecoveryRow(s)).ToArray());
+                return Reply.Ok(rows, rows.Count);
+            }
+        });
+
+        app.MapGet("/v2/Sales/ids", (HttpContext context, StubStore store) =>
+        {
+            if (!Reply.Authorized(context, store))
+                return Reply.Fail(Reply.ExpiredToken);
+            var ids = context.Request.Query["p_ids"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Select(id => int.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0).ToList();
+            if (ids.Count == 0 || ids.Contains(0))
+                return Reply.Fail("p_ids must be sale ids separated by commas");
+            lock (store.Gate)
+            {
+                var rows = new JsonArray(ids.Where(store.Sales.ContainsKey)
+                    .Select(id => (JsonNode)ToRecoveryRow(store.Sales[id])).ToArray());
                 return Reply.Ok(rows, rows.Count);
             }
         });

@@ -29,6 +29,9 @@ public static class StubApp
         app.MapSaleEndpoints();
         app.MapCashupEndpoints();
         app.MapLocalDataEndpoints();
+        app.MapOnlineOrderEndpoints();
+        app.MapMenuEndpoints();
+        app.MapCustomerEndpoints();
         return app;
     }
 }

@@ -135,6 +135,11 @@ namespace PellaVex.ViewModels
                 RaisePropertyChanged(nameof(IsStep3));
                 RaisePropertyChanged(nameof(IsStep4));
                 RaisePropertyChanged(nameof(IsStep5));
+                RaisePropertyChanged(nameof(Step1Active));
+                RaisePropertyChanged(nameof(Step2Active));
+                RaisePropertyChanged(nameof(Step3Active));
+                RaisePropertyChanged(nameof(Step4Active));
+                RaisePropertyChanged(nameof(Step5Active));
                 RaisePropertyChanged(nameof(StepTitle));
                 RaisePropertyChanged(nameof(ShowBack));
                 RaisePropertyChanged(nameof(ShowNext));

@@ -44,6 +44,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     public RelayCommand PayCashCardCommand { get; private set; }
     public RelayCommand SystemOptionsCommand { get; private set; }
     public RelayCommand EinvoiceCommand { get; private set; }
+    public RelayCommand MallReportCommand { get; private set; }
     public RelayCommand StaffAttendanceCommand { get; private set; }
     public RelayCommand StaffScheduleCommand { get; private set; }
     public RelayCommand ManageMenuCommand { get; private set; }
@@ -378,7 +379,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (_options.AutoQrOrder && QrOrderCount > 0 && !_autoQrRunning)
         {
             _autoQrRunning = true;
-            try { await PopupQrOrdersAsync(auto: true); }
+            try { await PopupQrOrdersAsync(isAuto: true); }
             catch (Exception ex) { AppLog.Error("[QR] auto: " + ex.Message); }
             finally { _autoQrRunning = false; }
         }

@@ -34,6 +34,7 @@ public sealed partial class MainPosViewModel
         PayCashCardCommand = new RelayCommand(() => PayAsync("CashCard"), CanPay);
         SystemOptionsCommand = new RelayCommand(OpenSystemOptions);
         EinvoiceCommand = new RelayCommand(OpenEinvoice);
+        MallReportCommand = new RelayCommand(OpenMallReport);
         StaffAttendanceCommand = new RelayCommand(OpenStaffAttendance);
         StaffScheduleCommand = new RelayCommand(() => OpenManageSchedule());
         ManageMenuCommand = new RelayCommand(OpenManageMenu);

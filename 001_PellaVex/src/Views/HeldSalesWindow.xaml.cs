@@ -79,7 +79,7 @@ namespace PellaVex.Views
             var sel = Selected;
             if (sel == null) return;
             bool ok = ConfirmDialog.Ask("Delete this held sale?", "Held Sales",
-                okText: "Delete", cancelText: "Cancel", owner: this);
+                yesText: "Delete", noText: "Cancel", owner: this);
             if (!ok) return;
             try
             {
