@@ -33,6 +33,8 @@ public static class StubApp
         app.MapStaffEndpoints();
         app.MapReservationEndpoints();
         app.MapBranchEndpoints();
+        app.MapOnlineOrderEndpoints();
+        app.MapMenuEndpoints();
         app.MapCustomerEndpoints();
         return app;
     }

@@ -4,15 +4,16 @@ namespace PosApiServer;
 
 public sealed partial class StubStore
 {
-    private int _lastPersonId;
-
-    /// <summary>Member customers, each in the JSON shape the app reads (PosCustomer).</summary>
+    /// <summary>The branch's members, from seed.json ("customers"), in the row shape the POS reads (PosCustomer).</summary>
     public List<JsonObject> Customers { get; } = new();
 
-    /// <summary>Adds a customer with a new person id and no points, prepaid or discount. Call with <see cref="Gate"/> held.</summary>
+    /// <summary>Every prepaid use and points change, in the order they came.</summary>
+    public List<JsonObject> CustomerLogs { get; } = new();
+
+    /// <summary>Adds a customer with the next person id and no points, prepaid or discount. Call with <see cref="Gate"/> held.</summary>
     public JsonObject AddCustomer(string firstName, string phoneNumber, string barcode)
     {
-        var personId = ++_lastPersonId;
+        var personId = Customers.Select(c => LocalDataJson.Int(c["person_id"])).DefaultIfEmpty(0).Max() + 1;
         var customer = new JsonObject
         {
             ["id"] = personId,

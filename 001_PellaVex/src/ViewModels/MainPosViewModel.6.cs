@@ -43,6 +43,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     public RelayCommand PayCashCardCommand { get; private set; }
     public RelayCommand SystemOptionsCommand { get; private set; }
     public RelayCommand EinvoiceCommand { get; private set; }
+    public RelayCommand MallReportCommand { get; private set; }
     public RelayCommand StaffAttendanceCommand { get; private set; }
     public RelayCommand StaffScheduleCommand { get; private set; }
     public RelayCommand ManageMenuCommand { get; private set; }
