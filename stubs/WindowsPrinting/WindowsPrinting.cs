@@ -1,11 +1,12 @@
+// Stand-in (not the app's code) for the app's SmoothPrint, ReceiptLogo and WindowsPrinterTransport,
+// which render with WPF imaging or print through the Windows spooler: neither runs on Linux, so the
+// test project compiles these in their place, with the members the printing code calls. They give
+// what the app gets when those have nothing to give: no raster line (the builder then writes the
+// line as code-page text), no logo, no Windows printer.
+
 using PellaVex.Models;
 
 namespace PellaVex.Services;
-
-// The app's SmoothPrint, ReceiptLogo and WindowsPrinterTransport need WPF imaging or the Windows
-// spooler, which the test project cannot reference. These take their place with what the app does
-// when those have nothing to give: no raster line (the builder writes the line as code-page text),
-// no logo, no Windows printer.
 
 public static class SmoothPrint
 {
