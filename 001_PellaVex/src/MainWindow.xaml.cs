@@ -70,14 +70,16 @@ public partial class MainWindow
 
     public void ApplyWindowMode(Models.SystemOption options)
     {
+        var wasPreview = _screenPreview;
         _screenPreview = false;
         _previewWidth = 0;
         _previewHeight = 0;
         _applyingLayout = true;
         try
         {
-            // Only a bordered, normal-state window has windowed bounds worth keeping.
-            if (WindowStyle != WindowStyle.None && WindowState == WindowState.Normal)
+            // Only a bordered, normal-state window has windowed bounds worth keeping; a screen
+            // preview's size is not the user's.
+            if (!wasPreview && WindowStyle != WindowStyle.None && WindowState == WindowState.Normal)
                 MainWindowLayout.SaveBounds(new Rect(Left, Top, Width, Height));
             MainWindowLayout.Apply(this, options);
         }
