@@ -525,7 +525,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
     /// Every command built here joins the given transaction; with a null transaction it runs on its
     /// own.
     /// </summary>
-    private static SqliteCommand Command(SqliteConnection conn, SqliteTransaction? tx, string sql)
+    internal static SqliteCommand Command(SqliteConnection conn, SqliteTransaction? tx, string sql)
     {
         var cmd = conn.CreateCommand();
         cmd.Transaction = tx;
@@ -804,9 +804,9 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
     /// Round first, then drop trailing zeros: 12.5 is stored as "12.5", 12.345 as "12.35" when
     /// Round2 rounds to two places, 10 as "10".
     /// </summary>
-    private static string Text(decimal value) => Money.Round2(value).ToString("0.##", CultureInfo.InvariantCulture);
+    internal static string Text(decimal value) => Money.Round2(value).ToString("0.##", CultureInfo.InvariantCulture);
 
-    private static int ReadInt(SqliteDataReader reader, string name)
+    internal static int ReadInt(SqliteDataReader reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         if (reader.IsDBNull(ordinal))
@@ -817,7 +817,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 
-    private static decimal ReadDec(SqliteDataReader reader, string name)
+    internal static decimal ReadDec(SqliteDataReader reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         if (reader.IsDBNull(ordinal))
@@ -826,7 +826,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 
-    private static string ReadString(SqliteDataReader reader, string name)
+    internal static string ReadString(SqliteDataReader reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         return reader.IsDBNull(ordinal)

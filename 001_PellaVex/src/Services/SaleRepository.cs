@@ -2,6 +2,7 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using PellaVex.Helpers;
 using PellaVex.Models;
+using static PellaVex.Services.LocalPosRepository;
 
 namespace PellaVex.Services;
 
@@ -225,18 +226,6 @@ public sealed class SaleRepository
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// Every command built here joins the given transaction; with a null transaction it runs on its
-    /// own.
-    /// </summary>
-    private static SqliteCommand Command(SqliteConnection conn, SqliteTransaction? tx, string sql)
-    {
-        var cmd = conn.CreateCommand();
-        cmd.Transaction = tx;
-        cmd.CommandText = sql;
-        return cmd;
-    }
-
     private static List<PosSale> ReadSales(SqliteCommand cmd)
     {
         using var reader = cmd.ExecuteReader();
@@ -437,36 +426,4 @@ public sealed class SaleRepository
         ClosedAmountTotal = ReadDec(reader, "closed_amount_total"),
         ClosedAmountDue = ReadDec(reader, "closed_amount_due"),
     };
-
-    /// <summary>
-    /// Round first, then drop trailing zeros, the same text form LocalPosRepository stores.
-    /// </summary>
-    private static string Text(decimal value) => Money.Round2(value).ToString("0.##", CultureInfo.InvariantCulture);
-
-    private static int ReadInt(SqliteDataReader reader, string name)
-    {
-        var ordinal = reader.GetOrdinal(name);
-        if (reader.IsDBNull(ordinal))
-            return 0;
-        // Parsed from text so numeric and text columns read the same; unparsable text reads as 0.
-        return int.TryParse(Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
-    }
-
-    private static decimal ReadDec(SqliteDataReader reader, string name)
-    {
-        var ordinal = reader.GetOrdinal(name);
-        if (reader.IsDBNull(ordinal))
-            return 0;
-        return decimal.TryParse(Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture),
-            NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
-    }
-
-    private static string ReadString(SqliteDataReader reader, string name)
-    {
-        var ordinal = reader.GetOrdinal(name);
-        return reader.IsDBNull(ordinal)
-            ? ""
-            : Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture) ?? "";
-    }
 }
