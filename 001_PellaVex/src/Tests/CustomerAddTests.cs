@@ -15,22 +15,16 @@ namespace PellaVex.Tests;
 public sealed class CustomerAddTests
 {
     private SessionService _session = null!;
-    private AuthService _auth = null!;
+    private RestApiService _api = null!;
 
     [SetUp]
-    public async Task SetUp()
-    {
-        StandIn.Start();
-        _session = new SessionService();
-        _auth = new AuthService(new RestApiService(new HttpClient(), _session), _session, new DeviceIdService());
-        Assert.That((await _auth.LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
-    }
+    public async Task SetUp() => (_session, _api) = await StandIn.SignInAsync();
 
     private static string Unique() => Guid.NewGuid().ToString("N")[..13];
 
     private async Task<List<PosCustomer>> LoadCustomersAsync()
     {
-        var response = await _auth.Api.GetAsync("/Customers", _session.AccessToken);
+        var response = await _api.GetAsync("/Customers", _session.AccessToken);
         Assert.That(response.Status, Is.True, response.Error);
         return JsonSerializer.Deserialize<List<PosCustomer>>(response.Response.GetRawText(), JsonOptions.Default) ?? [];
     }
@@ -39,7 +33,7 @@ public sealed class CustomerAddTests
     public async Task RegisteredCustomerIsListedAndFoundByTheMemberSearch()
     {
         var barcode = Unique();
-        var vm = new CustomerAddViewModel(_auth.Api, _session.AccessToken)
+        var vm = new CustomerAddViewModel(_api, _session.AccessToken)
         {
             FirstName = " Aminah ",
             PhoneNumber = "012" + barcode[..7],
@@ -63,12 +57,12 @@ public sealed class CustomerAddTests
     public async Task RefusedRegistrationKeepsTheFormOpenWithTheReason()
     {
         var barcode = Unique();
-        var first = new CustomerAddViewModel(_auth.Api, _session.AccessToken) { FirstName = "Lim", PhoneNumber = "0111", Barcode = barcode };
+        var first = new CustomerAddViewModel(_api, _session.AccessToken) { FirstName = "Lim", PhoneNumber = "0111", Barcode = barcode };
         Assert.That(await first.SaveAsync(), Is.True, first.Status);
         var count = (await LoadCustomersAsync()).Count;
 
-        var blank = new CustomerAddViewModel(_auth.Api, _session.AccessToken) { FirstName = "  ", PhoneNumber = "0112" };
-        var duplicate = new CustomerAddViewModel(_auth.Api, _session.AccessToken) { FirstName = "Tan", PhoneNumber = "0113", Barcode = barcode };
+        var blank = new CustomerAddViewModel(_api, _session.AccessToken) { FirstName = "  ", PhoneNumber = "0112" };
+        var duplicate = new CustomerAddViewModel(_api, _session.AccessToken) { FirstName = "Tan", PhoneNumber = "0113", Barcode = barcode };
         var closed = false;
         blank.RequestClose += _ => closed = true;
         duplicate.RequestClose += _ => closed = true;

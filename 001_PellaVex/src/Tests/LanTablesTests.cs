@@ -27,10 +27,7 @@ public sealed class LanTablesTests
     [OneTimeSetUp]
     public async Task SignIn()
     {
-        StandIn.Start();
-        _session = new SessionService();
-        var api = new RestApiService(new HttpClient(), _session);
-        Assert.That((await new AuthService(api, _session, new DeviceIdService()).LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        (_session, var api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(api, _session).LoadAsync()).Resource;
     }
 

@@ -24,12 +24,8 @@ public sealed class LocalDataTests
     [SetUp]
     public async Task SetUp()
     {
-        StandIn.Start();
         _dbPath = Path.Combine(TestEnvironment.DataHome, "db_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
-        _session = new SessionService();
-        _api = new RestApiService(new HttpClient(), _session);
-        var auth = new AuthService(_api, _session, new DeviceIdService());
-        Assert.That((await auth.LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        (_session, _api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
 
         // As App.OnStartup joins them, but with the schema from the built-in copy, not the net.

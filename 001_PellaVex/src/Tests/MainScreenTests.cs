@@ -22,10 +22,7 @@ public sealed class MainScreenTests
     [SetUp]
     public async Task SetUp()
     {
-        StandIn.Start();
-        _session = new SessionService();
-        _api = new RestApiService(new HttpClient(), _session);
-        Assert.That((await new AuthService(_api, _session, new DeviceIdService()).LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        (_session, _api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
     }
 

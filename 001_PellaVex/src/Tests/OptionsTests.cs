@@ -14,16 +14,6 @@ namespace PellaVex.Tests;
 [TestFixture]
 public sealed class OptionsTests
 {
-    private static async Task<(SessionService Session, RestApiService Api)> SignInAsync()
-    {
-        StandIn.Start();
-        var session = new SessionService();
-        var api = new RestApiService(new HttpClient(), session);
-        var result = await new AuthService(api, session, new DeviceIdService()).LoginAsync(StandIn.UserId, StandIn.Password);
-        Assert.That(result.Success, Is.True, result.Error);
-        return (session, api);
-    }
-
     /// <summary>The form MainPosViewModel.SaveBranchSstAsync posts.</summary>
     private static Task<ApiResponse> SaveSstAsync(RestApiService api, SessionService session, int sst, string sstId) =>
         api.PostFormAsync("/Branch/saveSst", new Dictionary<string, string>
@@ -35,14 +25,14 @@ public sealed class OptionsTests
     [Test]
     public async Task SavedSstComesBackWithTheBranchAtTheNextSignIn()
     {
-        var (session, api) = await SignInAsync();
+        var (session, api) = await StandIn.SignInAsync();
         var before = session.CurrentBranch!;
         try
         {
             var res = await SaveSstAsync(api, session, 8, "W10-1808-32000123");
             Assert.That(res.Status, Is.True, res.Error);
 
-            var (again, _) = await SignInAsync();
+            var (again, _) = await StandIn.SignInAsync();
             Assert.That(again.CurrentBranch!.Sst, Is.EqualTo(8));
             Assert.That(again.CurrentBranch.SstId, Is.EqualTo("W10-1808-32000123"));
         }
@@ -60,7 +50,7 @@ public sealed class OptionsTests
     [Test]
     public async Task BillingWarningFollowsTheBranchsInvoices()
     {
-        var (session, api) = await SignInAsync();
+        var (session, api) = await StandIn.SignInAsync();
         try
         {
             var unpaid = await api.GetAsync("/Branch/billingWarning", session.AccessToken);

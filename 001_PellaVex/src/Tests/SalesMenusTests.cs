@@ -30,11 +30,8 @@ public sealed class SalesMenusTests
     [SetUp]
     public async Task SetUp()
     {
-        StandIn.Start();
         var dbPath = Path.Combine(TestEnvironment.DataHome, "db_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
-        _session = new SessionService();
-        _api = new RestApiService(new HttpClient(), _session);
-        Assert.That((await new AuthService(_api, _session, new DeviceIdService()).LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        (_session, _api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
         _db = new DatabaseService(dbPath, null, null, allowRemoteDownload: false);
         _local = new LocalPosRepository(_db);

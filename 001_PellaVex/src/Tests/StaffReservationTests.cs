@@ -23,11 +23,7 @@ public sealed class StaffReservationTests
     [SetUp]
     public async Task SetUp()
     {
-        StandIn.Start();
-        _session = new SessionService();
-        _api = new RestApiService(new HttpClient(), _session);
-        var auth = new AuthService(_api, _session, new DeviceIdService());
-        Assert.That((await auth.LoginAsync(StandIn.UserId, StandIn.Password)).Success, Is.True);
+        (_session, _api) = await StandIn.SignInAsync();
     }
 
     private static string Iso(DateTime day) => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);

@@ -28,6 +28,17 @@ public static class StandIn
     /// <summary>The stand-in's data, for a test that sets up a state the app only reads.</summary>
     public static StubStore Store => App.Value.Services.GetRequiredService<StubStore>();
 
+    /// <summary>Signs in as the stand-in's account, as the login screen does.</summary>
+    public static async Task<(PellaVex.Services.SessionService Session, PellaVex.Services.RestApiService Api)> SignInAsync()
+    {
+        Start();
+        var session = new PellaVex.Services.SessionService();
+        var api = new PellaVex.Services.RestApiService(new HttpClient(), session);
+        var result = await new PellaVex.Services.AuthService(api, session, new PellaVex.Services.DeviceIdService()).LoginAsync(UserId, Password);
+        NUnit.Framework.Assert.That(result.Success, NUnit.Framework.Is.True, result.Error);
+        return (session, api);
+    }
+
     public static void Stop()
     {
         if (App.IsValueCreated)
