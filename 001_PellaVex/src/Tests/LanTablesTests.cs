@@ -34,15 +34,8 @@ public sealed class LanTablesTests
     [SetUp]
     public async Task SetUp()
     {
-        var dbPath = Path.Combine(TestEnvironment.DataHome, "lan_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
-        _db = new DatabaseService(dbPath, null, null, allowRemoteDownload: false);
-        _local = new LocalPosRepository(_db);
-        var sales = new SaleRepository(_db);
-        var saleApi = new SaleApiService(new RestApiService(new HttpClient(), _session));
-        var bootstrap = new PosLocalBootstrap(_db, _local, new MenuLocalSyncService(_db),
-            new TableDataService(new LayoutStoreService()), sales, new SaleSequenceService(),
-            new UnsyncedSaleService(sales, saleApi), saleApi, _session);
-        await bootstrap.InitializeAsync(_menu);
+        (_db, var bootstrap) = await LocalPos.StartAsync(_session, new RestApiService(new HttpClient(), _session), _menu);
+        _local = bootstrap.Local;
 
         // Port 0 takes a free port; the app passes nothing and gets 8888.
         _server = new PosWsServer(0);

@@ -11,7 +11,6 @@ namespace PellaVex.Tests;
 [TestFixture]
 public sealed class LocalDataTests
 {
-    private string _dbPath = "";
     private SessionService _session = null!;
     private RestApiService _api = null!;
     private DatabaseService _db = null!;
@@ -24,19 +23,12 @@ public sealed class LocalDataTests
     [SetUp]
     public async Task SetUp()
     {
-        _dbPath = Path.Combine(TestEnvironment.DataHome, "db_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
         (_session, _api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
-
-        // As App.OnStartup joins them, but with the schema from the built-in copy, not the net.
-        _db = new DatabaseService(_dbPath, null, null, allowRemoteDownload: false);
-        _local = new LocalPosRepository(_db);
-        _sales = new SaleRepository(_db);
-        _saleApi = new SaleApiService(_api);
-        _bootstrap = new PosLocalBootstrap(_db, _local, new MenuLocalSyncService(_db),
-            new TableDataService(new LayoutStoreService()), _sales, new SaleSequenceService(),
-            new UnsyncedSaleService(_sales, _saleApi), _saleApi, _session);
-        await _bootstrap.InitializeAsync(_menu);
+        (_db, _bootstrap) = await LocalPos.StartAsync(_session, _api, _menu);
+        _local = _bootstrap.Local;
+        _sales = _bootstrap.Sales;
+        _saleApi = (SaleApiService)_bootstrap.Transport;
     }
 
     [TearDown]
@@ -82,7 +74,7 @@ public sealed class LocalDataTests
     [Test]
     public async Task BootstrapCreatesTheDatabaseAndMirrorsTheMenu()
     {
-        Assert.That(File.Exists(_dbPath), Is.True);
+        Assert.That(File.Exists(_db.DatabasePath), Is.True);
         Assert.That(await ScalarAsync("SELECT COUNT(1) FROM tb_items"), Is.EqualTo(_menu.Items.Count.ToString()));
         Assert.That(await ScalarAsync("SELECT COUNT(1) FROM tb_categories"), Is.EqualTo(_menu.Categories.Count.ToString()));
         Assert.That(await ScalarAsync("SELECT price FROM tb_items WHERE name = 'Chicken Rice'"), Is.EqualTo("10.9"));

@@ -30,17 +30,12 @@ public sealed class SalesMenusTests
     [SetUp]
     public async Task SetUp()
     {
-        var dbPath = Path.Combine(TestEnvironment.DataHome, "db_" + Guid.NewGuid().ToString("N"), "sytanor-db.db");
         (_session, _api) = await StandIn.SignInAsync();
         _menu = (await new MenuResourceService(_api, _session).LoadAsync()).Resource;
-        _db = new DatabaseService(dbPath, null, null, allowRemoteDownload: false);
-        _local = new LocalPosRepository(_db);
-        _sales = new SaleRepository(_db);
-        _saleApi = new SaleApiService(_api);
-        _bootstrap = new PosLocalBootstrap(_db, _local, new MenuLocalSyncService(_db),
-            new TableDataService(new LayoutStoreService()), _sales, new SaleSequenceService(),
-            new UnsyncedSaleService(_sales, _saleApi), _saleApi, _session);
-        await _bootstrap.InitializeAsync(_menu);
+        (_db, _bootstrap) = await LocalPos.StartAsync(_session, _api, _menu);
+        _local = _bootstrap.Local;
+        _sales = _bootstrap.Sales;
+        _saleApi = (SaleApiService)_bootstrap.Transport;
     }
 
     [TearDown]
