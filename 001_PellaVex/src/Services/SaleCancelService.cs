@@ -104,20 +104,20 @@ public sealed class SaleCancelService
         if (table.Status is EnumTableStatus.Ordered or EnumTableStatus.Cooked || table.OrderId > 0)
             return new SaleCancelResult(false, $"Table {sale.RefName} is in use");
 
-        var voided = await VoidAsync([sale], cashup, token, cancellationToken).ConfigureAwait(false);
+        var voided = await VoidAsync([sale], cashup, token, cancellationToken).ConfigureAwait(true);
         if (!voided.Success)
             return voided;
 
         // Paid orders stay in tb_orders, so the original order, with its lines and creation time,
         // is preferred. One with no lines would make SaveTableOrderAsync free the table instead.
-        var order = await _local.GetOrderAsync(sale.OrderId, cancellationToken).ConfigureAwait(false);
+        var order = await _local.GetOrderAsync(sale.OrderId, cancellationToken).ConfigureAwait(true);
         if (order is null || order.Items.Count == 0)
             order = OrderFromSale(sale);
         order.RefId = table.Id;
         order.RefName = table.DisplayName;
         order.Status = EnumOrderStatus.Ordered;
 
-        await _local.SaveTableOrderAsync(table, order, cancellationToken).ConfigureAwait(false);
+        await _local.SaveTableOrderAsync(table, order, cancellationToken).ConfigureAwait(true);
         host.ApplyRestoredTable(table, order);
         AppLog.Info($"[Sale] Rolled back id={sale.Id} to table={table.Id} order={order.Id}");
         return new SaleCancelResult(true, $"{voided.Message}; order returned to {table.DisplayName}");

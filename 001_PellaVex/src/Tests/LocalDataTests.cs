@@ -221,6 +221,67 @@ public sealed class LocalDataTests
         Assert.That(rollback.Success, Is.False);
     }
 
+    /// <summary>Stands for the WPF UI thread: everything posted to it runs on its one thread.</summary>
+    private sealed class UiThreadContext : SynchronizationContext, IDisposable
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
+        public readonly Thread Thread;
+
+        public UiThreadContext()
+        {
+            Thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                    callback(state);
+            }) { IsBackground = true };
+            Thread.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public Task<T> RunAsync<T>(Func<Task<T>> work)
+        {
+            var started = new TaskCompletionSource<Task<T>>();
+            Post(_ => started.SetResult(work()), null);
+            return started.Task.Unwrap();
+        }
+
+        public void Dispose() => _queue.CompleteAdding();
+    }
+
+    /// <summary>The floor as the main screen hands it on; like WPF, it refuses a change from another thread.</summary>
+    private sealed class UiFloor(PosTable table, Thread uiThread) : ISaleRollbackHost
+    {
+        public PosOrder? Restored;
+        public PosTable FindTableByRefName(string refName) => table;
+
+        public void ApplyRestoredTable(PosTable restoredTable, PosOrder order)
+        {
+            if (Thread.CurrentThread != uiThread)
+                throw new InvalidOperationException("The floor was changed from a thread other than the UI thread");
+            Restored = order;
+        }
+    }
+
+    [Test]
+    public async Task ARollbackReturnsTheOrderToItsTableOnTheUiThread()
+    {
+        var (table, order) = await SeatAsync(8, Order(("Fried Rice", 12.50m, 1)));
+        await PayCashAsync(table, order);
+        var cashup = (await _sales.GetCashupAsync(BusinessDay.GetToday(0)))!;
+        var sale = (await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59")).Single(s => s.OrderId == order.Id);
+        var freed = (await _local.GetTablesAsync()).Single(t => t.Table.Id == 8).Table;
+        using var ui = new UiThreadContext();
+        var floor = new UiFloor(freed, ui.Thread);
+
+        var result = await ui.RunAsync(() => new SaleCancelService(_sales, _local, _saleApi).RollbackAsync(sale, floor, cashup, _session.AccessToken));
+
+        Assert.That(result.Success, Is.True, result.Message);
+        Assert.That(floor.Restored!.Items.Single().Name, Is.EqualTo("Fried Rice"));
+        Assert.That((await _local.GetTablesAsync()).Single(t => t.Table.Id == 8).Table.OrderId, Is.EqualTo(floor.Restored.Id));
+    }
+
     [Test]
     public async Task BackupThenRecoveryRestoresTheFiles()
     {

@@ -221,6 +221,8 @@ namespace PellaVex.ViewModels
             PayCashCommand.RaiseCanExecuteChanged();
             PayCardCommand.RaiseCanExecuteChanged();
             PayEPayCommand.RaiseCanExecuteChanged();
+            PayCashCardCommand.RaiseCanExecuteChanged();
+            PayPrepaidCommand.RaiseCanExecuteChanged();
             OpenCustomerDisplayCommand.RaiseCanExecuteChanged();
         }
 

@@ -145,6 +145,7 @@ public sealed partial class MainPosViewModel
             var match = Takeouts.FirstOrDefault(x => x.Id == card.Id);
             if (match is not null)
             {
+                _selectedTicket = card.Ticket;
                 OnSelectTakeout(match);
                 return;
             }
