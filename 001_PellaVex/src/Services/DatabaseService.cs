@@ -682,6 +682,7 @@ public sealed class DatabaseService : IDisposable
         TryAddColumn("tb_takeouts", "externalOrderId", "ALTER TABLE tb_takeouts ADD COLUMN externalOrderId TEXT DEFAULT ''");
         TryAddColumn("tb_takeouts", "orderSn", "ALTER TABLE tb_takeouts ADD COLUMN orderSn INTEGER DEFAULT 0");
         TryAddColumn("tb_takeouts", "phone", "ALTER TABLE tb_takeouts ADD COLUMN phone TEXT DEFAULT ''");
+        TryAddColumn("tb_online_pre_orders", "orderSn", "ALTER TABLE tb_online_pre_orders ADD COLUMN orderSn INTEGER DEFAULT 0");
 
         TryAddColumn("tb_outstanding", "contactName", "ALTER TABLE tb_outstanding ADD COLUMN contactName TEXT DEFAULT ''");
         TryAddColumn("tb_outstanding", "phone", "ALTER TABLE tb_outstanding ADD COLUMN phone TEXT DEFAULT ''");

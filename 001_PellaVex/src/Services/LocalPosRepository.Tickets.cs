@@ -92,6 +92,8 @@ public sealed partial class LocalPosRepository
             using var idCmd = conn.CreateCommand();
             idCmd.CommandText = "SELECT last_insert_rowid()";
             ticket.Id = Convert.ToInt32(idCmd.ExecuteScalar(), CultureInfo.InvariantCulture);
+            if (ticket.Kind == "preorder")
+                WritePreOrderSn(conn, ticket);
             return ticket.Id;
         }, cancellationToken).ConfigureAwait(false);
     }
@@ -243,8 +245,35 @@ public sealed partial class LocalPosRepository
             var list = new List<PosTicket>();
             while (reader.Read())
                 list.Add(MapTicketJoin(reader, kind));
+            if (kind == "preorder")
+                ReadPreOrderSn(conn, list);
             return list;
         }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The online order number of a pre-order lives in tb_online_pre_orders.orderSn, which the
+    /// pre-order insert and query leave out, so it is written and read by statements of its own.
+    /// </summary>
+    private static void WritePreOrderSn(SqliteConnection conn, PosTicket ticket)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "UPDATE tb_online_pre_orders SET orderSn=@orderSn WHERE id=@id";
+        cmd.Parameters.AddWithValue("@orderSn", ticket.OrderSn);
+        cmd.Parameters.AddWithValue("@id", ticket.Id);
+        cmd.ExecuteNonQuery();
+    }
+
+    private static void ReadPreOrderSn(SqliteConnection conn, List<PosTicket> tickets)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT id, IFNULL(orderSn,0) FROM tb_online_pre_orders";
+        using var reader = cmd.ExecuteReader();
+        while (reader.Read())
+        {
+            foreach (var ticket in tickets.Where(t => t.Id == reader.GetInt32(0)))
+                ticket.OrderSn = reader.GetInt32(1);
+        }
     }
 
     private static void BindTicketInsert(SqliteCommand cmd, PosTicket ticket)

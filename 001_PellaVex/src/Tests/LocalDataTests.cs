@@ -123,6 +123,16 @@ public sealed class LocalDataTests
     }
 
     [Test]
+    public async Task APreOrderTicketKeepsItsOnlineOrderNumber()
+    {
+        await _local.AddTicketAsync(new PosTicket { Kind = "preorder", Name = "PRE-ORDER4321", OrderSn = 4321 });
+
+        var back = (await _local.GetTicketsAsync("preorder")).Single(t => t.Name == "PRE-ORDER4321");
+
+        Assert.That(back.OrderSn, Is.EqualTo(4321));
+    }
+
+    [Test]
     public async Task ACashCheckoutWritesTheSaleAndCashupAndGetsTheServersSaleId()
     {
         var (table, order) = await SeatAsync(4, Order(("Fried Rice", 12.50m, 2)));
