@@ -2,8 +2,8 @@
 // on this machine. It listens on 127.0.0.1, keeps the raw bytes of each connection in a file of the
 // output folder and answers nothing; a connection that sends no bytes is the POS's keep-alive probe.
 //   dotnet run --project stubs/NetPrinter -- [port=9100] [folder=printed]
-// Point a printer place of the POS at it with the IP 127.0.0.1 (and TcpPrinterTransport.Port when
-// the port is not 9100).
+// Point a printer place of the POS at it: in Printer Settings the IP band 127.0.0 and the place's IP
+// 1 (and TcpPrinterTransport.Port when the port is not 9100).
 using System.Net;
 using System.Net.Sockets;
 

@@ -248,6 +248,9 @@ public static class ReservationEndpoints
         var step = LocalDataJson.Int(store.ReservationOption["slotMinutes"]);
         var open = date.AddHours(LocalDataJson.Int(store.Branch["openTime"]));
         var close = date.AddHours(LocalDataJson.Int(store.Branch["closeTime"]));
+        // A close hour not after the opening hour is after midnight, on the next day.
+        if (close <= open)
+            close = close.AddDays(1);
         for (var start = open; start.AddMinutes(duration) <= close; start = start.AddMinutes(step > 0 ? step : 30))
             yield return start;
     }

@@ -77,8 +77,8 @@ public static class SaleEndpoints
             if (!Reply.Authorized(context, store))
                 return Reply.Fail(Reply.ExpiredToken);
             var form = await Reply.FormAsync(context.Request);
-            if (!LocalDataJson.TryParse(form.Get("p_sale_ids"), out var idsNode) || idsNode is not JsonArray idArray || idArray.Count == 0)
-                return Reply.Fail("p_sale_ids must be a non-empty array of sale ids");
+            if (!LocalDataJson.TryParse(form.Get("p_sale_ids"), out var idsNode) || idsNode is not JsonArray idArray)
+                return Reply.Fail("p_sale_ids must be an array of sale ids");
             var cashupError = CashupEndpoints.ReadCashup(form.Get("p_cashup"), required: false, out var cashup);
             if (cashupError != null)
                 return Reply.Fail(cashupError);

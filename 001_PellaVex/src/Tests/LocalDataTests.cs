@@ -71,6 +71,21 @@ public sealed class LocalDataTests
             new PaymentPayData { AmountDue = order.AmountDue, AmountTendered = 100m, ChangeDue = 100m - OrderCalc.GetRoundedDue(order.AmountDue), PaymentMethod = "Cash" },
             (decimal)_session.CurrentBranch!.ServiceCharge, _session.AccessToken);
 
+    /// <summary>A cash payment made while the server cannot be reached: the sale stays local only.</summary>
+    private async Task<PaymentOutcome> PayCashWhileServerDownAsync(PosTable table, PosOrder order)
+    {
+        var url = Environment.GetEnvironmentVariable(RestApiService.ApiUrlVariable);
+        Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, "http://127.0.0.1:1");
+        try
+        {
+            return await PayCashAsync(table, order);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, url);
+        }
+    }
+
     [Test]
     public async Task BootstrapCreatesTheDatabaseAndMirrorsTheMenu()
     {
@@ -159,17 +174,7 @@ public sealed class LocalDataTests
     public async Task ASaleMadeWhileTheServerIsDownIsUploadedByTheNextSync()
     {
         var (table, order) = await SeatAsync(5, Order(("Iced Tea", 3.50m, 3)));
-        var url = Environment.GetEnvironmentVariable(RestApiService.ApiUrlVariable);
-        Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, "http://127.0.0.1:1");
-        PaymentOutcome outcome;
-        try
-        {
-            outcome = await PayCashAsync(table, order);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(RestApiService.ApiUrlVariable, url);
-        }
+        var outcome = await PayCashWhileServerDownAsync(table, order);
         Assert.That(outcome.Synced, Is.False);
         Assert.That((await _sales.GetSalesUnSyncedAsync()).Select(s => s.Id), Does.Contain(outcome.LocalSaleId));
 
@@ -229,6 +234,24 @@ public sealed class LocalDataTests
         Assert.That((await _sales.GetSalesAsync("2000-01-01 00:00:00", "2999-12-31 23:59:59")).Single(s => s.Id == sale.Id).Status, Is.EqualTo(2));
         var rollback = await new SaleCancelService(_sales, _local, _saleApi).RollbackAsync(sale, new NoTables(), after, _session.AccessToken);
         Assert.That(rollback.Success, Is.False);
+    }
+
+    [Test]
+    public async Task AVoidOfASaleTheServerNeverHadStillSendsTheCashup()
+    {
+        var (table, order) = await SeatAsync(9, Order(("Iced Tea", 3.50m, 2)));
+        var outcome = await PayCashWhileServerDownAsync(table, order);
+        var day = BusinessDay.GetToday(0);
+        var sale = (await _sales.GetSalesUnSyncedAsync()).Single(s => s.Id == outcome.LocalSaleId);
+        lock (StandIn.Store.Gate)
+            StandIn.Store.Cashups.Remove(day);
+
+        var result = await new SaleCancelService(_sales, _local, _saleApi).VoidAsync([sale], (await _sales.GetCashupAsync(day))!, _session.AccessToken);
+
+        Assert.That(result.Message, Is.EqualTo("Voided 1 sale(s)"));
+        Assert.That(_sales.CashupResend.Read().Select(p => p.Day), Does.Not.Contain(day));
+        lock (StandIn.Store.Gate)
+            Assert.That(StandIn.Store.Cashups[day]["countCash"]!.GetValue<int>(), Is.EqualTo(0));
     }
 
     /// <summary>Stands for the WPF UI thread: everything posted to it runs on its one thread.</summary>
