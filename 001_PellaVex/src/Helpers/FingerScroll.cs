@@ -159,6 +159,21 @@ public static class FingerScroll
             return;
         }
 
+        if (args is MouseEventArgs { StylusDevice: null } mouse && mouse.LeftButton != MouseButtonState.Pressed)
+        {
+            // The button came up where this viewer never saw the release, so the gesture is over.
+            bool held = tracker.Held;
+            tracker.Active = false;
+            tracker.Dragging = false;
+            tracker.Held = false;
+            if (held && viewer.IsMouseCaptured)
+            {
+                viewer.ReleaseMouseCapture();
+            }
+
+            return;
+        }
+
         double dy = position.Y - tracker.Start.Y;
         double dx = position.X - tracker.Start.X;
 
