@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 
 namespace PellaVex.Helpers;
 
@@ -63,5 +64,5 @@ public static class OptionRow
     }
 
     private static bool PinsRight(UIElement child)
-        => child is CheckBox || (child is FrameworkElement { HorizontalAlignment: HorizontalAlignment.Right });
+        => child is CheckBox || (child is ToggleButton and not RadioButton) || (child is FrameworkElement { HorizontalAlignment: HorizontalAlignment.Right });
 }
