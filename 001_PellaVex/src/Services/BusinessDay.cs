@@ -4,7 +4,7 @@ namespace PellaVex.Services;
 
 /// <summary>
 /// Calendar roll for the business day. A day that trades past midnight keeps its
-/// business date until the configured close hour has passed; midnight counts as hour 24.
+/// business date until the configured close hour has passed.
 /// </summary>
 public static class BusinessDay
 {
@@ -16,12 +16,10 @@ public static class BusinessDay
     public static string GetToday(int closeTime, DateTime? now = null)
     {
         var n = now ?? DateTime.Now;
-        // Midnight counts as 24, so a close hour of 24 still rolls 00:xx back to the previous day.
-        // Example: closeTime 2 at 01:30 on the 10th gives the 9th; at 03:00 it gives the 10th.
-        var hour = n.Hour == 0 ? 24 : n.Hour;
+        // Example: closeTime 2 at 00:30 or 01:30 on the 10th gives the 9th; at 03:00 it gives the 10th.
         var today = n.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // A closeTime of 0 or less never rolls back.
-        return closeTime > 0 && hour <= closeTime
+        return closeTime > 0 && n.Hour <= closeTime
             ? n.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
             : today;
     }

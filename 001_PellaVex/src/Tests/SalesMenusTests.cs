@@ -105,6 +105,11 @@ public sealed class SalesMenusTests
         Assert.That(SaleListRules.NeedsVoidPassword(daily6, Branch.Sn), Is.False);
         Assert.That(SaleListRules.NeedsVoidPassword(all, Branch.Sn), Is.True);
         Assert.That(SaleListRules.NeedsVoidPassword(all, 38), Is.False);
+
+        // Half past midnight still belongs to the day before, as the sale at 01:30 does.
+        var nextDay = DateTime.ParseExact(Shift(day, 1), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        Assert.That(BusinessDay.GetToday(2, nextDay.AddMinutes(30)), Is.EqualTo(day));
+        Assert.That(BusinessDay.GetToday(2, nextDay.AddHours(3)), Is.EqualTo(Shift(day, 1)));
     }
 
     [Test]
