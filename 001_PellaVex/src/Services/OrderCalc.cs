@@ -428,9 +428,10 @@ public static class OrderCalc
             amountAdded = 0.1m;
 
         // Floor removes the whole sen part, then the tenths digit and the 5-sen step are added
-        // back; e.g. 12.98 is 12 + 0.9 + 0.1 = 13.00, 12.43 is 12 + 0.4 + 0.05 = 12.45. Floor
-        // rounds negative amounts downward.
-        return Money.Round2(Math.Floor(amount) + secondLastDigit + amountAdded);
+        // back; e.g. 12.98 is 12 + 0.9 + 0.1 = 13.00, 12.43 is 12 + 0.4 + 0.05 = 12.45. Negative
+        // amounts are rounded on their magnitude and keep their sign.
+        var rounded = Money.Round2(amount);
+        return Math.Sign(rounded) * Money.Round2(Math.Floor(Math.Abs(rounded)) + secondLastDigit + amountAdded);
     }
 
     public static decimal GetRoundedDue(decimal amountDue) => RoundUp(amountDue);
