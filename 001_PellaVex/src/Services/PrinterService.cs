@@ -791,7 +791,7 @@ public sealed class PrinterService : IDisposable
             return true;
         }
 
-        return await SendWithLockAsync(host, $"LAN placeId={printer.PlaceId}", content, printer.PlaceId, alertOnFail: true, callerHandlesFailure: false).ConfigureAwait(false);
+        return await SendWithLockAsync(host, $"LAN placeId={printer.PlaceId}", content, printer.PlaceId, alertOnFail: true, callerHandlesFailure: false, printer).ConfigureAwait(false);
     }
 
     private async Task SendToExtraOrderSlipIfConfiguredAsync(byte[] content)
@@ -925,7 +925,7 @@ public sealed class PrinterService : IDisposable
     /// One IP drives at most one in-flight slip at a time; queued slips wait their turn and
     /// are sent in order as soon as the previous one finishes — no per-line timing gap.
     /// </summary>
-    private async Task<bool> SendWithLockAsync(string lockKey, string jobName, byte[] content, int placeId, bool alertOnFail = true, bool callerHandlesFailure = true)
+    private async Task<bool> SendWithLockAsync(string lockKey, string jobName, byte[] content, int placeId, bool alertOnFail = true, bool callerHandlesFailure = true, PosPrinter? printer = null)
     {
         // Blank keys would all share one queue entry, so they are refused. The false result makes
         // kitchen callers treat it as a send failure.
@@ -944,7 +944,7 @@ public sealed class PrinterService : IDisposable
             previous = _queue.TryGetValue(lockKey, out var p) ? p : Task.CompletedTask;
             // The new job is started before it is stored. It cannot reach the printer until the
             // previous task completes, so per-key order follows call order.
-            tail = SendAfterAsync(previous, placeId, content, jobName, alertOnFail, callerHandlesFailure);
+            tail = SendAfterAsync(previous, placeId, content, jobName, alertOnFail, callerHandlesFailure, printer);
             // The tail entry is never removed. Later jobs await the completed task, so a finished
             // chain costs only one dictionary entry per key.
             _queue[lockKey] = tail;
@@ -952,13 +952,15 @@ public sealed class PrinterService : IDisposable
         return await tail.ConfigureAwait(false);
     }
 
-    private async Task<bool> SendAfterAsync(Task previous, int placeId, byte[] content, string jobName, bool alertOnFail, bool callerHandlesFailure)
+    private async Task<bool> SendAfterAsync(Task previous, int placeId, byte[] content, string jobName, bool alertOnFail, bool callerHandlesFailure, PosPrinter? printer)
     {
         // A failed predecessor must not stop the chain. Its outcome was already returned to its
         // own awaiter, so it is swallowed here.
         try { await previous.ConfigureAwait(false); } catch { /* previous job failure is reported by its own caller */ }
 
-        var printer = GetPrinter(placeId) ?? new PosPrinter { PlaceId = placeId };
+        // A printer resolved by the caller, such as a test print's unsaved address, is sent as
+        // given; otherwise the stored printer of the place is read when the turn comes.
+        printer ??= GetPrinter(placeId) ?? new PosPrinter { PlaceId = placeId };
         AppLog.Info($"[PRINT] {jobName} placeId={placeId}");
         return await SendWithRetryAsync(printer, content, alertOnFail, callerHandlesFailure).ConfigureAwait(false);
     }
@@ -1031,7 +1033,10 @@ public sealed class PrinterService : IDisposable
     {
         var key = (host ?? "").Trim();
         if (key.Length == 0) return null;
-        return _lanProbeByHost.TryGetValue(key, out var status) ? status : null;
+        lock (_lanProbeByHost)
+        {
+            return _lanProbeByHost.TryGetValue(key, out var status) ? status : null;
+        }
     }
 
     public Task RunLanKeepAliveTickAsync(bool forceRun = false)
@@ -1067,7 +1072,10 @@ public sealed class PrinterService : IDisposable
     {
         var key = (host ?? "").Trim();
         if (key.Length == 0) return;
-        _lanHostLastUsedAt[key] = atMs ?? NowMs();
+        lock (_lanHostLastUsedAt)
+        {
+            _lanHostLastUsedAt[key] = atMs ?? NowMs();
+        }
     }
 
     private void OnLanKeepAliveTimer()
@@ -1107,7 +1115,11 @@ public sealed class PrinterService : IDisposable
     private bool ShouldRunLanKeepAlive(string host, long nowMs)
     {
         // A host that has never been used is always due for a probe.
-        if (!_lanHostLastUsedAt.TryGetValue(host, out var lastUsedAt)) return true;
+        long lastUsedAt;
+        lock (_lanHostLastUsedAt)
+        {
+            if (!_lanHostLastUsedAt.TryGetValue(host, out lastUsedAt)) return true;
+        }
         return nowMs - lastUsedAt >= _lanKeepAliveIdleMs;
     }
 
@@ -1141,20 +1153,23 @@ public sealed class PrinterService : IDisposable
         if (key.Length == 0) return;
         // The failure count only grows across consecutive failures. For example, ok, fail, fail
         // gives 1, then 2, and the next success resets it to 0.
-        _lanProbeByHost.TryGetValue(key, out var prev);
-        var consecutiveFailures = 0;
-        if (ok) consecutiveFailures = 0;
-        else if (prev is not null && !prev.Ok) consecutiveFailures = prev.ConsecutiveFailures + 1;
-        else consecutiveFailures = 1;
-
-        // A new status object replaces the old one rather than being mutated.
-        _lanProbeByHost[key] = new LanProbeStatus
+        lock (_lanProbeByHost)
         {
-            Ok = ok,
-            Error = ok ? null : error,
-            LastCheckedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-            ConsecutiveFailures = consecutiveFailures,
-        };
+            _lanProbeByHost.TryGetValue(key, out var prev);
+            var consecutiveFailures = 0;
+            if (ok) consecutiveFailures = 0;
+            else if (prev is not null && !prev.Ok) consecutiveFailures = prev.ConsecutiveFailures + 1;
+            else consecutiveFailures = 1;
+
+            // A new status object replaces the old one rather than being mutated.
+            _lanProbeByHost[key] = new LanProbeStatus
+            {
+                Ok = ok,
+                Error = ok ? null : error,
+                LastCheckedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                ConsecutiveFailures = consecutiveFailures,
+            };
+        }
         LanProbeStatusChanged?.Invoke(key);
     }
 

@@ -213,6 +213,11 @@ public sealed class PrintingTests
         var jobs = await _kitchen.WaitForJobsAsync(1);
         Assert.That(ok, Is.True);
         Assert.That(jobs.Single(), Does.Contain("SYTANOR TEST PRINT").And.Contain("placeId=3").And.Contain("device=127.0.0.3"));
+
+        // An address typed in the settings but not saved yet is the one the test print goes to.
+        Assert.That(await _printer.PrintTestAsync(3, "127.0.0.4", "lan"), Is.True);
+        Assert.That((await _bar.WaitForJobsAsync(1)).Single(), Does.Contain("placeId=3").And.Contain("device=127.0.0.4"));
+        Assert.That(_kitchen.Jobs, Has.Count.EqualTo(1));
     }
 
     [Test]
