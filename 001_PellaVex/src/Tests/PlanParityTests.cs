@@ -52,16 +52,9 @@ public sealed class PlanParityTests
     [Test]
     public void UpdateState_EmptyFile_MeansNoFailureRecord()
     {
-        // This touches the real default updater root, not a temp folder.
-        if (File.Exists(UpdatePlanTestPaths.StateFile))
-            File.Delete(UpdatePlanTestPaths.StateFile);
+        // This uses a fresh temp folder, not the real default updater root.
+        var stateFile = UpdaterPaths.StateFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
 
-        Assert.That(File.Exists(UpdatePlanTestPaths.StateFile), Is.False);
+        Assert.That(UpdateStateStore.Load(stateFile).LastFailedVersion, Is.Empty);
     }
-}
-
-internal static class UpdatePlanTestPaths
-{
-    public static readonly string StateFile =
-        UpdaterPaths.StateFile(UpdaterPaths.DefaultRoot);
 }
