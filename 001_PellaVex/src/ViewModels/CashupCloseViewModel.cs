@@ -307,7 +307,10 @@ namespace PellaVex.ViewModels
                 // Step 3 only enables Next once staff is above zero, so the button must re-check
                 // here.
                 if (SetProperty(ref _workingStaff, value))
+                {
                     NextCommand.RaiseCanExecuteChanged();
+                    RaisePropertyChanged(nameof(WorkingStaffText));
+                }
             }
         }
 
