@@ -112,6 +112,12 @@ namespace PellaVex.ViewModels
                 // row and the slip prints with the same lines.
                 OrderService.SetOrderItemLine(order);
                 await PersistAsync(order).ConfigureAwait(true);
+                if (_persistFailed)
+                {
+                    order.Updated = true;
+                    ShowNotice("Save failed");
+                    return;
+                }
 
                 // The save can replace the current order object, so the lookup is done again and
                 // the fresh instance is used for the broadcast and the print.
@@ -381,11 +387,14 @@ namespace PellaVex.ViewModels
             }
         }
 
+        private bool _persistFailed;
+
         private async Task PersistAsync(PosOrder order)
         {
             // Saves are done one at a time. Without the lock, two overlapping confirms or edits
             // could write the same row at once, and a new order could get two daily ids.
             await _saveLock.WaitAsync().ConfigureAwait(true);
+            _persistFailed = false;
             try
             {
                 // Routing goes by the tab, not by order.Takeout:
@@ -486,6 +495,7 @@ namespace PellaVex.ViewModels
             catch (Exception ex)
             {
                 AppLog.Error("[DB] Persist failed: " + ex.Message);
+                _persistFailed = true;
             }
             finally
             {
