@@ -183,7 +183,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
                 if (await CreateQrOrderAsync(row)) _qrOrderApplied.MarkApplied(sns, row.TableNo);
                 else _qrOrderKeys.ExceptWith(sns);
             }
-            catch (Exception ex) { AppLog.Error($"[QR] create failed sns={string.Join(",", sns)}: {ex.Message}"); }
+            catch (Exception ex) { _qrOrderKeys.ExceptWith(sns); AppLog.Error($"[QR] create failed sns={string.Join(",", sns)}: {ex.Message}"); }
         }
         // Started without awaiting, so printing never holds up the server acknowledgement below.
         PrintPendingQrOrdersAsync();
