@@ -430,8 +430,9 @@ public sealed class MiniMartViewModel : ViewModelBase
         _disType = order.DisType;
         // A null DisValue is normalised to empty so HasSetDiscount and CaptureCart never see null.
         _disValue = order.DisValue ?? "";
+        var data = order.DiscountData.ToList();
         _discountData.Clear();
-        _discountData.AddRange(order.DiscountData);
+        _discountData.AddRange(data);
     }
 
     private void EditNumber(MiniMartLineViewModel? line, string title, Action<MiniMartLineViewModel, decimal> apply)
@@ -484,7 +485,7 @@ public sealed class MiniMartViewModel : ViewModelBase
 
     private async Task PayAsync(string uiMethod)
     {
-        if (!CanPay || _payment is null || _paymentPrompt is null || _local is null || _session is null)
+        if (!CanPay || _isPaying || _holdBusy || _payment is null || _paymentPrompt is null || _local is null || _session is null)
         {
             return;
         }
