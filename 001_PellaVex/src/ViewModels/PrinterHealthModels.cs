@@ -213,6 +213,7 @@ public sealed class PaymentCashCardViewModel : ViewModelBase
     /// change. Card is clamped at zero in Recalc, which is what this guards.
     /// </summary>
     public bool CanConfirm =>
+        CashAmount >= 0 && VoucherAmount >= 0 &&
         CardAmount >= 0 &&
         CashAmount + VoucherAmount + CardAmount >= RoundedDue &&
         CashAmount + VoucherAmount <= RoundedDue;
