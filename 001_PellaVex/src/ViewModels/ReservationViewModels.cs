@@ -220,6 +220,7 @@ public sealed class ReservationEditorViewModel : ViewModelBase
             if (SetProperty(ref _adults, value))
             {
                 RaiseParty();
+                ResetAssignedArea();
                 ScheduleSlots();
             }
         }
@@ -233,6 +234,7 @@ public sealed class ReservationEditorViewModel : ViewModelBase
             if (SetProperty(ref _kids, value))
             {
                 RaiseParty();
+                ResetAssignedArea();
                 ScheduleSlots();
             }
         }
@@ -287,7 +289,10 @@ public sealed class ReservationEditorViewModel : ViewModelBase
         {
             var next = value?.Date;
             if (SetProperty(ref _day, next))
+            {
+                ResetAssignedArea();
                 ScheduleSlots();
+            }
         }
     }
 
@@ -306,7 +311,10 @@ public sealed class ReservationEditorViewModel : ViewModelBase
                 RaisePropertyChanged(nameof(Minute));
             }
             if (!_applyingSlot)
+            {
+                ResetAssignedArea();
                 ScheduleSlots();
+            }
         }
     }
 
@@ -316,7 +324,10 @@ public sealed class ReservationEditorViewModel : ViewModelBase
         set
         {
             if (SetProperty(ref _minute, value ?? "") && !_applyingSlot)
+            {
+                ResetAssignedArea();
                 ScheduleSlots();
+            }
         }
     }
 
@@ -716,6 +727,12 @@ public sealed class ReservationEditorViewModel : ViewModelBase
         RaisePropertyChanged(nameof(AdultsText));
         RaisePropertyChanged(nameof(KidsText));
         RaisePropertyChanged(nameof(ShowSixGuests));
+    }
+
+    private void ResetAssignedArea()
+    {
+        AssignedArea = "";
+        ClearSlotSelection();
     }
 
     private void ClearSlotSelection()
