@@ -33,7 +33,7 @@ public partial class MainPosView : UserControl
             Interval = TimeSpan.FromMilliseconds(Math.Max(400, SystemDoubleClickMs() + 50)),
         };
         _fullOrderTimer.Tick += (_, _) => { _fullOrderTimer.Stop(); OpenFullOrderFromClick(); };
-        Loaded += (_, _) => { ApplyReservationSplit(); ApplyMenuLayout(); AttachWindowSize(); };
+        Loaded += (_, _) => { HookReservationSplit(); ApplyMenuLayout(); AttachWindowSize(); };
         // Stops both timers and drops the window and view-model subscriptions so a view that is
         // unloaded does not react to later ticks or resizes.
         Unloaded += (_, _) =>
