@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using PellaVex.Helpers;
 using PellaVex.ViewModels;
 
 namespace PellaVex.Views;
@@ -28,7 +29,7 @@ public partial class SalesListWindow
 
         // Clicks on a checkbox or button inside the row keep their own action and do not toggle
         // details.
-        if (e.OriginalSource is CheckBox or System.Windows.Controls.Button)
+        if (IsInsideControl(e.OriginalSource, row))
         {
             return;
         }
@@ -38,5 +39,20 @@ public partial class SalesListWindow
         row.DetailsVisibility = item.Expanded
             ? System.Windows.Visibility.Visible
             : System.Windows.Visibility.Collapsed;
+    }
+
+    private static bool IsInsideControl(object source, System.Windows.DependencyObject stop)
+    {
+        // The hit element is usually a part inside the control's template, so its parents are
+        // walked up to the row.
+        for (var current = source as System.Windows.DependencyObject; current != null && current != stop; current = VisualParents.Parent(current))
+        {
+            if (current is CheckBox or System.Windows.Controls.Button)
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 }
