@@ -47,6 +47,7 @@ public partial class MainWindow : Window
             UpdateStateStore.MarkFailed(UpdaterPaths.StateFile(_args.WorkDirectory), current);
             ShowFailure();
             StartPos();
+            Close();
             return;
         }
 
@@ -73,6 +74,7 @@ public partial class MainWindow : Window
             UpdateLog.Error(_args.WorkDirectory, "updater crashed", ex);
             ShowFailure();
             StartPos();
+            Close();
             return;
         }
 
