@@ -68,14 +68,14 @@ public static class PathGuard
 
         foreach (var segment in segments)
         {
-            if (ProtectedDirectories.Contains(segment))
+            if (ProtectedDirectories.Contains(segment.TrimEnd('.', ' ')))
             {
                 error = "protected directory";
                 return false;
             }
         }
 
-        var fileName = segments[^1];
+        var fileName = segments[^1].TrimEnd('.', ' ');
         if (ProtectedFiles.Contains(fileName) ||
             fileName.EndsWith(".db", StringComparison.OrdinalIgnoreCase))
         {

@@ -162,7 +162,7 @@ public sealed class UpdaterTests
     {
         Assert.Multiple(() =>
         {
-            foreach (var path in new[] { "../outside.dll", "sub/../../outside.dll", "/etc/passwd", "C:x.dll", "data/x.dll", "session.json", "shop.db" })
+            foreach (var path in new[] { "../outside.dll", "sub/../../outside.dll", "/etc/passwd", "C:x.dll", "data/x.dll", "session.json", "shop.db", "data./x.dll", "session.json " })
                 Assert.That(PathGuard.TryResolve(_install, path, out _, out _), Is.False, path);
             Assert.That(PathGuard.TryResolve(_install, "sub/ok.dll", out var full, out _), Is.True);
             Assert.That(full, Is.EqualTo(Path.Combine(Path.GetFullPath(_install), "sub", "ok.dll")));
