@@ -10,7 +10,17 @@ public static class UpdaterLauncher
     /// </summary>
     public static bool TryStart(string installDirectory, string workDirectory, string manifestUrl, string version)
     {
-        var psi = Prepare(installDirectory, workDirectory, manifestUrl, version, out var error);
+        ProcessStartInfo? psi;
+        string? error;
+        try
+        {
+            psi = Prepare(installDirectory, workDirectory, manifestUrl, version, out error);
+        }
+        catch (Exception ex)
+        {
+            UpdateLog.Error(workDirectory, "Updater start failed", ex);
+            return false;
+        }
 
         if (psi is null)
         {
