@@ -28,10 +28,10 @@ public class UpdateEngine
     {
         Directory.CreateDirectory(request.WorkDirectory);
         var downloaded = new List<string>();
-        var mainState = UpdaterPaths.StateFile(request.WorkDirectory);
+        var stateFile = UpdaterPaths.StateFile(request.WorkDirectory);
         // State is marked failed before any work, so a crash or kill at any later point leaves it
         // failed; only the two success paths overwrite it.
-        UpdateStateStore.MarkFailed(mainState, request.Manifest.Version);
+        UpdateStateStore.MarkFailed(stateFile, request.Manifest.Version);
         UpdateLog.Info(request.WorkDirectory, "Update start local=" + request.LocalVersion +
             " server=" + request.Manifest.Version + " manifest=" + request.ManifestUrl);
 
@@ -78,7 +78,7 @@ public class UpdateEngine
         if (plan.Count == 0)
         {
             UpdateLog.Info(request.WorkDirectory, "No file changes");
-            UpdateStateStore.MarkSucceeded(mainState);
+            UpdateStateStore.MarkSucceeded(stateFile);
             var started = Launch(request);
             return new UpdateResult { Success = true, PosStarted = started, Downloaded = downloaded };
         }
@@ -153,7 +153,7 @@ public class UpdateEngine
             return Finish(request, false, rolledBack, false, downloaded, "replace failed", launch: true);
         }
 
-        UpdateStateStore.MarkSucceeded(mainState);
+        UpdateStateStore.MarkSucceeded(stateFile);
         UpdateLog.Info(request.WorkDirectory, "SUCCESS " + request.Manifest.Version);
         Report(request, "start", plan.Count, plan.Count, 100);
         // The payload is removed only after success is recorded, so a failed delete cannot turn

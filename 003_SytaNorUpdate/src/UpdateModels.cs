@@ -53,7 +53,7 @@ public sealed class UpdateState
     /// the only one of the two kept in the state file.
     /// </summary>
     [JsonIgnore]
-    public DateTimeOffset? LastFailedUtc
+    public DateTimeOffset? LastAttemptTime
     {
         get => DateTimeOffset.TryParse(LastAttemptUtc, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null;

@@ -62,9 +62,9 @@ public sealed class LocConverter : IValueConverter
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var key = value as string;
+        var lang = value as string;
         // A null parameter gives an empty string, because T returns "" for a blank key.
-        var s = UiText.T(key!, parameter as string);
+        var s = UiText.T(lang!, parameter as string);
         if (Upper) return s.ToUpperInvariant();
         return s;
     }

@@ -29,9 +29,9 @@ public static class BackupRecoveryService
         CancellationToken cancellationToken = default)
     {
         var fields = ReadLocalFields();
-        var sendOrders = await local.ExportBackupTablesAsync(cancellationToken).ConfigureAwait(false);
+        var tableRows = await local.ExportBackupTablesAsync(cancellationToken).ConfigureAwait(false);
         // Table rows go up as one JSON string in the "tables" field, next to the file contents.
-        fields["tables"] = JsonSerializer.Serialize(sendOrders, JsonOptions.Default);
+        fields["tables"] = JsonSerializer.Serialize(tableRows, JsonOptions.Default);
         var form = ToForm(fields);
         var response = await api.PostFormAsync(
             StoragePath, form, accessToken, cancellationToken, ApiConstants.LongTimeout).ConfigureAwait(false);
@@ -73,9 +73,9 @@ public static class BackupRecoveryService
         {
             // A JSON null here gives an empty list, and that empty list is still passed on to the
             // migration.
-            var sendOrders = JsonSerializer.Deserialize<List<BackupTableRow>>(tablesRaw, JsonOptions.Default) ?? [];
-            await local.MigrateBackupTablesAsync(sendOrders, cancellationToken).ConfigureAwait(false);
-            tableCount = sendOrders.Count;
+            var tableRows = JsonSerializer.Deserialize<List<BackupTableRow>>(tablesRaw, JsonOptions.Default) ?? [];
+            await local.MigrateBackupTablesAsync(tableRows, cancellationToken).ConfigureAwait(false);
+            tableCount = tableRows.Count;
         }
 
         // Local sales are deleted only when the server returned rows to replace them.

@@ -94,7 +94,7 @@ public static class KitchenPrintRouter
         }
 
         string[] selectionParts = selections.Split(';');
-        var indicesToRemove = new List<int>();
+        var indicesToKeep = new List<int>();
 
         for (int i = 0; i < selectionParts.Length; i++)
         {
@@ -114,15 +114,15 @@ public static class KitchenPrintRouter
 
             if (item != null && ItemPrintsAtPlace(item, placeId) && qty > 0)
             {
-                indicesToRemove.Add(i);
+                indicesToKeep.Add(i);
             }
         }
 
-        // Despite the name, this keeps the parts that print at placeId, joined with ';' and in
+        // Despite the method's name, this keeps the parts that print at placeId, joined with ';' and in
         // their original order.
         string result = "";
 
-        foreach (int index in indicesToRemove)
+        foreach (int index in indicesToKeep)
         {
             result += selectionParts[index] + ";";
         }

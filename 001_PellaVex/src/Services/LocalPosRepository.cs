@@ -1200,7 +1200,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
         {
             // The internal name follows the regular range: with endNumber 20, the first split row
             // gets number 21, the second 22, and so on.
-            var sizing = SplitTables.InternalName(endNumber + 1 + i);
+            var internalName = SplitTables.InternalName(endNumber + 1 + i);
             var disp = SplitTables.DisplayName(i);
             using var exists = Command(conn, tx, "SELECT COUNT(1) FROM tb_tables WHERE id = @id");
             exists.Parameters.AddWithValue("@id", SplitTables.Ids[i]);
@@ -1212,7 +1212,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                     UPDATE tb_tables SET name = @name, displayName = @displayName, split = 1
                     WHERE id = @id
                     """);
-                upd.Parameters.AddWithValue("@name", sizing);
+                upd.Parameters.AddWithValue("@name", internalName);
                 upd.Parameters.AddWithValue("@displayName", disp);
                 upd.Parameters.AddWithValue("@id", SplitTables.Ids[i]);
                 upd.ExecuteNonQuery();
@@ -1222,7 +1222,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                 // A missing split row is created free, with no order and no split source.
                 using var ins = Command(conn, tx, "INSERT INTO tb_tables(id, name, orderId, groupId, tabId, status, guestCount, adultCount, childCount, bookingTime, displayName, last_modified, split, splitFromTable, splitFromOrder, splitFromName)\nVALUES(@id,@name,0,0,0,0,0,0,0,'',@displayName,1610156476,1,0,0,'')");
                 ins.Parameters.AddWithValue("@id", SplitTables.Ids[i]);
-                ins.Parameters.AddWithValue("@name", sizing);
+                ins.Parameters.AddWithValue("@name", internalName);
                 ins.Parameters.AddWithValue("@displayName", disp);
                 ins.ExecuteNonQuery();
             }

@@ -313,11 +313,11 @@ public static class OrderCalc
                 deliveryFeeAmount += Money.Round2(item.PriceNet * item.Count) - Money.Round2(item.AmountDis);
         }
 
-        var sscBasisExcludingClientFee =
+        var sscBasisExcludingDeliveryFee =
             deliveryFeeAmount != 0m ? Money.Round2(sscBasis - deliveryFeeAmount) : sscBasis;
 
         var ssc = Money.Round2(hasServiceCharge
-            ? sscBasisExcludingClientFee * sscRate / 100m
+            ? sscBasisExcludingDeliveryFee * sscRate / 100m
             : 0m);
 
         return new OrderTotals

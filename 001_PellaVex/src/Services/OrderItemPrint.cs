@@ -101,7 +101,7 @@ public static class OrderItemPrint
             return IndexOf(others, i =>
                 !used.Contains(i) &&
                 OrderCalc.ItemKitchenFingerprint(others[i]) == fp &&
-                !CurrentHasLine(current, others[i].Line));
+                !HasLine(current, others[i].Line));
         }
 
         for (var i = 0; i < current.Count; i++)
@@ -141,7 +141,7 @@ public static class OrderItemPrint
                 currentIndex = IndexOf(current, j =>
                     !matchedCurr.Contains(j) &&
                     OrderCalc.ItemKitchenFingerprint(current[j]) == fp &&
-                    !CurrentHasLine(previous, current[j].Line));
+                    !HasLine(previous, current[j].Line));
             }
 
             if (currentIndex >= 0) continue;
@@ -225,7 +225,7 @@ public static class OrderItemPrint
         DisValue = addon.DisValue,
     };
 
-    private static bool CurrentHasLine(IReadOnlyList<PosOrderItem> items, int line)
+    private static bool HasLine(IReadOnlyList<PosOrderItem> items, int line)
         => line > 0 && items.Any(x => x.Line == line);
 
     private static int IndexOf<T>(IReadOnlyList<T> list, Func<int, bool> pred)

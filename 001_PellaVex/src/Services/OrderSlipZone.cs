@@ -77,8 +77,8 @@ public static class OrderSlipZone
             return null;
         }
         List<TableZone> valid = GetValidZones(all, allTables);
-        bool inValid = valid.Any(z => z.Id == zoneId);
-        if (!inValid)
+        bool isValidZone = valid.Any(z => z.Id == zoneId);
+        if (!isValidZone)
         {
             return null;
         }

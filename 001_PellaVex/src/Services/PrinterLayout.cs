@@ -290,7 +290,7 @@ public static class PrinterLayout
         EscPosBuilder cmd,
         PosOrderItem orderItem,
         string slipType,
-        bool dubleTextWidth,
+        bool doubleTextWidth,
         IReadOnlyList<MenuItem> menus,
         int placeId,
         int branchId,
@@ -313,14 +313,14 @@ public static class PrinterLayout
         }
 
         var bigKitchen = isKitchenSlip && useExtraLargeFont;
-        var doubleLineWidth = bigKitchen || dubleTextWidth;
+        var doubleLineWidth = bigKitchen || doubleTextWidth;
         // The 4-square mode wins over double width when both apply. The label is still passed
-        // dubleTextWidth so it can size the columns.
+        // doubleTextWidth so it can size the columns.
         if (bigKitchen)
         {
             cmd.Raw(EscPosCommands.Txt4Square);
         }
-        else if (dubleTextWidth)
+        else if (doubleTextWidth)
         {
             cmd.Raw(EscPosCommands.Txt2Width);
         }
@@ -331,7 +331,7 @@ public static class PrinterLayout
             {
                 new PrinterFormat.LabelCell { Text = itemCount + " ", Align = "LEFT", Width = 0.15 },
                 new PrinterFormat.LabelCell { Text = orderItem.Name, Align = "LEFT", Width = 0.85 }
-            }, dubleTextWidth, big: true);
+            }, doubleTextWidth, big: true);
         }
         else
         {
@@ -339,7 +339,7 @@ public static class PrinterLayout
             {
                 new PrinterFormat.LabelCell { Text = orderItem.Name, Align = "LEFT", Width = 0.8 },
                 new PrinterFormat.LabelCell { Text = itemCount.ToString(), Align = "RIGHT", Width = 0.2 }
-            }, dubleTextWidth, big: false);
+            }, doubleTextWidth, big: false);
         }
 
         var childPrefix = PrinterFormat.GetChildLineSpace(true);
@@ -961,19 +961,19 @@ public static class PrinterLayout
         decimal totalAmount)
     {
         var total = 0;
-        foreach (var (costCount, locAmountDis, locName) in items)
+        foreach (var (count, amount, name) in items)
         {
             // Rows with a non-positive count are not printed or counted. The total amount comes
             // from the caller, so it can differ from the printed rows.
-            if (costCount <= 0)
+            if (count <= 0)
             {
                 continue;
             }
-            total += costCount;
+            total += count;
             PrinterFormat.PrintLabelValue(cmd, new[]
             {
-                new PrinterFormat.LabelCell { Text = $"{costCount}   {locName}", Align = "LEFT", Width = 0.5 },
-                new PrinterFormat.LabelCell { Text = PrinterFormat.FormatAmount(locAmountDis, true), Align = "RIGHT", Width = 0.5 }
+                new PrinterFormat.LabelCell { Text = $"{count}   {name}", Align = "LEFT", Width = 0.5 },
+                new PrinterFormat.LabelCell { Text = PrinterFormat.FormatAmount(amount, true), Align = "RIGHT", Width = 0.5 }
             }, bold: false);
         }
         cmd.Line(PrinterFormat.GetHorizontalLine(true));

@@ -353,12 +353,12 @@ public sealed class PrinterService : IDisposable
         }
 
         var menuTitle = "==== " + slipType + " MENU ====";
-        var os = extra?.Type ?? "";
+        var extraType = extra?.Type ?? "";
         // An order counts as delivery if the order is flagged as delivery, the extra type is
         // "delivery", or there is no type but a phone or address is given.
         var isDelivery = order.Delivery
-            || os == "delivery"
-            || (extra is not null && os.Length == 0
+            || extraType == "delivery"
+            || (extra is not null && extraType.Length == 0
                 && (!string.IsNullOrWhiteSpace(extra.Phone) || !string.IsNullOrWhiteSpace(extra.Address)));
 
         if (isDelivery)
@@ -370,7 +370,7 @@ public sealed class PrinterService : IDisposable
             PrinterLayout.PrintRefSection(b, menuTitle, order, "normal");
         }
 
-        var isPreOrder = PrinterFormat.IncludesKeyword(order.RefName, "pre-order") || os == "preorder";
+        var isPreOrder = PrinterFormat.IncludesKeyword(order.RefName, "pre-order") || extraType == "preorder";
         if (isPreOrder)
         {
             b.Newline().Line(PrinterFormat.GetHorizontalLine(true));
@@ -748,7 +748,7 @@ public sealed class PrinterService : IDisposable
             },
             rep.Payment.Discount);
         b.Newline().Line("[VOID UNCLOSED CHECK]");
-        foreach (var vd in rep.Voides)
+        foreach (var vd in rep.Voids)
         {
             b.Line(vd.Id + "  " + vd.Created + "  " + PrinterFormat.FormatAmount(vd.AmountDue, true));
         }

@@ -78,7 +78,7 @@ public sealed class PaySummaryService
 public sealed class PaySummaryResult
 {
     public PaySummaryPayment Payment { get; } = new();
-    public List<PaySummaryVoidRow> Voides { get; } = new();
+    public List<PaySummaryVoidRow> Voids { get; } = new();
     public List<PaySummaryDiscountRow> DiscountSummary { get; } = new(
         [
             new PaySummaryDiscountRow { Desc = "VOUCHER" },
@@ -98,7 +98,7 @@ public static class SalePaySummary
         {
             if (s.Status != 0)
             {
-                result.Voides.Add(new PaySummaryVoidRow { Id = s.Id, Created = s.Created, AmountDue = s.AmountDue });
+                result.Voids.Add(new PaySummaryVoidRow { Id = s.Id, Created = s.Created, AmountDue = s.AmountDue });
                 continue;
             }
 
@@ -106,15 +106,15 @@ public static class SalePaySummary
             ExtractTaxData(s, taxRate, result.Payment.TaxData);
 
             var due = s.RoundedDue;
-            var sc = s.Type == "CashCard" ? 2 : 1;
+            var paymentCount = s.Type == "CashCard" ? 2 : 1;
             if (s.AmountServiceCharge > 0m)
             {
-                result.ServiceSummary.DineInCount += sc;
+                result.ServiceSummary.DineInCount += paymentCount;
                 result.ServiceSummary.DineInAmount += due;
             }
             else
             {
-                result.ServiceSummary.SoldCount += sc;
+                result.ServiceSummary.SoldCount += paymentCount;
                 result.ServiceSummary.SoldAmount += due;
             }
 

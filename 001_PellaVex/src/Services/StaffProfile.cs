@@ -110,16 +110,16 @@ public sealed class StaffProfile
             return;
         }
 
-        // Despite the name this is paid hours per month: 26 days × 7.5 h = 195, so Salary 1950
+        // Paid hours per month: 26 days × 7.5 h = 195, so Salary 1950
         // gives HourPay 10.
-        var days = 26 * (profile.PaidHoursPerDay > 0 ? profile.PaidHoursPerDay : DefaultPaidHours(profile.OtMode));
-        if (days <= 0)
+        var paidHoursPerMonth = 26 * (profile.PaidHoursPerDay > 0 ? profile.PaidHoursPerDay : DefaultPaidHours(profile.OtMode));
+        if (paidHoursPerMonth <= 0)
         {
             return;
         }
 
         // Salary over 195 hours is rounded to 2dp, e.g. 2000 / 195 = 10.2564 → 10.26.
-        profile.HourPay = Round2(profile.Salary / days);
+        profile.HourPay = Round2(profile.Salary / paidHoursPerMonth);
         profile.HourPayAuto = true;
     }
 

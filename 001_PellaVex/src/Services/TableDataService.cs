@@ -20,9 +20,7 @@ public sealed class TableDataService
 
     public TableFloorData Load()
     {
-        var sqliteTables = TryLoadTablesFile();
-
-        return Compose(sqliteTables);
+        return Compose(TryLoadTablesFile());
     }
 
     public IReadOnlyList<PosTable> TryLoadTablesFile()
@@ -65,7 +63,7 @@ public sealed class TableDataService
     {
         // Id 0 marks an empty layout slot. It survives only in custom mode, and it passes the zone
         // filter whatever the zone is.
-        var mine = ApplyLayout(source.Where(t => t.Split == 0).ToList(), layouts, selectedZoneId)
+        var visible = ApplyLayout(source.Where(t => t.Split == 0).ToList(), layouts, selectedZoneId)
             .Where(t => (customMode || t.Id > 0) && (t.Id == 0 || selectedZoneId == 0 || t.ZoneId == selectedZoneId))
             .ToList();
         // A split table is shown only while it has an order. When a zone is selected, it follows
@@ -82,9 +80,9 @@ public sealed class TableDataService
                 }
             }
 
-            mine.Add(split.Clone());
+            visible.Add(split.Clone());
         }
-        return mine;
+        return visible;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public sealed class AppUpdateServiceTests
     public void UpdatePolicy_AutoBlocked_WhenSameVersionAlreadyFailed()
     {
         // A recorded failure for exactly the version the server offers.
-        var state = new UpdateState { LastFailedVersion = "0.5.5", LastFailedUtc = DateTimeOffset.UtcNow };
+        var state = new UpdateState { LastFailedVersion = "0.5.5", LastAttemptTime = DateTimeOffset.UtcNow };
 
         // Automatic checks must not retry a version that already failed, or every start would
         // relaunch the updater into the same failure.
@@ -37,7 +37,7 @@ public sealed class AppUpdateServiceTests
     [Test]
     public void UpdatePolicy_ManualAllowed_SameVersionAfterFailure()
     {
-        var state = new UpdateState { LastFailedVersion = "0.5.5", LastFailedUtc = DateTimeOffset.UtcNow };
+        var state = new UpdateState { LastFailedVersion = "0.5.5", LastAttemptTime = DateTimeOffset.UtcNow };
 
         // A manual check from the menu ignores the failure record for the same version.
         Assert.That(UpdatePolicy.ShouldAttempt("0.5.2", "0.5.5", state, manual: true), Is.True);

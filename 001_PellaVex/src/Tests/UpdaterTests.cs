@@ -98,7 +98,7 @@ public sealed class UpdaterTests
         Assert.That(File.GetLastWriteTimeUtc(Path.Combine(_install, "Assets/i18n/en.json")), Is.EqualTo(unchangedTime));
         Assert.That(launched, Is.EqualTo(new[] { _install }));
         Assert.That(State().LastFailedVersion, Is.Empty);
-        Assert.That(State().LastFailedUtc, Is.Not.Null);
+        Assert.That(State().LastAttemptTime, Is.Not.Null);
     }
 
     [Test]

@@ -58,19 +58,19 @@ namespace PellaVex.ViewModels
             var counts = CashupCloseCalc.CountNonCash(sales);
             foreach (var name in DefaultNonCashNames())
             {
-                counts.TryGetValue(name, out var enteredCount);
+                counts.TryGetValue(name, out var salesCount);
                 // Only "Credit Card" gets type1; every other default wallet is type2, and delivery
                 // partners are type3.
                 var type = name == "Credit Card" ? "type1" : "type2";
-                NonCashRows.Add(new NonCashCountRow(name, enteredCount, type));
+                NonCashRows.Add(new NonCashCountRow(name, salesCount, type));
             }
 
             // Delivery rows follow the fixed list, so a delivery sharing a default name yields a
             // second row with the same Name, and draft restore fills both.
             foreach (var name in ParseDeliveries(branch.Deliveries))
             {
-                counts.TryGetValue(name, out var enteredCount);
-                NonCashRows.Add(new NonCashCountRow(name, enteredCount, "type3"));
+                counts.TryGetValue(name, out var salesCount);
+                NonCashRows.Add(new NonCashCountRow(name, salesCount, "type3"));
             }
 
             // Commands must exist before the draft is loaded, because RecalcCash raises

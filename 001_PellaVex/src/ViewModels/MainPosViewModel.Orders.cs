@@ -405,26 +405,26 @@ namespace PellaVex.ViewModels
                 if (IsTicketTab && !IsTakeoutTab && SelectedTab != 3 &&
                     _selectedTicket != null)
                 {
-                    var order2 = GetCurrentOrder(false) ?? order;
+                    var ticketOrder = GetCurrentOrder(false) ?? order;
                     // Only "outstanding" tickets are not takeout. "delivery" tickets are both
                     // Takeout and Delivery.
-                    order2.Takeout = _selectedTicket.Kind != "outstanding";
-                    order2.Delivery = _selectedTicket.Kind == "delivery";
+                    ticketOrder.Takeout = _selectedTicket.Kind != "outstanding";
+                    ticketOrder.Delivery = _selectedTicket.Kind == "delivery";
                     // The created time is stamped only on the first save of an order that has
                     // items. Later saves keep the original time.
-                    if (order2.Id <= 0 && order2.Items.Count > 0)
+                    if (ticketOrder.Id <= 0 && ticketOrder.Items.Count > 0)
                     {
-                        order2.Created = DateTime.Now.ToString(
+                        ticketOrder.Created = DateTime.Now.ToString(
                             "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     }
-                    if (order2.Id <= 0 && order2.DailyId <= 0)
+                    if (ticketOrder.Id <= 0 && ticketOrder.DailyId <= 0)
                     {
                         // The daily number is issued only once, for an unsaved order that has none
                         // yet, so saving again never uses up another sequence number.
-                        order2.DailyId = _dailySeq.Issue(TicketKindForTab(SelectedTab));
+                        ticketOrder.DailyId = _dailySeq.Issue(TicketKindForTab(SelectedTab));
                     }
-                    await _local.SaveTicketOrderAsync(_selectedTicket, order2).ConfigureAwait(true);
-                    _selectedTicket.Order = order2;
+                    await _local.SaveTicketOrderAsync(_selectedTicket, ticketOrder).ConfigureAwait(true);
+                    _selectedTicket.Order = ticketOrder;
                     foreach (var card in Tickets.Where(x => x.Id == _selectedTicket.Id))
                     {
                         card.Refresh();
@@ -445,20 +445,20 @@ namespace PellaVex.ViewModels
                     {
                         return;
                     }
-                    var order2 = GetCurrentOrder(false) ?? order;
-                    order2.Takeout = true;
-                    if (order2.Id <= 0 && order2.Items.Count > 0)
+                    var takeoutOrder = GetCurrentOrder(false) ?? order;
+                    takeoutOrder.Takeout = true;
+                    if (takeoutOrder.Id <= 0 && takeoutOrder.Items.Count > 0)
                     {
-                        order2.Created = DateTime.Now.ToString(
+                        takeoutOrder.Created = DateTime.Now.ToString(
                             "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     }
-                    if (order2.Id <= 0 && order2.DailyId <= 0)
+                    if (takeoutOrder.Id <= 0 && takeoutOrder.DailyId <= 0)
                     {
-                        order2.DailyId = _dailySeq.Issue("takeout");
+                        takeoutOrder.DailyId = _dailySeq.Issue("takeout");
                     }
 
-                    await _local.SaveTakeoutOrderAsync(takeout, order2).ConfigureAwait(true);
-                    takeout.Order = order2;
+                    await _local.SaveTakeoutOrderAsync(takeout, takeoutOrder).ConfigureAwait(true);
+                    takeout.Order = takeoutOrder;
                     RefreshTakeoutCards();
                     return;
                 }
@@ -473,24 +473,24 @@ namespace PellaVex.ViewModels
                 {
                     return;
                 }
-                var order3 = GetCurrentOrder(false) ?? order;
-                if (order3.Id <= 0 && order3.Items.Count > 0)
+                var tableOrder = GetCurrentOrder(false) ?? order;
+                if (tableOrder.Id <= 0 && tableOrder.Items.Count > 0)
                 {
-                    order3.Created = DateTime.Now.ToString(
+                    tableOrder.Created = DateTime.Now.ToString(
                         "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 }
-                await _local.SaveTableOrderAsync(sourceTable, order3).ConfigureAwait(true);
+                await _local.SaveTableOrderAsync(sourceTable, tableOrder).ConfigureAwait(true);
                 // Once the save leaves no items, the table's cache entry is removed so the next
                 // lookup starts a new order.
-                if (order3.Items.Count == 0)
+                if (tableOrder.Items.Count == 0)
                 {
                     _ordersByTable.Remove(sourceTable.Id);
                 }
-                Floor.ApplyOrderSnapshot(sourceTable.Id, order3.AmountDue,
-                    order3.Items.Count > 0, order3.Created, order3.Id, order3.DailyId);
+                Floor.ApplyOrderSnapshot(sourceTable.Id, tableOrder.AmountDue,
+                    tableOrder.Items.Count > 0, tableOrder.Created, tableOrder.Id, tableOrder.DailyId);
                 // A table with no items reports 0. Otherwise the rounded amount due is reported.
                 ReportTableStatus(sourceTable.Id,
-                    order3.Items.Count == 0 ? 0m : order3.AmountDue);
+                    tableOrder.Items.Count == 0 ? 0m : tableOrder.AmountDue);
             }
             catch (Exception ex)
             {

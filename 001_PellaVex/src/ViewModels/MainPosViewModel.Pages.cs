@@ -120,11 +120,11 @@ namespace PellaVex.ViewModels
                 return null;
             }
 
-            bool category = OrderService.CategoryNeedsAddons(
+            bool categoryNeedsAddons = OrderService.CategoryNeedsAddons(
                 _resource.Categories.FirstOrDefault(c => c.ResolvedId == menu.CategoryId));
             // Simple menus are added straight away with quantity 1. Returning null tells the
             // callers not to open a composer.
-            if (OrderService.IsSimpleMenu(menu.Item, _options.MenuWithAddon, category))
+            if (OrderService.IsSimpleMenu(menu.Item, _options.MenuWithAddon, categoryNeedsAddons))
             {
                 var line = _orders.CreateOrderItem(menu.Item, Branch, 1, IsTicketTab && SelectedTab != 5);
                 AddToCurrentOrder(new[] { line });
@@ -480,26 +480,25 @@ namespace PellaVex.ViewModels
                 order.Takeout = true;
             }
 
-            PosTable slot;
+            PosTable table;
             if (!IsTableTab)
             {
                 // Sales that are not table sales carry a table with Id 0 that only points at the
                 // order.
-                slot = new PosTable { Id = 0, OrderId = order.Id };
+                table = new PosTable { Id = 0, OrderId = order.Id };
             }
             else
             {
                 // The table is looked up by the order's RefId first, then taken from the current
                 // selection. As a last resort a stand-alone table is built from RefId, so
                 // completion always receives a table.
-                slot = Floor.GetSourceTable(order.RefId) ?? Floor.SelectedTable?.Table ?? new PosTable
+                table = Floor.GetSourceTable(order.RefId) ?? Floor.SelectedTable?.Table ?? new PosTable
                 {
                     Id = order.RefId,
                     OrderId = order.Id,
                 };
             }
 
-            var table = slot;
             var payOrder = order;
             // A busy lock is only logged here. The actual wait is at the WaitAsync further down,
             // so the payment still goes ahead once the running save releases the lock.

@@ -240,8 +240,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (TakeoutQr.IsTakeoutQrTableNo(tableNo))
         {
             var name = $"QR{TakeoutQr.TicketNo(tableNo)}";
-            var tourCard = Takeouts.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.Ordinal));
-            return tourCard != null && _ordersByTakeout.TryGetValue(tourCard.Id, out var to) ? to : null;
+            var takeoutCard = Takeouts.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.Ordinal));
+            return takeoutCard != null && _ordersByTakeout.TryGetValue(takeoutCard.Id, out var to) ? to : null;
         }
         var table = OnlineOrderMapper.FindTableByLogicalNo(Floor.GetAllTables(), tableNo);
         return table != null && _ordersByTable.TryGetValue(table.Id, out var o) ? o : null;

@@ -430,7 +430,7 @@ public sealed class PrinterHealthViewModel : ViewModelBase
     /// </summary>
     private const int OfflineAfterFailures = 2;
     private readonly PosAudioService _audio;
-    private int _online;
+    private int _onlineCount;
     private int _total;
     private bool _printErrorSound;
     private string _level = "idle";
@@ -450,14 +450,14 @@ public sealed class PrinterHealthViewModel : ViewModelBase
 
     public bool Show => _total > 0;
     public bool Empty => _total == 0;
-    public bool HasOffline => _total > 0 && _online < _total;
+    public bool HasOffline => _total > 0 && _onlineCount < _total;
     public string Level => _level;
     public bool IsOk => _level == "ok";
     public bool IsAlert => _level is "warning" or "error";
 
-    public string OnlineText => _online.ToString();
+    public string OnlineText => _onlineCount.ToString();
     public string TotalText => _total.ToString();
-    public string SummaryText => $"{_online}/{_total}";
+    public string SummaryText => $"{_onlineCount}/{_total}";
 
     public Brush PillBrush => _level switch
     {
@@ -532,13 +532,13 @@ public sealed class PrinterHealthViewModel : ViewModelBase
         }
 
         _total = Rows.Count;
-        _online = Rows.Count(r => r.Online);
+        _onlineCount = Rows.Count(r => r.Online);
         // The level is "warning" only when exactly one monitored printer is down and at least one
         // is up. For example, 3/4 is a warning, 2/4 is an error, and 0/1 is an error.
         _level = _total == 0
             ? "idle"
-            : _online == _total ? "ok" :
-            _online > 0 && _online >= _total - 1 ? "warning" : "error";
+            : _onlineCount == _total ? "ok" :
+            _onlineCount > 0 && _onlineCount >= _total - 1 ? "warning" : "error";
 
         RaisePropertyChanged(nameof(Show));
         RaisePropertyChanged(nameof(Empty));

@@ -227,10 +227,10 @@ public partial class FullOrderView : UserControl
     {
         if (Composer is not { } c) return;
         foreach (var g in _groups) g.Refresh();
-        int setReq = c.SelectionRows.Sum(r => r.Count);
+        int setPicked = c.SelectionRows.Sum(r => r.Count);
         // A warning shows only when the item has a set limit and the picked count is not exactly
         // that limit, whether it is over or under.
-        ShowCount(SetMenuCount, $"{setReq} / {c.LimitCount}", c.LimitCount > 0 && setReq != c.LimitCount);
+        ShowCount(SetMenuCount, $"{setPicked} / {c.LimitCount}", c.LimitCount > 0 && setPicked != c.LimitCount);
         int flavors = c.Flavors.Count(f => f.IsChecked);
         // Warns whenever no flavor is checked.
         ShowCount(FlavorCount, $"{flavors} / {_flavorMax}", flavors <= 0);

@@ -445,12 +445,11 @@ public partial class MainPosView : UserControl
 
     void SlideDockIn(double distance)
     {
-        var start = distance;
-        var slide = new TranslateTransform(start, 0);
+        var slide = new TranslateTransform(distance, 0);
         RightDock.RenderTransform = slide;
         slide.BeginAnimation(
             TranslateTransform.XProperty,
-            new DoubleAnimation(start, 0, TimeSpan.FromMilliseconds(180))
+            new DoubleAnimation(distance, 0, TimeSpan.FromMilliseconds(180))
             {
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },
             });
@@ -640,17 +639,17 @@ public partial class MainPosView : UserControl
     /// </summary>
     void ApplyMenuLayout()
     {
-        var window = HostWidth();
-        IsCompactLayout = PosLayout.IsCompactWindow(window);
+        var hostWidth = HostWidth();
+        IsCompactLayout = PosLayout.IsCompactWindow(hostWidth);
         DockIsCompact = IsCompactLayout && !CompactChromeOpen;
-        var chrome = CurrentChrome(window);
+        var chrome = CurrentChrome(hostWidth);
         MenuColumns = chrome.MenuColumns;
         if (MenuBoard is not null)
         {
             FitMenuBoard(chrome.Workspace ? chrome.MenuColumns : 0);
         }
-        TableAmountFontSize = PosLayout.TableAmountFontSize(window);
-        TableAmount113FontSize = PosLayout.TableAmount113FontSize(window);
+        TableAmountFontSize = PosLayout.TableAmountFontSize(hostWidth);
+        TableAmount113FontSize = PosLayout.TableAmount113FontSize(hostWidth);
 
         if (TableColumn is { ActualWidth: > 0 })
         {
@@ -666,7 +665,7 @@ public partial class MainPosView : UserControl
             // Up to a width of 1100, the table sizing uses the fitted narrow layout. Above that
             // width it uses ten columns. For example, a hall 1000 wide gives a stride of 100 and
             // cards 94 wide.
-            if (window is > 0 and <= 1100)
+            if (hostWidth is > 0 and <= 1100)
             {
                 var narrow = PosLayout.FitNarrowTable(hallWidth);
                 TableCompactHeight = narrow.H;
