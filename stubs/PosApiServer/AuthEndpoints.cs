@@ -55,7 +55,7 @@ public static class AuthEndpoints
             if (!Reply.Authorized(context, store))
                 return Reply.Fail(Reply.ExpiredToken);
             lock (store.Gate)
-                return Reply.Ok(new JsonArray(store.Errors.Select(e => (JsonNode)e.DeepClone()).ToArray()), store.Errors.Count);
+                return Reply.Ok(new JsonArray(store.Errors.Select(e => e.DeepClone()).ToArray()), store.Errors.Count);
         });
 
         app.MapPost("/Config/app_version", async (HttpRequest request, StubStore store) =>

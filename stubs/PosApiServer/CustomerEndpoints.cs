@@ -21,7 +21,7 @@ public static class CustomerEndpoints
             if (!Reply.Authorized(context, store))
                 return Reply.Fail(Reply.ExpiredToken);
             lock (store.Gate)
-                return Reply.Ok(new JsonArray(store.Customers.Select(c => (JsonNode)c.DeepClone()).ToArray()), store.Customers.Count);
+                return Reply.Ok(new JsonArray(store.Customers.Select(c => c.DeepClone()).ToArray()), store.Customers.Count);
         });
 
         app.MapPost("/Customers/add", async (HttpContext context, StubStore store) =>

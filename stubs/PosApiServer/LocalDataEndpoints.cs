@@ -85,7 +85,7 @@ public static class LocalDataEndpoints
             if (!Reply.Authorized(context, store))
                 return Reply.Fail(Reply.ExpiredToken);
             lock (store.Gate)
-                return Reply.Ok(new JsonArray(store.TableStatuses.Values.Select(r => (JsonNode)r.DeepClone()).ToArray()),
+                return Reply.Ok(new JsonArray(store.TableStatuses.Values.Select(r => r.DeepClone()).ToArray()),
                     store.TableStatuses.Count);
         });
 

@@ -44,7 +44,7 @@ public static class QueueEndpoints
                 var rows = store.QueueTickets
                     .Where(t => (string?)t["status"] is "waiting" or "called")
                     .Take(limit ?? 200)
-                    .Select(t => (JsonNode)t.DeepClone())
+                    .Select(t => t.DeepClone())
                     .ToArray();
                 return Reply.Ok(new JsonArray(rows), rows.Length);
             }

@@ -65,8 +65,7 @@ public sealed class PosLocalBootstrap
         FloorData = _tableData.Compose(joined.Select(x => x.Table).ToList());
         var lastSale = await _sales.GetLastSequenceSaleAsync(cancellationToken).ConfigureAwait(false);
         _sequence.Seed(lastSale, resource?.LastSequenceSale ?? 0);
-        var unsynced = await _unsynced.TrySyncAsync(_session.AccessToken, cancellationToken).ConfigureAwait(false);
-        UnsyncedCount = unsynced;
+        UnsyncedCount = await _unsynced.TrySyncAsync(_session.AccessToken, cancellationToken).ConfigureAwait(false);
     }
 
     public int UnsyncedCount { get; private set; }

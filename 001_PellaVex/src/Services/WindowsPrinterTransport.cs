@@ -43,10 +43,9 @@ public sealed class WindowsPrinterTransport
     public Task<PrinterSendResult> SendAsync(string printerName, byte[] content, CancellationToken cancellationToken = default)
     {
         string name = printerName ?? "";
-        byte[] bytes = content;
         // Runs the blocking winspool calls off the caller's thread. The token only prevents the
         // start; once Send runs it is not cancelled.
-        return Task.Run(() => Send(name, bytes), cancellationToken);
+        return Task.Run(() => Send(name, content), cancellationToken);
     }
 
     /// <summary>

@@ -338,8 +338,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         {
             var add = _resource.Items.FirstOrDefault(x => x.ResolvedId == rawAddon.ItemId);
             if (add is null) continue;
-            int addCount = rawAddon.Count;
-            item.Addons.Add(_orders.CreateAddonItem(add, Branch, addCount));
+            item.Addons.Add(_orders.CreateAddonItem(add, Branch, rawAddon.Count));
         }
         return item;
     }
@@ -432,8 +431,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     /// </summary>
     private async Task RefreshErrorCountAsync(bool playIfUnread = false)
     {
-        var unread = await _local.GetUnreadErrorCountAsync();
-        UnreadErrorCount = unread;
+        UnreadErrorCount = await _local.GetUnreadErrorCountAsync();
         if (playIfUnread && UnreadErrorCount > 0)
         {
             _audio.PlayPrintError();
