@@ -9,7 +9,7 @@ using SytaNorUpdate;
 
 namespace PellaVex.Services;
 
-/// <summary>啟動/手動檢查更新入口(D 計畫 app-auto-update)。</summary>
+/// <summary>啟動/手動檢查更新入口。</summary>
 public sealed class AppUpdateService
 {
     private readonly RestApiService _api;

@@ -6,7 +6,7 @@ using SytaNorUpdate;
 
 namespace PellaVex.Services;
 
-/// <summary>本機版本(對齊 D 計畫:menu title + updater 比對)。</summary>
+/// <summary>本機版本(menu title + updater 比對)。</summary>
 public static class AppVersion
 {
     private static readonly Regex Semver = new(@"\d+(?:\.\d+){0,3}", RegexOptions.CultureInvariant);

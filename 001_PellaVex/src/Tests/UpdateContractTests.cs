@@ -6,9 +6,9 @@ using NUnit.Framework;
 
 namespace PellaVex.Tests;
 
-/// <summary>對齊 D 計畫：App v? / VersionCompare / manifest JSON。</summary>
+/// <summary>App v? / VersionCompare / manifest JSON。</summary>
 [TestFixture]
-public sealed class PlanParityTests
+public sealed class UpdateContractTests
 {
     [Test]
     public void VersionCompare_UsesSytanorUpdateImplementation()
@@ -22,14 +22,14 @@ public sealed class PlanParityTests
     }
 
     [Test]
-    public void AppVersion_Title_IsMineTixPostV8WithoutCashierSuffix()
+    public void AppVersion_Title_IsMineTixPosV8WithoutCashierSuffix()
     {
         // The title must end with the version in parentheses and nothing after it.
         StringAssert.EndsWith("MineTix POSv8 ( v" + AppVersion.Current + " )", AppVersion.MenuTitle);
     }
 
     [Test]
-    public void Manifest_JsonProperties_MatchApi4()
+    public void Manifest_JsonProperties_MapSnakeCaseNames()
     {
         const string json = """
         {"version":"0.5.5","published_at":"2026-05-17T12:34:56+08:00","mandatory_after":null}
@@ -43,7 +43,7 @@ public sealed class PlanParityTests
     }
 
     [Test]
-    public void FriendlyMessage_MatchesD8_Zh()
+    public void FriendlyMessage_HashMismatch_IsReadableChinese()
     {
         // A raw hash-mismatch error must map to a readable Chinese message.
         Assert.That(UpdateOutcome.ZhMessage("SHA256 mismatch"), Does.Contain("檢查失敗"));
