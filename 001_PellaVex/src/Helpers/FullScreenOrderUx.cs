@@ -1,3 +1,5 @@
+using PellaVex.Models;
+
 namespace PellaVex.Helpers;
 
 /// <summary>Pure rules behind the Full Screen slot flow.</summary>
@@ -13,7 +15,7 @@ public static class FullScreenOrderUx
     /// Only a table status of 1 blocks the double-click; every other status
     /// opens the order.
     /// </summary>
-    public static bool DoubleClickOpensOrder(int tableStatus) => tableStatus != 1;
+    public static bool DoubleClickOpensOrder(int tableStatus) => tableStatus != EnumTableStatus.Ordered;
 
     /// <summary>Leaving an order: busy wins every guard, then unconfirmed lines
     /// ask to be discarded, then unsent changes must be sent first. Otherwise

@@ -1,3 +1,5 @@
+using PellaVex.Models;
+
 namespace PellaVex.Helpers;
 
 /// <summary>
@@ -6,16 +8,16 @@ namespace PellaVex.Helpers;
 /// </summary>
 public static class TableStatusLabels
 {
-    public static bool IsCooking(int status) => status == 2;
+    public static bool IsCooking(int status) => status == EnumTableStatus.Cooked;
 
-    public static bool IsReserved(int status) => status == 3;
+    public static bool IsReserved(int status) => status == EnumTableStatus.Booking;
 
     public static string For(int status) => status switch
     {
-        0 => "Available",
-        1 => "Occupied",
-        2 => "Cooking",
-        3 => "Reserved",
+        EnumTableStatus.None => "Available",
+        EnumTableStatus.Ordered => "Occupied",
+        EnumTableStatus.Cooked => "Cooking",
+        EnumTableStatus.Booking => "Reserved",
         _ => status.ToString(System.Globalization.CultureInfo.InvariantCulture),
     };
 }

@@ -98,7 +98,7 @@ public static class CashupCloseCalc
         foreach (var sale in sales)
         {
             // Only sales with status 0 are counted; cash sales are skipped.
-            if (sale.Status != 0 || sale.Type == "Cash")
+            if (sale.Status != EnumSaleStatus.Complete || sale.Type == "Cash")
             {
                 continue;
             }

@@ -137,7 +137,7 @@ public sealed class InMemoryPosWsServer : IPosWsServer
             // Only clients with place 7 and a table count as occupying a table; duplicates are
             // merged.
             return _clients
-                .Where(x => x.PlaceId == 7 && x.TableId > 0)
+                .Where(x => x.PlaceId == EnumPlaceId.TableServer && x.TableId > 0)
                 .Where(x => excludeUuid == null || x.Uuid != excludeUuid)
                 .Select(x => x.TableId)
                 .Distinct()

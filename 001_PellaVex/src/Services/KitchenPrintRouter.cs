@@ -13,7 +13,7 @@ public static class KitchenPrintRouter
 
     /// <summary>하드코딩된 지점에서 1번 주방 영수증에 5번 주방 메뉴 라인을 합쳐 출력할지 (서버 json-place2 의 USE_KITCHEN1_K2 완화 규칙).</summary>
     public static bool ShouldIncludeKitchen2ItemOnKitchen1Slip(int menuPlaceId, int targetPlaceId, int branchId) =>
-        IsBranchKitchenSplitPrintHardcoded(branchId) && targetPlaceId == 3 && menuPlaceId == 5;
+        IsBranchKitchenSplitPrintHardcoded(branchId) && targetPlaceId == EnumPlaceId.Kitchen && menuPlaceId == EnumPlaceId.Kitchen2;
 
     public static PosOrder GetFilterOrder(PosOrder order, int placeId, IReadOnlyList<MenuItem> menus, int branchId)
     {
@@ -166,9 +166,9 @@ public static class KitchenPrintRouter
         // 1, kitchen 5 tries 3 then 1.
         int[] candidates = placeId switch
         {
-            3 => [4, 1],
-            4 => [3, 1],
-            5 => [3, 1],
+            EnumPlaceId.Kitchen => [EnumPlaceId.Bar, EnumPlaceId.Cashier],
+            EnumPlaceId.Bar => [EnumPlaceId.Kitchen, EnumPlaceId.Cashier],
+            EnumPlaceId.Kitchen2 => [EnumPlaceId.Kitchen, EnumPlaceId.Cashier],
             _ => [],
         };
 
@@ -195,7 +195,7 @@ public static class KitchenPrintRouter
             return false;
         }
 
-        if (placeId == 4)
+        if (placeId == EnumPlaceId.Bar)
         {
             return useBarSlipPerItem;
         }
@@ -203,7 +203,7 @@ public static class KitchenPrintRouter
         if (IsBranchKitchenSplitPrintHardcoded(branchId))
         {
             // At the special branches kitchen 3 always gets one combined slip.
-            return placeId != 3;
+            return placeId != EnumPlaceId.Kitchen;
         }
 
         return true;
@@ -211,7 +211,7 @@ public static class KitchenPrintRouter
 
     public static bool ShouldSkipBranchKitchen1WhenNoIp(int placeId, int branchId, PosPrinter? printer)
     {
-        if (!IsBranchKitchenSplitPrintHardcoded(branchId) || placeId != 3)
+        if (!IsBranchKitchenSplitPrintHardcoded(branchId) || placeId != EnumPlaceId.Kitchen)
         {
             return false;
         }

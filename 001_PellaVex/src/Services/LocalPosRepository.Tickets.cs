@@ -167,7 +167,7 @@ public sealed partial class LocalPosRepository
 
             if (order.Id <= 0)
             {
-                order.Status = 1;
+                order.Status = EnumOrderStatus.Ordered;
                 if (string.IsNullOrWhiteSpace(order.Created))
                     order.Created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 using (var cmd = Command(conn, tx, """

@@ -120,7 +120,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                 order.DailyId = NextDailyId(conn);
             // A zero status is stored as 1, so a freshly added order is never written with status
             // 0.
-            order.Status = order.Status == 0 ? 1 : order.Status;
+            order.Status = order.Status == EnumOrderStatus.None ? EnumOrderStatus.Ordered : order.Status;
 
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
@@ -200,7 +200,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                 ResetTable(table);
                 order.Id = 0;
                 order.DailyId = 0;
-                order.Status = 0;
+                order.Status = EnumOrderStatus.None;
                 order.Created = "";
                 UpdateTable(conn, table, tx);
                 return 0;
@@ -210,7 +210,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             // it occupied.
             if (order.Id <= 0)
             {
-                order.Status = 1;
+                order.Status = EnumOrderStatus.Ordered;
                 if (string.IsNullOrWhiteSpace(order.Created))
                     order.Created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 // Inside the transaction, so the MAX read and the insert see the same state.
@@ -229,7 +229,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                 using var idCmd = Command(conn, tx, "SELECT last_insert_rowid()");
                 order.Id = Convert.ToInt32(idCmd.ExecuteScalar(), CultureInfo.InvariantCulture);
                 table.OrderId = order.Id;
-                table.Status = 1;
+                table.Status = EnumTableStatus.Ordered;
                 table.Created = order.Created;
                 table.DailyId = order.DailyId;
                 // The table keeps a double copy of the amount; decimal to double may lose
@@ -245,7 +245,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
                 cmd.Parameters.AddWithValue("@id", order.Id);
                 cmd.ExecuteNonQuery();
                 table.OrderId = order.Id;
-                table.Status = 1;
+                table.Status = EnumTableStatus.Ordered;
                 table.DailyId = order.DailyId;
                 table.AmountDue = (double)order.AmountDue;
                 // Created is filled only when empty, so the table keeps its first seating time
@@ -457,7 +457,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
             // the caller set, 0 by default.
             if (order.Id <= 0)
             {
-                order.Status = 1;
+                order.Status = EnumOrderStatus.Ordered;
                 if (string.IsNullOrWhiteSpace(order.Created))
                     order.Created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
@@ -564,7 +564,7 @@ public sealed partial class LocalPosRepository : IHeldSaleStore
     private static void ResetTable(PosTable table)
     {
         table.OrderId = 0;
-        table.Status = 0;
+        table.Status = EnumTableStatus.None;
         table.GuestCount = 0;
         table.AdultCount = 0;
         table.ChildCount = 0;

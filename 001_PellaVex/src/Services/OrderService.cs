@@ -192,7 +192,7 @@ public sealed class OrderService
 
         // Tab 4 always yields no service charge, so this recalculation clears the flag and updates
         // the amounts.
-        Recalc(order, branch, options, 4, menus);
+        Recalc(order, branch, options, EnumTab.PreOrder, menus);
         return true;
     }
 
@@ -208,7 +208,7 @@ public sealed class OrderService
         int tab,
         IReadOnlyList<MenuItem> menus)
     {
-        if (tab == 0)
+        if (tab == EnumTab.Table)
         {
             if (branch.Sn == 27)
             {
@@ -238,12 +238,12 @@ public sealed class OrderService
             return true;
         }
 
-        if (tab == 4)
+        if (tab == EnumTab.PreOrder)
         {
             return false;
         }
 
-        bool takeout = tab is 1 or 6;
+        bool takeout = tab is EnumTab.Takeout or EnumTab.Delivery;
         if (takeout)
         {
             if (branch.Sn is 38 or 52)

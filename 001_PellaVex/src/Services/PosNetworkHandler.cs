@@ -23,43 +23,43 @@ public sealed class PosNetworkHandler
         {
             switch (recv.Id)
             {
-                case 101:
+                case EnumCSPacket.Startup:
                     send = HandleStartup(client, recv);
                     break;
-                case 107:
+                case EnumCSPacket.StartupTablePos:
                     send = HandleStartupTablePos(client, recv);
                     break;
-                case 100:
+                case EnumCSPacket.SyncTable:
                     await HandleSyncTableAsync(client, recv).ConfigureAwait(false);
                     break;
-                case 109:
+                case EnumCSPacket.ApplyOrderOps:
                     await HandleApplyOrderOpsAsync(client, recv).ConfigureAwait(false);
                     break;
-                case 103:
+                case EnumCSPacket.CancelTable:
                     await HandleCancelTableAsync(recv).ConfigureAwait(false);
                     break;
-                case 108:
+                case EnumCSPacket.Call:
                     HandleCall(recv);
                     break;
-                case 102:
-                case 104:
-                case 105:
-                case 400:
+                case EnumCSPacket.Cooked:
+                case EnumCSPacket.OnlineOrder:
+                case EnumCSPacket.Preorder:
+                case EnumCSPacket.EWalletQr:
                     // CS_* — 클라이언트가 보낸 응답 회신.
                     AppLog.Info($"[WS] CS {recv.Id} accepted, no local pipeline");
                     break;
-                case 2010:
-                    _ws.SetClient(client.Uuid, 8, 0);
-                    send = new PosPacket { Id = 3012, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "queue_init_failed" }) };
+                case EnumCSPacket.StartupQueue:
+                    _ws.SetClient(client.Uuid, EnumPlaceId.Queue, 0);
+                    send = new PosPacket { Id = EnumSCPacket.QueueAck, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "queue_init_failed" }) };
                     break;
-                case 2011:
-                    send = new PosPacket { Id = 3012, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "queue_fetch_failed" }) };
+                case EnumCSPacket.RequestQueueList:
+                    send = new PosPacket { Id = EnumSCPacket.QueueAck, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "queue_fetch_failed" }) };
                     break;
-                case 2012:
-                    send = new PosPacket { Id = 3012, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "call_failed" }) };
+                case EnumCSPacket.CallNext:
+                    send = new PosPacket { Id = EnumSCPacket.QueueAck, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "call_failed" }) };
                     break;
-                case 2013:
-                    send = new PosPacket { Id = 3012, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "update_failed" }) };
+                case EnumCSPacket.UpdateQueueStatus:
+                    send = new PosPacket { Id = EnumSCPacket.QueueAck, Data = PosPacketCodec.ToDataString(new { msgid = 0, key = "update_failed" }) };
                     break;
             }
         }
@@ -75,9 +75,9 @@ public sealed class PosNetworkHandler
     {
         var type = PosPacketCodec.ParseIntData(recv.Data);
         _ws.SetClient(client.Uuid, type, 0);
-        if (type != 2)
+        if (type != EnumPlaceId.Server)
             return new PosPacket();
-        return new PosPacket { Id = 200, Data = PosSyncMapper.Serialize(BuildServerSyncTables()) };
+        return new PosPacket { Id = EnumSCPacket.SyncTables, Data = PosSyncMapper.Serialize(BuildServerSyncTables()) };
     }
 
     private PosPacket HandleStartupTablePos(PosWsClient client, PosPacket recv)
@@ -87,14 +87,14 @@ public sealed class PosNetworkHandler
         var existing = _ws.GetClientTablePos(tableId);
         if (existing is not null && existing.Uuid != client.Uuid)
         {
-            return new PosPacket { Id = 215, Data = PosSyncMapper.Serialize(new { tableId, msgid = "Table is already in use" }) };
+            return new PosPacket { Id = EnumSCPacket.TableOccupied, Data = PosSyncMapper.Serialize(new { tableId, msgid = "Table is already in use" }) };
         }
 
-        _ws.SetClient(client.Uuid, 7, tableId);
+        _ws.SetClient(client.Uuid, EnumPlaceId.TableServer, tableId);
         var table = _host.FindTable(tableId);
         PosOrder? order = table is null ? null : _host.GetOrCreateOrder(table);
         var payload = BuildTablePosSyncTables(table, order);
-        return new PosPacket { Id = 200, Data = PosSyncMapper.Serialize(payload) };
+        return new PosPacket { Id = EnumSCPacket.SyncTables, Data = PosSyncMapper.Serialize(payload) };
     }
 
     private async Task HandleSyncTableAsync(PosWsClient client, PosPacket recv)
@@ -158,8 +158,8 @@ public sealed class PosNetworkHandler
             });
 
             // 서버 권위 복원
-            var wireFail = new PosPacket { Id = 201, Data = PosPacketCodec.ToDataString(PosSyncMapper.ToWireTable(table, order)) };
-            _ws.SendToPlaces(wireFail, [2]);
+            var wireFail = new PosPacket { Id = EnumSCPacket.SyncTable, Data = PosPacketCodec.ToDataString(PosSyncMapper.ToWireTable(table, order)) };
+            _ws.SendToPlaces(wireFail, [EnumPlaceId.Server]);
             _ws.SendToTablePos(wireFail, table.Id);
             return;
         }
@@ -188,7 +188,7 @@ public sealed class PosNetworkHandler
 
     private void SendOrderOpsAck(PosWsClient sender, int tableId, object ack)
     {
-        var packet = new PosPacket { Id = 216, Data = PosSyncMapper.Serialize(ack) };
+        var packet = new PosPacket { Id = EnumSCPacket.OrderOpsAck, Data = PosSyncMapper.Serialize(ack) };
         _ws.SendToTablePos(packet, tableId);
         var tablePos = _ws.GetClientTablePos(tableId);
         if (!string.IsNullOrEmpty(sender.Uuid) && tablePos?.Uuid != sender.Uuid)

@@ -74,8 +74,8 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
     {
         var data = PosSyncMapper.ToWireTable(table, order);
         // 홀(2) + 테이블 단말만 — 카운터(1) 등으로 중복 전송하지 않음.
-        SendToPlaces(201, data, new[] { 2 });
-        SendToTablePos(201, data, table.Id);
+        SendToPlaces(EnumSCPacket.SyncTable, data, new[] { EnumPlaceId.Server });
+        SendToTablePos(EnumSCPacket.SyncTable, data, table.Id);
     }
 
     public void SendToPlaces(int packetId, object data, IReadOnlyList<int> placeIds)
@@ -98,10 +98,10 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
             return;
         var packet = new PosPacket
         {
-            Id = 200,
+            Id = EnumSCPacket.SyncTables,
             Data = PosSyncMapper.Serialize(_handler.BuildOccupiedTableIdsPayload())
         };
-        foreach (var client in _server.GetClients(7))
+        foreach (var client in _server.GetClients(EnumPlaceId.TableServer))
             _server.Send(client.Uuid, packet);
     }
 
@@ -112,7 +112,7 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
     {
         try
         {
-            SendToPlaces(214, new
+            SendToPlaces(EnumSCPacket.KitchenPrintBackup, new
             {
                 placeId,
                 slipType,
@@ -120,7 +120,7 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
                 message = message ?? "",
                 order = filteredOrder,
                 createdAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
-            }, new[] { 2 });
+            }, new[] { EnumPlaceId.Server });
         }
         catch (Exception ex)
         {
@@ -145,7 +145,7 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
                 if (response.Id > 0)
                     _server.Send(client.Uuid, response);
                 // After an order placement (107), broadcast occupied table ids
-                if (packet.Id == 107 && response.Id == 200)
+                if (packet.Id == EnumCSPacket.StartupTablePos && response.Id == EnumSCPacket.SyncTables)
                     BroadcastOccupiedTableIdsToTablePos();
             }).ConfigureAwait(false);
         }
@@ -179,7 +179,7 @@ public sealed class PosSyncService : IKitchenPrintBackup, IDisposable
 
     private void OnClientClosed(PosWsClient client)
     {
-        if (client.PlaceId == 7 && client.TableId > 0)
+        if (client.PlaceId == EnumPlaceId.TableServer && client.TableId > 0)
             BroadcastOccupiedTableIdsToTablePos();
     }
 }

@@ -108,7 +108,7 @@ public sealed class PosWsServer : IPosWsServer, IDisposable
 
     public IReadOnlyList<int> GetOccupiedTableIds(string? excludeUuid = null)
         => _live.Values
-            .Where(x => x.Info.PlaceId == 7 && x.Info.TableId > 0)
+            .Where(x => x.Info.PlaceId == EnumPlaceId.TableServer && x.Info.TableId > 0)
             .Where(x => excludeUuid == null || x.Info.Uuid != excludeUuid)
             .Select(x => x.Info.TableId)
             .Distinct()

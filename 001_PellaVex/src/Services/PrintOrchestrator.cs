@@ -157,15 +157,15 @@ public sealed class PrintOrchestrator
 
         // Place ids are 3 kitchen, 5 kitchen2, 4 bar and 6 rice; each call prints only the items
         // routed to that place.
-        await PrintKitchenAsync(order, slipType, "kitchen", 3, menus, options, branch, message).ConfigureAwait(false);
-        await PrintKitchenAsync(order, slipType, "kitchen2", 5, menus, options, branch, message).ConfigureAwait(false);
-        await PrintKitchenAsync(order, slipType, "bar", 4, menus, options, branch, message).ConfigureAwait(false);
+        await PrintKitchenAsync(order, slipType, "kitchen", EnumPlaceId.Kitchen, menus, options, branch, message).ConfigureAwait(false);
+        await PrintKitchenAsync(order, slipType, "kitchen2", EnumPlaceId.Kitchen2, menus, options, branch, message).ConfigureAwait(false);
+        await PrintKitchenAsync(order, slipType, "bar", EnumPlaceId.Bar, menus, options, branch, message).ConfigureAwait(false);
 
         // Tab 1 with Print2TimesBar gives the bar a second copy.
-        if (options.Print2TimesBar && selectedTab == 1)
-            await PrintKitchenAsync(order, slipType, "bar", 4, menus, options, branch, message).ConfigureAwait(false);
+        if (options.Print2TimesBar && selectedTab == EnumTab.Takeout)
+            await PrintKitchenAsync(order, slipType, "bar", EnumPlaceId.Bar, menus, options, branch, message).ConfigureAwait(false);
 
-        await PrintKitchenAsync(order, slipType, "rice", 6, menus, options, branch, message).ConfigureAwait(false);
+        await PrintKitchenAsync(order, slipType, "rice", EnumPlaceId.Rice, menus, options, branch, message).ConfigureAwait(false);
 
         // MOVE slips are not checked, so moved items with no printer place produce no warning.
         if (slipType != "MOVE")
@@ -271,8 +271,8 @@ public sealed class PrintOrchestrator
         try
         {
         // Tab 0 is passed so the second bar copy is never printed for a move.
-        await PrintsKitchenAsync(order, "MOVE", menus, options, branch, 0, message).ConfigureAwait(false);
-        await _printer.PrintOrderSlipAsync("Cashier", order, 1, "MOVE", menus, options, branch, false, false, zoneTargets: ZoneTargets(order, "MOVE", destTable)).ConfigureAwait(false);
+        await PrintsKitchenAsync(order, "MOVE", menus, options, branch, EnumTab.Table, message).ConfigureAwait(false);
+        await _printer.PrintOrderSlipAsync("Cashier", order, EnumPlaceId.Cashier, "MOVE", menus, options, branch, false, false, zoneTargets: ZoneTargets(order, "MOVE", destTable)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -310,7 +310,7 @@ public sealed class PrintOrchestrator
         {
         // A reprint always prints as NEW with prices and subtotal, whatever the customer-receipt
         // options say.
-        await _printer.PrintOrderSlipAsync("Order Slip", order, 1, "NEW", menus, options, branch, showSubtotal: true, itemWithPrice: true, extra: extra, zoneTargets: table != null ? ZoneTargets(order, "NEW", table) : null).ConfigureAwait(false);
+        await _printer.PrintOrderSlipAsync("Order Slip", order, EnumPlaceId.Cashier, "NEW", menus, options, branch, showSubtotal: true, itemWithPrice: true, extra: extra, zoneTargets: table != null ? ZoneTargets(order, "NEW", table) : null).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -394,7 +394,7 @@ public sealed class PrintOrchestrator
 
         // Customer slips print only on tab 0, or on tab 1 with PrintTakeoutOrder, and only when
         // UseCustomerReceipt is on.
-        if ((selectedTab != 0 && (selectedTab != 1 || !options.PrintTakeoutOrder)) || !options.UseCustomerReceipt)
+        if ((selectedTab != EnumTab.Table && (selectedTab != EnumTab.Takeout || !options.PrintTakeoutOrder)) || !options.UseCustomerReceipt)
             return;
 
         if (options.OrderSlipFirstOrderOnly && slipType == "ADD") return;
@@ -405,14 +405,14 @@ public sealed class PrintOrchestrator
         {
             if (addOrder.Items.Count > 0)
             {
-                await _printer.PrintOrderSlipAsync("Order Slip", addOrder, 1, slipType, menus, options, branch,
+                await _printer.PrintOrderSlipAsync("Order Slip", addOrder, EnumPlaceId.Cashier, slipType, menus, options, branch,
                     showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, zoneTargets: ZoneTargets(order, slipType))
                     .ConfigureAwait(false);
             }
 
             if (cancelOrder.Items.Count > 0)
             {
-                await _printer.PrintOrderSlipAsync("Order Slip", cancelOrder, 1, "CANCEL", menus, options, branch,
+                await _printer.PrintOrderSlipAsync("Order Slip", cancelOrder, EnumPlaceId.Cashier, "CANCEL", menus, options, branch,
                     showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra)
                     .ConfigureAwait(false);
             }
@@ -420,7 +420,7 @@ public sealed class PrintOrchestrator
         else
         {
             var hasCancel = cancelOrder.Items.Count > 0;
-            await _printer.PrintOrderSlipAsync("Order Slip", order, 1, slipType, menus, options, branch,
+            await _printer.PrintOrderSlipAsync("Order Slip", order, EnumPlaceId.Cashier, slipType, menus, options, branch,
                 showSubtotal: showSubtotal, itemWithPrice: itemWithPrice, extra: extra, zoneTargets: hasCancel ? null : ZoneTargets(order, slipType))
                 .ConfigureAwait(false);
         }

@@ -8,7 +8,7 @@ public static class PrinterConfigUtil
 {
     /// <summary>Cashier, Kitchen1, Bar, Kitchen2, Rice and the extra order-slip printer, none configured.</summary>
     public static List<PosPrinter> GetDefaultPrinters() =>
-        new[] { 1, 3, 4, 5, 6, 9 }
+        new[] { EnumPlaceId.Cashier, EnumPlaceId.Kitchen, EnumPlaceId.Bar, EnumPlaceId.Kitchen2, EnumPlaceId.Rice, EnumPlaceId.ExtraOrderSlip }
             .Select(placeId => new PosPrinter { PlaceId = placeId, Name = PrinterIpUtil.PlaceLabel(placeId) })
             .ToList();
 
@@ -21,7 +21,7 @@ public static class PrinterConfigUtil
         if (printers == null) return GetDefaultPrinters();
         return MergeDefaultPrinters(printers.Where(p => p != null).Select(p =>
         {
-            var usb = p.Connection == "usb" && p.PlaceId != 9;
+            var usb = p.Connection == "usb" && p.PlaceId != EnumPlaceId.ExtraOrderSlip;
             return new PosPrinter
             {
                 PlaceId = p.PlaceId,

@@ -1,5 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using PellaVex.Models;
 
 namespace PellaVex.Services;
 
@@ -8,17 +9,17 @@ public static class PrinterIpUtil
 {
     public static string PlaceLabel(int placeId) => placeId switch
     {
-        1 => "Cashier",
-        3 => "Kitchen1",
-        4 => "Bar",
-        5 => "Kitchen2",
-        6 => "Rice",
-        9 => "Extra Order Slip",
+        EnumPlaceId.Cashier => "Cashier",
+        EnumPlaceId.Kitchen => "Kitchen1",
+        EnumPlaceId.Bar => "Bar",
+        EnumPlaceId.Kitchen2 => "Kitchen2",
+        EnumPlaceId.Rice => "Rice",
+        EnumPlaceId.ExtraOrderSlip => "Extra Order Slip",
         _ => "Place " + placeId,
     };
 
     /// <summary>The extra order-slip printer (place 9) is always LAN, so it offers no choice.</summary>
-    public static bool ShowsConnection(int placeId) => placeId != 9;
+    public static bool ShowsConnection(int placeId) => placeId != EnumPlaceId.ExtraOrderSlip;
 
     /// <summary>The first IPv4 address of an interface that is up, other than loopback; "" when none.</summary>
     public static string GetLocalIpv4()

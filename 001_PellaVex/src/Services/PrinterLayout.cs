@@ -351,7 +351,7 @@ public static class PrinterLayout
             var addonMenu = KitchenPrintRouter.FindMenuItem(menus, addon.ItemId);
             // Front desk (placeId 1) prints every addon. Any other area skips an addon whose menu
             // item is missing or belongs to another place.
-            if (placeId != 1
+            if (placeId != EnumPlaceId.Cashier
                 && (addonMenu == null || addonMenu.PlaceId != placeId))
             {
                 continue;
@@ -661,7 +661,7 @@ public static class PrinterLayout
         {
             var menu = KitchenPrintRouter.FindMenuItem(menus, addon.ItemId);
             // 同 PrintItemsWithCount：placeId == 1 为前台，不过滤；否则仅打印本区域的 addon。
-            if (placeId != 1
+            if (placeId != EnumPlaceId.Cashier
                 && (menu == null || menu.PlaceId != placeId))
             {
                 continue;

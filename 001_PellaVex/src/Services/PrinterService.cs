@@ -60,7 +60,7 @@ public sealed class PrinterService : IDisposable
         b.Initialize();
         b.Drawer();
         // Cash drawer, QR, receipt and summary output always go to place 1.
-        try { await SendForPlaceAsync(1, b.Encode()).ConfigureAwait(false); }
+        try { await SendForPlaceAsync(EnumPlaceId.Cashier, b.Encode()).ConfigureAwait(false); }
         catch (Exception ex) { AppLog.Warn("[PRINT] drawer: " + ex.Message); }
         // This always returns true. Send errors are only logged.
         return true;
@@ -77,7 +77,7 @@ public sealed class PrinterService : IDisposable
         b.Raw(EscPosCommands.TxtNormal);
         PrinterLayout.AppendBottomBlank(b, 5);
         b.Cut();
-        try { await SendForPlaceAsync(1, b.Encode()).ConfigureAwait(false); }
+        try { await SendForPlaceAsync(EnumPlaceId.Cashier, b.Encode()).ConfigureAwait(false); }
         catch (Exception ex) { AppLog.Warn("[PRINT] table qr: " + ex.Message); }
         return true;
     }
@@ -94,7 +94,7 @@ public sealed class PrinterService : IDisposable
         b.Align("center").Line("Thank you for visiting!");
         PrinterLayout.AppendBottomBlank(b, 5);
         b.Cut();
-        try { await SendForPlaceAsync(1, b.Encode()).ConfigureAwait(false); }
+        try { await SendForPlaceAsync(EnumPlaceId.Cashier, b.Encode()).ConfigureAwait(false); }
         catch (Exception ex) { AppLog.Warn("[PRINT] takeout qr: " + ex.Message); }
         return true;
     }
@@ -440,7 +440,7 @@ public sealed class PrinterService : IDisposable
         if (targets.Extra)
         {
             // Route to extra printer when configured; otherwise fall back to the slip's own place.
-            if (string.IsNullOrWhiteSpace(GetMacAddress(9)))
+            if (string.IsNullOrWhiteSpace(GetMacAddress(EnumPlaceId.ExtraOrderSlip)))
             {
                 AppLog.Info("[PRINT][ORDER_SLIP_ZONE] extra no IP -> cashier");
                 await SendForPlaceAsync(placeId, content).ConfigureAwait(false);
@@ -449,7 +449,7 @@ public sealed class PrinterService : IDisposable
             {
                 // Errors from the extra printer are logged and swallowed, so the cashier copy
                 // still goes out.
-                try { await SendForPlaceAsync(9, content).ConfigureAwait(false); }
+                try { await SendForPlaceAsync(EnumPlaceId.ExtraOrderSlip, content).ConfigureAwait(false); }
                 catch (Exception ex) { AppLog.Warn("[PRINT][EXTRA_ORDER_SLIP] " + ex.Message); }
             }
         }
@@ -641,7 +641,7 @@ public sealed class PrinterService : IDisposable
         try
         {
             AppLog.Info("[PRINT][PRINT_RECEIPT][CASHIER] ref=" + refNameForSlip);
-            await SendForPlaceAsync(1, b.Encode()).ConfigureAwait(false);
+            await SendForPlaceAsync(EnumPlaceId.Cashier, b.Encode()).ConfigureAwait(false);
         }
         catch (Exception ex) { AppLog.Warn("[PRINT] receipt: " + ex.Message); }
         return true;
@@ -756,7 +756,7 @@ public sealed class PrinterService : IDisposable
         PrinterLayout.PrintSummaryFooterSection(b, "DIRECTOR", printOnDate);
         try
         {
-            await SendForPlaceAsync(1, b.Encode()).ConfigureAwait(false);
+            await SendForPlaceAsync(EnumPlaceId.Cashier, b.Encode()).ConfigureAwait(false);
         }
         catch (Exception ex) { AppLog.Warn("[PRINT] summary: " + ex.Message); }
         return true;
@@ -796,14 +796,14 @@ public sealed class PrinterService : IDisposable
 
     private async Task SendToExtraOrderSlipIfConfiguredAsync(byte[] content)
     {
-        if (string.IsNullOrWhiteSpace(GetMacAddress(9)))
+        if (string.IsNullOrWhiteSpace(GetMacAddress(EnumPlaceId.ExtraOrderSlip)))
         {
             return;
         }
 
         try
         {
-            await SendForPlaceAsync(9, content).ConfigureAwait(false);
+            await SendForPlaceAsync(EnumPlaceId.ExtraOrderSlip, content).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

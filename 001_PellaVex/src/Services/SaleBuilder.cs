@@ -48,7 +48,7 @@ public static class SaleBuilder
         ChangeDue = cashup.ChangeDue,
         Created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
         ExtraCharge = order.ExtraCharge,
-        Status = 0,
+        Status = EnumSaleStatus.Complete,
         Synced = 0,
         SellerPersonId = sellerPersonId,
         DisBarcode = order.DisBarcode,

@@ -50,14 +50,14 @@ public static class SaleListRules
     public static bool IsTakeout(string refName) =>
         (refName ?? "").Contains("takeout", StringComparison.OrdinalIgnoreCase);
 
-    public static bool CanReprint(PosSale sale) => sale.Status == 0 && !IsExpiredLog(sale.Created);
+    public static bool CanReprint(PosSale sale) => sale.Status == EnumSaleStatus.Complete && !IsExpiredLog(sale.Created);
 
     public static bool CanRollback(PosSale sale) =>
-        sale.Status == 0 && !IsTakeout(sale.RefName) && sale.ServiceType == "R" && !IsExpiredLog(sale.Created);
+        sale.Status == EnumSaleStatus.Complete && !IsTakeout(sale.RefName) && sale.ServiceType == "R" && !IsExpiredLog(sale.Created);
 
-    public static bool CanVoid(PosSale sale) => sale.Status == 0;
+    public static bool CanVoid(PosSale sale) => sale.Status == EnumSaleStatus.Complete;
 
-    public static bool CanSync(PosSale sale) => sale.Status == 0 && sale.Synced == 0;
+    public static bool CanSync(PosSale sale) => sale.Status == EnumSaleStatus.Complete && sale.Synced == 0;
 
     public static bool NeedsVoidPassword(IEnumerable<PosSale> allSales, int branchSn)
     {
@@ -75,8 +75,8 @@ public static class SaleListRules
 
     public static string StatusText(int status) => status switch
     {
-        1 => "Suspend",
-        2 => "Cancel",
+        EnumSaleStatus.Suspend => "Suspend",
+        EnumSaleStatus.Cancel => "Cancel",
         _ => ""
     };
 }

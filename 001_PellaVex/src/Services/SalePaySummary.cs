@@ -96,7 +96,7 @@ public static class SalePaySummary
 
         foreach (var s in sales)
         {
-            if (s.Status != 0)
+            if (s.Status != EnumSaleStatus.Complete)
             {
                 result.Voids.Add(new PaySummaryVoidRow { Id = s.Id, Created = s.Created, AmountDue = s.AmountDue });
                 continue;

@@ -23,7 +23,7 @@ public sealed class AddMenuViewModel : ViewModelBase
     private string _price = "";
     private string _sst = "0";
     private int _categoryId;
-    private int _placeId = 3;
+    private int _placeId = EnumPlaceId.Kitchen;
     private string _description = "";
     private string _barcode = "";
     private int _visibleOnline = 1;

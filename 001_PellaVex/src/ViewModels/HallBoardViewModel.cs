@@ -225,7 +225,7 @@ public sealed class HallBoardViewModel : ViewModelBase
         if (innerWidth <= 0) return;
 
         // An unknown host width of zero falls through to the wide layout.
-        if (hostWindowWidth > 0 && hostWindowWidth <= 1100)
+        if (hostWindowWidth > 0 && hostWindowWidth <= PosLayout.FullScreenMaxWidth)
         {
             var (width, stride, height) = PosLayout.FitNarrowTable(innerWidth);
             CardWidth = width;

@@ -148,7 +148,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (table is not null)
         {
             table.OrderId = 0;
-            table.Status = 0;
+            table.Status = EnumTableStatus.None;
             table.GroupId = 0;
             await _local.UpdateTableMetaAsync(table).ConfigureAwait(true);
             Floor.ApplyOrderSnapshot(tableId, 0m, false, "", 0, 0);
@@ -246,7 +246,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (IsTakeoutTab && _selectedTakeout is null) return;
         // Tabs 2, 4, 5 and 6 are ticket tabs (see TicketKindForTab), and they need a selected
         // ticket.
-        if (SelectedTab is 2 or 4 or 5 or 6
+        if (SelectedTab is EnumTab.Queue or EnumTab.PreOrder or EnumTab.Outstanding or EnumTab.Delivery
             && _selectedTicket is null) return;
         if (IsTableTab && Floor.SelectedTable is null) return;
 
@@ -266,7 +266,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // OrderCancelRules decides from the delivery flag, the delivery-printout option and the
         // reference name.
         if (order is not null
-            && SelectedTab != 2
+            && SelectedTab != EnumTab.Queue
             && !OrderCancelRules.SkipKitchenPrint(IsTakeoutTab, order.Delivery, _options.DeliveryPrintout, order.RefName))
         {
             IsPrinting = true;
@@ -423,14 +423,14 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     /// </summary>
     private static string TicketKindForTab(int tab) => tab switch
     {
-        5 => "outstanding",
-        6 => "delivery",
-        2 => "queue",
-        4 => "preorder",
+        EnumTab.Outstanding => "outstanding",
+        EnumTab.Delivery => "delivery",
+        EnumTab.Queue => "queue",
+        EnumTab.PreOrder => "preorder",
         _ => "takeout",
     };
 
-    private Task RefreshCurrentTabAsync() => SelectedTab == 1 ? LoadTakeoutsAsync() : LoadTicketsForTabAsync();
+    private Task RefreshCurrentTabAsync() => SelectedTab == EnumTab.Takeout ? LoadTakeoutsAsync() : LoadTicketsForTabAsync();
 
     private async Task RemoveEmptyTakeoutsAsync()
     {

@@ -82,7 +82,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     /// <summary>
     /// Payment needs a non-empty table with status 1 on the Table tab.
     /// </summary>
-    public bool CanOpenTablePayment => IsTableTab && Floor.SelectedTable is { IsEmpty: false, Status: 1 } t;
+    public bool CanOpenTablePayment => IsTableTab && Floor.SelectedTable is { IsEmpty: false, Status: EnumTableStatus.Ordered } t;
 
     public void OpenTablePaymentForSelected()
     {
@@ -437,7 +437,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         OnSelectTable(slot);
         // The payment dialog is offered only for tables with status 1. The table is selected first
         // so GetCurrentOrder returns its order.
-        if (slot.Status != 1)
+        if (slot.Status != EnumTableStatus.Ordered)
             return;
 
         var order = GetCurrentOrder(false);
@@ -487,7 +487,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         OnSelectTicket(card);
         var takeoutEntry = Takeouts.FirstOrDefault(x => x.Id == card.Id);
         // Payment is offered only for takeouts with status 1.
-        if (takeoutEntry == null || takeoutEntry.Takeout.Status != 1)
+        if (takeoutEntry == null || takeoutEntry.Takeout.Status != EnumTableStatus.Ordered)
             return;
 
         var order = GetCurrentOrder(false);

@@ -107,7 +107,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     /// <summary>
     /// Only the takeout, delivery and Grab/Foodpanda tabs allow manual ticket creation.
     /// </summary>
-    public bool CanCreateTicket => SelectedTab is 1 or 4 or 6;
+    public bool CanCreateTicket => SelectedTab is EnumTab.Takeout or EnumTab.PreOrder or EnumTab.Delivery;
     public bool UseCashCard => _options.UseCashCardPayment;
     public int QueueWaitingCount => _queueWaiting;
     public int QueueCalledCount => _queueCalled;
@@ -145,10 +145,10 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     public string QueueNotice { get => _queueNotice; private set => SetProperty(ref _queueNotice, value); }
     public string TicketCreateLabel => SelectedTab switch
     {
-        1 => "NEW TAKEOUT",
-        2 => "NEW QUEUE",
-        4 => "NEW DELIVERY / PICKUP",
-        6 => "NEW GRAB / FOODPANDA",
+        EnumTab.Takeout => "NEW TAKEOUT",
+        EnumTab.Queue => "NEW QUEUE",
+        EnumTab.PreOrder => "NEW DELIVERY / PICKUP",
+        EnumTab.Delivery => "NEW GRAB / FOODPANDA",
         _ => "NEW TAKEOUT",
     };
 
@@ -220,7 +220,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
 
         // Totals are recalculated with order type 4, the same type used for printing below.
         // Updated is then cleared so the freshly imported order is not treated as edited.
-        _orders.Recalc(order, Branch, _options, 4, _resource.Items);
+        _orders.Recalc(order, Branch, _options, EnumTab.PreOrder, _resource.Items);
         order.Updated = false;
         var onlineTotal = DeliveryFee.OnlineGrandTotal(row.OrderJson);
         // The online grand total is remembered per Sn only when it can be parsed, so later
@@ -252,7 +252,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         _ordersByTicket[("preorder", ticket.Id)] = order;
         // A card is added only when the delivery tab is showing. The other tabs load their tickets
         // from storage when opened.
-        if (SelectedTab == 4)
+        if (SelectedTab == EnumTab.PreOrder)
         {
             var card = new TicketCardViewModel(ticket);
             Tickets.Add(card);
@@ -264,7 +264,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // status update below.
         try
         {
-            await _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, 4).ConfigureAwait(true);
+            await _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, EnumTab.PreOrder).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -76,17 +76,17 @@ public sealed partial class MainPosViewModel
     public async Task LoadTicketsForTabAsync()
     {
         if (!IsTicketTab) return;
-        if (SelectedTab == 1)
+        if (SelectedTab == EnumTab.Takeout)
         {
             SyncTicketsFromTakeouts();
             return;
         }
-        if (SelectedTab == 3)
+        if (SelectedTab == EnumTab.Reservation)
         {
             await LoadReservationScreenAsync().ConfigureAwait(true);
             return;
         }
-        if (SelectedTab == 2)
+        if (SelectedTab == EnumTab.Queue)
         {
             await LoadQueueAsync().ConfigureAwait(true);
             return;
@@ -96,9 +96,9 @@ public sealed partial class MainPosViewModel
         // other tab falls back to takeout.
         var kind = SelectedTab switch
         {
-            5 => "outstanding",
-            6 => "delivery",
-            4 => "preorder",
+            EnumTab.Outstanding => "outstanding",
+            EnumTab.Delivery => "delivery",
+            EnumTab.PreOrder => "preorder",
             _ => "takeout",
         };
 
@@ -140,7 +140,7 @@ public sealed partial class MainPosViewModel
         if (card is null) return;
         // On the takeout tab every card is sent to the takeout selection path. A card with no
         // matching takeout falls through to the generic ticket handling below.
-        if (card.Kind == "takeout" || SelectedTab == 1)
+        if (card.Kind == "takeout" || SelectedTab == EnumTab.Takeout)
         {
             var match = Takeouts.FirstOrDefault(x => x.Id == card.Id);
             if (match is not null)
@@ -154,7 +154,7 @@ public sealed partial class MainPosViewModel
         {
             // Reservation cards act on a table, so the view switches to the table floor (tab 0)
             // and selects that table.
-            SelectedTab = 0;
+            SelectedTab = EnumTab.Table;
             SyncTabs();
             ApplyTableSelection(Floor.SelectTable(card.Id), true);
             return;
@@ -189,7 +189,7 @@ public sealed partial class MainPosViewModel
     {
         // Runs only on the takeout tab; on any other tab Tickets holds that tab's bills and must
         // not be overwritten.
-        if (SelectedTab != 1) return;
+        if (SelectedTab != EnumTab.Takeout) return;
         if (_selectedTakeout is not null)
             TakeoutCardViewModel.SelectOnly(Takeouts, _selectedTakeout);
         Tickets.Clear();
@@ -210,7 +210,7 @@ public sealed partial class MainPosViewModel
 
     private async Task CreateTicketAsync()
     {
-        if (SelectedTab == 1)
+        if (SelectedTab == EnumTab.Takeout)
         {
             await CreateTakeoutAsync().ConfigureAwait(true);
             SyncTicketsFromTakeouts();
@@ -219,9 +219,9 @@ public sealed partial class MainPosViewModel
 
         var kind = SelectedTab switch
         {
-            6 => "delivery",
-            2 => "queue",
-            4 => "preorder",
+            EnumTab.Delivery => "delivery",
+            EnumTab.Queue => "queue",
+            EnumTab.PreOrder => "preorder",
             _ => "",
         };
         // Only tabs 2, 4 and 6 create tickets here; other tabs do nothing.
@@ -434,7 +434,7 @@ public sealed partial class MainPosViewModel
         // throws, the table keeps its order rather than losing it.
         await CancelSourceTableAfterMoveAsync(sourceTable.Id).ConfigureAwait(true);
         // Switches to the outstanding tab (index 5) so the moved bill is visible straight away.
-        SelectedTab = 5;
+        SelectedTab = EnumTab.Outstanding;
         SyncTabs();
         await LoadTicketsForTabAsync().ConfigureAwait(true);
         ShowNotice("Moved to Outstanding: " + slot.DisplayName);
@@ -489,11 +489,11 @@ public sealed partial class MainPosViewModel
         // Both sides are re-lined and recalculated only after all moves, so totals are computed
         // once per order and not once per move.
         TableOps.ReAlignLines(fromOrder);
-        _orders.Recalc(fromOrder, Branch, _options, 0, _resource.Items);
+        _orders.Recalc(fromOrder, Branch, _options, EnumTab.Table, _resource.Items);
         foreach (var (dest, destOrder) in changed)
         {
             TableOps.ReAlignLines(destOrder);
-            _orders.Recalc(destOrder, Branch, _options, 0, _resource.Items);
+            _orders.Recalc(destOrder, Branch, _options, EnumTab.Table, _resource.Items);
             await _local.SaveTableOrderAsync(dest, destOrder).ConfigureAwait(true);
             Floor.ApplyOrderSnapshot(dest.Id, destOrder.AmountDue, destOrder.Items.Count > 0,
                 destOrder.Created, destOrder.Id, destOrder.DailyId);

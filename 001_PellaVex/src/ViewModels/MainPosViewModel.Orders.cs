@@ -402,7 +402,7 @@ namespace PellaVex.ViewModels
                 // flips Takeout = true (the table queue looks it up by
                 // that flag) and blanked DailyId → head sales were saved
                 // back into the table queue.
-                if (IsTicketTab && !IsTakeoutTab && SelectedTab != 3 &&
+                if (IsTicketTab && !IsTakeoutTab && SelectedTab != EnumTab.Reservation &&
                     _selectedTicket != null)
                 {
                     var ticketOrder = GetCurrentOrder(false) ?? order;
@@ -760,7 +760,7 @@ namespace PellaVex.ViewModels
             Takeouts.Add(card);
             RaisePropertyChanged(nameof(HasTakeouts));
             _selectedTakeout = takeout;
-            SelectedTab = 1;
+            SelectedTab = EnumTab.Takeout;
             SyncTabs();
             // OnSelectTakeout already ends with ApplyTakeoutSelection. The call below it runs
             // again after SyncTicketsFromTakeouts, so the ticket cards show the new selection.
@@ -882,7 +882,7 @@ namespace PellaVex.ViewModels
                 TableOps.ChangeDisType(member, disType);
                 // Member orders are recalculated with tab 0 whatever the current tab is, because
                 // group members are always table orders.
-                _orders.Recalc(member, Branch, _options, 0, _resource.Items);
+                _orders.Recalc(member, Branch, _options, EnumTab.Table, _resource.Items);
             }
         }
 
@@ -905,7 +905,7 @@ namespace PellaVex.ViewModels
                     continue;
                 }
                 TableOps.AddDiscount(member, name, disValue, disType, "");
-                _orders.Recalc(member, Branch, _options, 0, _resource.Items);
+                _orders.Recalc(member, Branch, _options, EnumTab.Table, _resource.Items);
             }
         }
 

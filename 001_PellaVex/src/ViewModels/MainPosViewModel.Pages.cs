@@ -126,7 +126,7 @@ namespace PellaVex.ViewModels
             // callers not to open a composer.
             if (OrderService.IsSimpleMenu(menu.Item, _options.MenuWithAddon, categoryNeedsAddons))
             {
-                var line = _orders.CreateOrderItem(menu.Item, Branch, 1, IsTicketTab && SelectedTab != 5);
+                var line = _orders.CreateOrderItem(menu.Item, Branch, 1, IsTicketTab && SelectedTab != EnumTab.Outstanding);
                 AddToCurrentOrder(new[] { line });
                 AppLog.Info("Menu added id=" + menu.Id + " name=" + menu.Name);
                 return null;
@@ -139,7 +139,7 @@ namespace PellaVex.ViewModels
                 Branch,
                 _options,
                 _orders,
-                IsTicketTab && SelectedTab != 5,
+                IsTicketTab && SelectedTab != EnumTab.Outstanding,
                 IsTableTab,
                 GetDisplayName());
         }
@@ -452,8 +452,8 @@ namespace PellaVex.ViewModels
             }
 
             // "Already paid" (prevents double payment after sync/reload)
-            if ((IsTakeoutTab && _selectedTakeout?.Status == 4) ||
-                (!IsTableTab && _selectedTicket?.Status == 4))
+            if ((IsTakeoutTab && _selectedTakeout?.Status == EnumTableStatus.Paid) ||
+                (!IsTableTab && _selectedTicket?.Status == EnumTableStatus.Paid))
             {
                 ErrorReporter.Post("[Pay] stop paid " + uiMethod + " " + PayTraceState());
                 ShowNotice("Already paid");
@@ -462,7 +462,7 @@ namespace PellaVex.ViewModels
 
             // On tab 4, a stale pre-order service charge is cleared and persisted before the
             // prompt, so the cashier is asked for the corrected amount.
-            if (SelectedTab == 4)
+            if (SelectedTab == EnumTab.PreOrder)
             {
                 var rawDue = order.AmountDue;
                 if (_orders.ClearStalePreOrderServiceCharge(order, Branch, _options, _resource.Items))
@@ -617,12 +617,12 @@ namespace PellaVex.ViewModels
                 // and broadcast as having no order.
                 if (IsTakeoutTab && order.Takeout && _selectedTakeout != null)
                 {
-                    _selectedTakeout.Status = 4;
+                    _selectedTakeout.Status = EnumTableStatus.Paid;
                     await _local.UpdateTakeoutAsync(_selectedTakeout).ConfigureAwait(true);
                     RefreshTakeoutCards();
                     SyncTicketsFromTakeouts();
                 }
-                else if (_selectedTicket != null && SelectedTab != 0)
+                else if (_selectedTicket != null && SelectedTab != EnumTab.Table)
                 {
                     // Outstanding tickets are removed outright, together with their stored order
                     // and last-print entry, instead of being marked paid.
@@ -648,7 +648,7 @@ namespace PellaVex.ViewModels
                     }
                     else
                     {
-                        _selectedTicket.Status = 4;
+                        _selectedTicket.Status = EnumTableStatus.Paid;
                         await _local.UpdateTicketAsync(_selectedTicket).ConfigureAwait(true);
                         foreach (var ticket in Tickets.Where(x => x.Id == _selectedTicket.Id))
                         {
@@ -783,7 +783,7 @@ namespace PellaVex.ViewModels
             MoreMenuOpen = false;
             // The layout mode toggles between 0 and 1 and is saved to the options so that it
             // persists.
-            var next = Floor.IsCustomMode ? 0 : 1;
+            var next = Floor.IsCustomMode ? EnumLayout.Sequence : EnumLayout.Custom;
             Floor.LayoutMode = next;
             _options.LayoutMode = next;
             _optionService.Save(_options);
@@ -858,7 +858,7 @@ namespace PellaVex.ViewModels
         private PosOrder? GetCurrentOrder(bool create)
         {
             // Tab 3 skips the ticket lookup and falls through to the takeout or table path.
-            if (IsTicketTab && !IsTakeoutTab && SelectedTab != 3)
+            if (IsTicketTab && !IsTakeoutTab && SelectedTab != EnumTab.Reservation)
             {
                 if (_selectedTicket == null)
                 {

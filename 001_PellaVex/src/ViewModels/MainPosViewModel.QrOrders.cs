@@ -225,7 +225,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         {
             // The timeout stops a hung printer from holding the loop; a timeout lands in the catch
             // below like any other print error.
-            await _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, isTakeout ? 1 : 0)
+            await _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, isTakeout ? EnumTab.Takeout : EnumTab.Table)
                 .WaitAsync(QrOrderPrintTimeout);
         }
         catch (Exception ex)
@@ -338,7 +338,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             if (item != null) order.Items.Add(item);
         }
         // The fourth argument is 1 here and 0 for table orders, matching the takeout flag.
-        _orders.Recalc(order, Branch, _options, 1, _resource.Items);
+        _orders.Recalc(order, Branch, _options, EnumTab.Takeout, _resource.Items);
         await PersistAsync(order);
         SyncTicketsFromTakeouts(); ApplyTakeoutSelection();
         return true;
@@ -373,7 +373,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             var item = BuildExternalItem(line, false);
             if (item != null) order.Items.Add(item);
         }
-        _orders.Recalc(order, Branch, _options, 0, _resource.Items);
+        _orders.Recalc(order, Branch, _options, EnumTab.Table, _resource.Items);
         // Cleared after Recalc, so the incoming QR order does not look like an unsaved local edit.
         order.Updated = false;
         await PersistTableOrderIncomingAsync(table, order);

@@ -24,7 +24,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         var to = Floor.GetSourceTable(toTableId);
         // The target must be free: status 0 and no saved order. Otherwise the move would overwrite
         // a live order.
-        if (from == null || to == null || to.Status != 0 || to.OrderId > 0)
+        if (from == null || to == null || to.Status != EnumTableStatus.None || to.OrderId > 0)
         {
             ShowNotice("Move cancelled");
             return;
@@ -107,8 +107,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
 
             // Both sides are recalculated after every guest, because the join changes each order's
             // totals.
-            _orders.Recalc(hostOrder, Branch, _options, 0, _resource.Items);
-            _orders.Recalc(guestOrder, Branch, _options, 0, _resource.Items);
+            _orders.Recalc(hostOrder, Branch, _options, EnumTab.Table, _resource.Items);
+            _orders.Recalc(guestOrder, Branch, _options, EnumTab.Table, _resource.Items);
 
             await PersistJoinMemberAsync(host, hostOrder).ConfigureAwait(true);
             await PersistJoinMemberAsync(guest, guestOrder).ConfigureAwait(true);
@@ -181,7 +181,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // members can still be found.
         var groupId = table.GroupId;
         TableOps.ReleaseJoin(table, order);
-        _orders.Recalc(order, Branch, _options, 0, _resource.Items);
+        _orders.Recalc(order, Branch, _options, EnumTab.Table, _resource.Items);
         await PersistJoinMemberAsync(table, order).ConfigureAwait(true);
         _posSync.BroadcastSyncTable(table, order);
 
@@ -197,7 +197,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
                     continue;
 
                 TableOps.ReleaseJoin(member, memberOrder);
-                _orders.Recalc(memberOrder, Branch, _options, 0, _resource.Items);
+                _orders.Recalc(memberOrder, Branch, _options, EnumTab.Table, _resource.Items);
                 await PersistJoinMemberAsync(member, memberOrder).ConfigureAwait(true);
                 _posSync.BroadcastSyncTable(member, memberOrder);
             }
@@ -280,7 +280,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // A new daily number is issued only when the table order has none, so an existing number
         // is kept.
         if (clone.DailyId <= 0) clone.DailyId = _dailySeq.Issue("takeout");
-        var takeout = new PosTakeout { Name = "", Status = 1, Order = clone };
+        var takeout = new PosTakeout { Name = "", Status = EnumTableStatus.Ordered, Order = clone };
         await _local.AddTakeoutAsync(takeout);
         // The name needs the id from AddTakeoutAsync; for example, id 12 gives "TakeOut12".
         takeout.Name = $"TakeOut{takeout.Id}";
@@ -290,7 +290,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         Takeouts.Add(new TakeoutCardViewModel(takeout));
         // The table is cleared only after the takeout and its order are saved.
         await ((IPosSyncHost)this).CancelTableAsync(slot.TableId);
-        SelectedTab = 1; SyncTabs();
+        SelectedTab = EnumTab.Takeout; SyncTabs();
         OnSelectTakeout(Takeouts.Last()); SyncTicketsFromTakeouts();
         ApplyTakeoutSelection();
         ShowNotice(takeout.Name);
@@ -362,7 +362,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     {
         // Precedence is pre-order, then delivery, then takeout. A pre-order tab or name wins even
         // for a delivery order.
-        if (SelectedTab == 4 ||
+        if (SelectedTab == EnumTab.PreOrder ||
             PrinterFormat.IncludesKeyword(order.RefName, "pre-order"))
             return new OrderSlipExtra
             {
@@ -371,14 +371,14 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
                 RestaurantNote = _selectedTicket?.ContactName ?? ""
             };
 
-        if (order.Delivery || SelectedTab == 6)
+        if (order.Delivery || SelectedTab == EnumTab.Delivery)
             return new OrderSlipExtra
             {
                 Type = "delivery",
                 Phone = _selectedTicket?.Phone ?? _selectedTakeout?.Phone ?? ""
             };
 
-        if (order.Takeout || SelectedTab == 1)
+        if (order.Takeout || SelectedTab == EnumTab.Takeout)
         {
             var phone = _selectedTakeout?.Phone ?? _selectedTicket?.Phone ?? "";
             // A takeout with no phone gets no extra block (null) rather than an empty one.
@@ -435,8 +435,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     {
         // Only status 4 can complete; it becomes 5. The saved takeout is kept, while the cache and
         // card are dropped.
-        if (card == null || card.Takeout.Status != 4) return;
-        card.Takeout.Status = 5;
+        if (card == null || card.Takeout.Status != EnumTableStatus.Paid) return;
+        card.Takeout.Status = EnumTableStatus.Completed;
         await _local.UpdateTakeoutAsync(card.Takeout);
         if (card.Takeout.OrderId > 0) _print.RemoveLastOrder(card.Takeout.OrderId);
         _ordersByTakeout.Remove(card.Id);
@@ -552,7 +552,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     {
         // Item lines are set before the recalc, which reads them.
         OrderService.SetOrderItemLine(order);
-        _orders.Recalc(order, Branch, _options, 0, _resource.Items);
+        _orders.Recalc(order, Branch, _options, EnumTab.Table, _resource.Items);
         // Marked as not updated, because this change came from another terminal and should not be
         // sent back as local.
         order.Updated = false;
@@ -566,10 +566,10 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
     }
 
     Task IPosSyncHost.PrintUpdatedOrderAsync(PosOrder order) =>
-        _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, 0, null);
+        _print.PrintUpdatedOrderAsync(order, _resource.Items, _options, Branch, EnumTab.Table, null);
 
     Task IPosSyncHost.PrintsKitchenAsync(PosOrder order, string slipType) =>
-        _print.PrintsKitchenAsync(order, slipType, _resource.Items, _options, Branch, 0, "");
+        _print.PrintsKitchenAsync(order, slipType, _resource.Items, _options, Branch, EnumTab.Table, "");
 
     async Task IPosSyncHost.CancelTableAsync(int tableId)
     {

@@ -67,8 +67,8 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         // addition each leave gaps or out-of-order lines.
         TableOps.ReAlignLines(fromOrder);
         TableOps.ReAlignLines(destOrder);
-        _orders.Recalc(fromOrder, Branch, _options, tab: 0, _resource.Items);
-        _orders.Recalc(destOrder, Branch, _options, tab: 0, _resource.Items);
+        _orders.Recalc(fromOrder, Branch, _options, tab: EnumTab.Table, _resource.Items);
+        _orders.Recalc(destOrder, Branch, _options, tab: EnumTab.Table, _resource.Items);
         // The in-memory map is updated before the save and the broadcast, so a sync callback
         // arriving in between already sees the new order.
         _ordersByTable[dest.Id] = destOrder;
@@ -148,7 +148,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         TableOps.ReAlignLines(sourceOrder);
         TableOps.ReAlignLines(splitOrder);
         // Only the source is recalculated, because the split order is cancelled right after.
-        _orders.Recalc(sourceOrder, Branch, _options, tab: 0, _resource.Items);
+        _orders.Recalc(sourceOrder, Branch, _options, tab: EnumTab.Table, _resource.Items);
 
         _ordersByTable[source.Id] = sourceOrder;
         await _local.SaveTableOrderAsync(source, sourceOrder).ConfigureAwait(true);
@@ -188,7 +188,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         DialogChrome.Show(tel);
         // Status 3 marks the table as reserved. CancelReservationAsync restores status 0 and
         // clears the string.
-        table.Status = 3;
+        table.Status = EnumTableStatus.Booking;
         table.Reserved = time.Result + "," + tel.Result + ",0,0";
         await _local.UpdateTableMetaAsync(table).ConfigureAwait(true);
         // The slots are rebuilt so the new status shows up, and the same table is reselected
@@ -203,7 +203,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
         if (slot == null) return;
         var table = Floor.GetSourceTable(slot.TableId);
         if (table == null) return;
-        table.Status = 0;
+        table.Status = EnumTableStatus.None;
         table.Reserved = "";
         await _local.UpdateTableMetaAsync(table).ConfigureAwait(true);
         Floor.RebuildSlots();

@@ -352,7 +352,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
             if (joined.Order != null && joined.Order.Items.Count > 0)
             {
                 var saved = joined.Order.AmountDue;
-                _orders.Recalc(joined.Order, Branch, _options, 0, _resource.Items);
+                _orders.Recalc(joined.Order, Branch, _options, EnumTab.Table, _resource.Items);
                 // Recalculating can change AmountDue, so the stored value is kept first and
                 // compared after. Any gap over 0.01 is logged as a warning, but the recalculated
                 // order is still used and is never thrown away.
@@ -386,7 +386,7 @@ public sealed partial class MainPosViewModel : ViewModelBase, IPosSyncHost, ISal
 
         // When tables are turned off, tab 1 is selected instead of the table tab 0. SyncTabs then
         // shows that choice.
-        _selectedTab = !_options.UseTable ? 1 : 0;
+        _selectedTab = !_options.UseTable ? EnumTab.Takeout : EnumTab.Table;
         SyncTabs();
 
         _customerDisplay = new CustomerDisplayController(Branch, _options);

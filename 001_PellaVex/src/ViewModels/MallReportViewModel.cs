@@ -128,7 +128,7 @@ public sealed class MallReportViewModel : ViewModelBase
 
             Rows.Clear();
             foreach (var g in sales
-                         .Where(s => s.Status == 0)
+                         .Where(s => s.Status == EnumSaleStatus.Complete)
                          .GroupBy(s => DayKey(s.Created))
                          .OrderBy(g => g.Key))
             {

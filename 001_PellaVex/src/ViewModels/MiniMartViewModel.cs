@@ -266,7 +266,7 @@ public sealed class MiniMartViewModel : ViewModelBase
             RefName = "Cashier",
             HasServiceCharge = 0,
             DiscountData = _discountData.Select(CloneDiscount).ToList(),
-            Status = 1,
+            Status = EnumOrderStatus.Ordered,
         };
 
     private void ApplySearch()

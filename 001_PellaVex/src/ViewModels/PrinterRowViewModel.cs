@@ -34,7 +34,7 @@ public sealed class PrinterRowViewModel : ViewModelBase
         _deviceId = printer.DeviceId;
         // Place 9 is always LAN, whatever the stored connection says. The same rule is enforced
         // again in the Connection setter.
-        _connection = PlaceId == 9 ? "lan" : printer.Connection == "usb" ? "usb" : "lan";
+        _connection = PlaceId == EnumPlaceId.ExtraOrderSlip ? "lan" : printer.Connection == "usb" ? "usb" : "lan";
         _usbMode = printer.UsbMode == "serial" ? "serial" : "printer";
         UsbVendorId = printer.UsbVendorId;
         UsbProductId = printer.UsbProductId;
@@ -79,7 +79,7 @@ public sealed class PrinterRowViewModel : ViewModelBase
         get => _connection;
         set
         {
-            if (PlaceId == 9) value = "lan";
+            if (PlaceId == EnumPlaceId.ExtraOrderSlip) value = "lan";
             // Any value other than "usb" becomes "lan". The usb and lan clean-up below runs only
             // when the stored value actually changes.
             if (!SetProperty(ref _connection, value == "usb" ? "usb" : "lan")) return;

@@ -95,7 +95,7 @@ public sealed class PrinterSettingsViewModel : ViewModelBase
 
         BindIp = PrinterIpUtil.GetLocalIpv4();
         // Falls back to port 8888 when there is no server or its port is zero or negative.
-        BindPort = server != null && server.Port > 0 ? server.Port : 8888;
+        BindPort = server != null && server.Port > 0 ? server.Port : PosSyncService.DefaultPort;
         IsConnected = server?.IsListening == true;
 
         // The three editable bands come from the saved band, with BindIp used when nothing is

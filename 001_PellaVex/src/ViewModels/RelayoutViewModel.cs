@@ -30,7 +30,7 @@ public sealed class RelayoutViewModel : ViewModelBase
         // cloned, so edits never touch the caller's objects.
         if (layout is not null) { int index = _layouts.FindIndex(x => x.ZoneId == layout.ZoneId); if (index >= 0) _layouts[index] = CloneLayout(layout); else _layouts.Add(CloneLayout(layout)); }
         ColumnCount = PosLayout.RelayoutColumns(layoutMode); _addCount = ColumnCount;
-        _minSlots = layoutMode == 0 ? 24 : 48;
+        _minSlots = layoutMode == EnumLayout.Sequence ? 24 : 48;
         // An unknown zone id falls back to the first zone when zones are given.
         _zoneId = _zones.Count > 0 && _zones.All(z => z.Id != zoneId) ? _zones[0].Id : zoneId;
         _selectedZoneId = _zoneId;

@@ -34,7 +34,7 @@ public sealed class SaleRowViewModel : ViewModelBase
     public string VoucherText => Money.FormatRm(Sale.AmountVoucher);
     public string SyncText => Sale.Synced == 1 ? "SYNC" : "LOCAL";
     public string StatusText => SaleListRules.StatusText(Sale.Status);
-    public bool IsComplete => Sale.Status == 0;
+    public bool IsComplete => Sale.Status == EnumSaleStatus.Complete;
     public bool CanReprint => SaleListRules.CanReprint(Sale);
     public bool CanRollback => SaleListRules.CanRollback(Sale);
     public bool CanSync => SaleListRules.CanSync(Sale);

@@ -261,7 +261,7 @@ public sealed class SalesListViewModel : ViewModelBase
                 Rows.Add(vm);
                 // Only sales with Status 0 add to the totals. Other rows are still listed and
                 // counted in CountText, so the count and the sums can describe different sets.
-                if (sale.Status == 0)
+                if (sale.Status == EnumSaleStatus.Complete)
                 {
                     _sumRoundedDue += sale.RoundedDue;
                     _sumVoucher += sale.AmountVoucher;

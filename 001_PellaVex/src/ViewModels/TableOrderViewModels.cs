@@ -26,7 +26,7 @@ public sealed class TableFloorViewModel : ViewModelBase
         _branchSn = branchSn;
         _sourceTables = data.Tables.ToList();
         _layouts = data.Layouts.ToList();
-        _layoutMode = option.LayoutMode == 1 ? 1 : 0;
+        _layoutMode = option.LayoutMode == EnumLayout.Custom ? EnumLayout.Custom : EnumLayout.Sequence;
         UsedDebugFallback = data.UsedDebugFallback;
         foreach (var zone in data.Zones) Zones.Add(zone);
         _selectedZoneId = Zones.Count > 1 ? Zones[0].Id : 0;
@@ -41,7 +41,7 @@ public sealed class TableFloorViewModel : ViewModelBase
         get => _layoutMode;
         set
         {
-            var mode = value == 1 ? 1 : 0;
+            var mode = value == EnumLayout.Custom ? EnumLayout.Custom : EnumLayout.Sequence;
             if (!SetProperty(ref _layoutMode, mode)) return;
             RaisePropertyChanged(nameof(IsSequenceMode));
             RaisePropertyChanged(nameof(IsCustomMode));
@@ -51,8 +51,8 @@ public sealed class TableFloorViewModel : ViewModelBase
         }
     }
 
-    public bool IsSequenceMode => LayoutMode == 0;
-    public bool IsCustomMode => LayoutMode == 1;
+    public bool IsSequenceMode => LayoutMode == EnumLayout.Sequence;
+    public bool IsCustomMode => LayoutMode == EnumLayout.Custom;
     public int ColumnCount => IsCustomMode ? 10 : 4;
     public string LayoutModeLabel => IsCustomMode ? "Custom" : "Basic";
 
@@ -80,7 +80,7 @@ public sealed class TableFloorViewModel : ViewModelBase
     public bool HasSelectedTable => SelectedTable is { IsEmpty: false };
     public int SelectedOrderId => SelectedTable?.OrderId ?? 0;
 
-    public int OccupiedCount => _sourceTables.Count(t => t.Split == 0 && t.Id > 0 && t.Status is 1 or 2);
+    public int OccupiedCount => _sourceTables.Count(t => t.Split == 0 && t.Id > 0 && t.Status is EnumTableStatus.Ordered or EnumTableStatus.Cooked);
     public int TableCount => _sourceTables.Count(t => t.Split == 0 && t.Id > 0);
     public double UnpaidAmount => _sourceTables.Where(t => t.OrderId > 0).Sum(t => (double)OrderCalc.GetRoundedDue((decimal)t.AmountDue));
     public string UnpaidText => $"UNPAID ( RM {UnpaidAmount:0.00} )";
@@ -160,7 +160,7 @@ public sealed class TableFloorViewModel : ViewModelBase
         if (source == null) return;
         if (hasItems)
         {
-            source.Status = 1;
+            source.Status = EnumTableStatus.Ordered;
             source.OrderId = orderId;
             source.DailyId = dailyId;
             source.AmountDue = (double)amountDue;
@@ -168,7 +168,7 @@ public sealed class TableFloorViewModel : ViewModelBase
         }
         else
         {
-            source.Status = 0;
+            source.Status = EnumTableStatus.None;
             source.OrderId = 0;
             source.DailyId = 0;
             source.AmountDue = 0;
@@ -269,7 +269,7 @@ public sealed class TablePickTile : ViewModelBase
             : string.IsNullOrWhiteSpace(table.DisplayName)
                 ? DisplayNameHelper.FromTableName(table.Name)
                 : table.DisplayName;
-        var occupied = !IsBlank && (table.Status is 1 or 2 || table.OrderId > 0);
+        var occupied = !IsBlank && (table.Status is EnumTableStatus.Ordered or EnumTableStatus.Cooked || table.OrderId > 0);
         IsEnabled = enabled && !IsBlank;
         IsLocked = locked;
         _checked = locked;
@@ -331,7 +331,7 @@ public sealed class TablePickViewModel : ViewModelBase
             foreach (var table in visible)
             {
                 if (zone.Id > 0 && table.Id > 0 && table.ZoneId != zone.Id) continue;
-                var occupied = table.Id > 0 && (table.Status is 1 or 2 || table.OrderId > 0);
+                var occupied = table.Id > 0 && (table.Status is EnumTableStatus.Ordered or EnumTableStatus.Cooked || table.OrderId > 0);
                 var isHost = purpose == TablePickPurpose.Join && table.Id == hostId;
                 var enabled = purpose == TablePickPurpose.Join
                     ? occupied
@@ -437,7 +437,7 @@ public sealed class TableSlotViewModel : ViewModelBase
         IsSplit = table.Split != 0;
         IsJoinHost = table.GroupId > 0 && table.GroupId == table.Id;
         IsJoinMember = table.GroupId > 0;
-        ShowPax = option.UsePartySize && (table.Status == 1 || table.Status == 2);
+        ShowPax = option.UsePartySize && (table.Status == EnumTableStatus.Ordered || table.Status == EnumTableStatus.Cooked);
         PaxIcon = ShowPax && PartySize > 0 ? " \uE77B" : "";
         PaxText = ShowPax && PartySize > 0 ? PartySize.ToString() : "";
         ShowCooking = TableStatusLabels.IsCooking(table.Status);
@@ -448,9 +448,9 @@ public sealed class TableSlotViewModel : ViewModelBase
         RefreshTime();
         IsBranch113 = branchSn == 113;
         AmountText = table.AmountDue > 0 ? OrderCalc.GetRoundedDue((decimal)table.AmountDue).ToString("0.00") : "";
-        ShowOrderInfo = table.Status is 1 or 2;
+        ShowOrderInfo = table.Status is EnumTableStatus.Ordered or EnumTableStatus.Cooked;
         ParseReserved(table.Reserved);
-        CardBackground = IsEmpty ? Brushes.Transparent : table.Status == 1 ? ColorBrush("#E8F2FC") : ColorBrush("#FFFFFF");
+        CardBackground = IsEmpty ? Brushes.Transparent : table.Status == EnumTableStatus.Ordered ? ColorBrush("#E8F2FC") : ColorBrush("#FFFFFF");
     }
 
     public PosTable Table { get; }

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PellaVex.Helpers;
 using PellaVex.ViewModels;
+using EnumTableStatus = PellaVex.Models.EnumTableStatus;
 
 namespace PellaVex.Views;
 
@@ -247,49 +248,49 @@ public partial class MainPosView
         vm.SelectTableCommand.Execute(slot);
         var menu = CreatePosMenu();
         AddItem(menu, UiText.Tr("COMMON.table-info"), () => vm.TableInfoCommand.Execute(slot));
-        // Status numbers are used as they stand. A GroupId of 0 or equal to TableId marks an
+        // Statuses are EnumTableStatus values. A GroupId of 0 or equal to TableId marks an
         // ungrouped or lead table. Any other GroupId marks a joined member table, which gets only
         // Release join.
         if (slot.ShowPax && vm.Floor.IsCustomMode)
         {
             AddItem(menu, "Party size", () => vm.SetPartySizeCommand.Execute(slot));
         }
-        if (!slot.IsSplit && (slot.Status == 1 || slot.Status == 2))
+        if (!slot.IsSplit && (slot.Status == EnumTableStatus.Ordered || slot.Status == EnumTableStatus.Cooked))
         {
             AddItem(menu, UiText.Tr("COMMON.move"), () => vm.StartMoveTableCommand.Execute(slot));
         }
-        if (!slot.IsSplit && slot.Status == 1
+        if (!slot.IsSplit && slot.Status == EnumTableStatus.Ordered
             && (slot.GroupId == 0 || slot.GroupId == slot.TableId))
         {
             AddItem(menu, UiText.Tr("COMMON.change-to-takeout"), () => vm.ChangeToTakeoutCommand.Execute(slot));
         }
-        if (!slot.IsSplit && vm.UseOutstanding && (slot.Status == 1 || slot.Status == 2)
+        if (!slot.IsSplit && vm.UseOutstanding && (slot.Status == EnumTableStatus.Ordered || slot.Status == EnumTableStatus.Cooked)
             && (slot.GroupId == 0 || slot.GroupId == slot.TableId))
         {
             AddItem(menu, UiText.Tr("COMMON.move-to-outstanding"), () => vm.MoveToOutstandingCommand.Execute(slot));
         }
-        if (slot.Status == 0
+        if (slot.Status == EnumTableStatus.None
             && (slot.GroupId == 0 || slot.GroupId == slot.TableId))
         {
             AddItem(menu, UiText.Tr("COMMON.reservation-do"), () => vm.ReserveTableCommand.Execute(slot));
         }
-        if (slot.Status == 3)
+        if (slot.Status == EnumTableStatus.Booking)
         {
             AddItem(menu, UiText.Tr("COMMON.cancel-reservation"), () => vm.CancelReservationCommand.Execute(slot), danger: true);
         }
-        if (slot.Status == 0
+        if (slot.Status == EnumTableStatus.None
             && (slot.GroupId == 0 || slot.GroupId == slot.TableId))
         {
             AddItem(menu, UiText.Tr("COMMON.rename"), () => vm.RenameTableCommand.Execute(slot));
         }
         AddItem(menu, UiText.Tr("COMMON.text-color"), () => vm.ChangeTableTextColorCommand.Execute(slot));
-        if (!slot.IsSplit && slot.Status == 1 && slot.GroupId == 0)
+        if (!slot.IsSplit && slot.Status == EnumTableStatus.Ordered && slot.GroupId == 0)
         {
             AddItem(menu, UiText.Tr("COMMON.join-table"), () => vm.JoinTablesCommand.Execute(slot));
             AddItem(menu, UiText.Tr("COMMON.separate-tables"), () => vm.SeparateTablesCommand.Execute(slot));
             AddItem(menu, UiText.Tr("COMMON.split-bills"), () => vm.SplitBillCommand.Execute(slot));
         }
-        else if (!slot.IsSplit && slot.Status == 1 && slot.GroupId == slot.TableId)
+        else if (!slot.IsSplit && slot.Status == EnumTableStatus.Ordered && slot.GroupId == slot.TableId)
         {
             AddItem(menu, UiText.Tr("COMMON.join-table"), () => vm.JoinTablesCommand.Execute(slot));
             AddItem(menu, UiText.Tr("COMMON.separate-tables"), () => vm.SeparateTablesCommand.Execute(slot));
@@ -302,7 +303,7 @@ public partial class MainPosView
         {
             AddItem(menu, UiText.Tr("COMMON.release-join"), () => vm.ReleaseJoinCommand.Execute(slot), danger: true);
         }
-        if (slot.Status == 1)
+        if (slot.Status == EnumTableStatus.Ordered)
         {
             AddItem(menu,
                 UiText.Tr("COMMON.reprint-order"),
@@ -413,7 +414,7 @@ public partial class MainPosView
                     UiText.Tr("COMMON.reprint-order"),
                     () => vm.ReprintTakeoutCommand.Execute(co));
                 AddItem(menu, UiText.Tr("COMMON.cancel"), () => vm.CancelTakeoutCommand.Execute(co), danger: true);
-                if (co.Takeout.Status == 4)
+                if (co.Takeout.Status == EnumTableStatus.Paid)
                 {
                     AddItem(menu, UiText.Tr("COMMON.done-completed"),
                         () => vm.CompleteTakeoutCommand.Execute(co));

@@ -665,7 +665,7 @@ public partial class MainPosView : UserControl
             // Up to a width of 1100, the table sizing uses the fitted narrow layout. Above that
             // width it uses ten columns. For example, a hall 1000 wide gives a stride of 100 and
             // cards 94 wide.
-            if (hostWidth is > 0 and <= 1100)
+            if (hostWidth is > 0 and <= PosLayout.FullScreenMaxWidth)
             {
                 var narrow = PosLayout.FitNarrowTable(hallWidth);
                 TableCompactHeight = narrow.H;
