@@ -111,8 +111,7 @@ namespace PellaVex.ViewModels
                 // This runs before PersistAsync so that the line assignment goes into the saved
                 // row and the slip prints with the same lines.
                 OrderService.SetOrderItemLine(order);
-                await PersistAsync(order).ConfigureAwait(true);
-                if (_persistFailed)
+                if (!await PersistAsync(order).ConfigureAwait(true))
                 {
                     order.Updated = true;
                     ShowNotice("Save failed");
@@ -387,14 +386,12 @@ namespace PellaVex.ViewModels
             }
         }
 
-        private bool _persistFailed;
-
-        private async Task PersistAsync(PosOrder order)
+        /// <summary>Saves the order where it belongs; false when the save threw.</summary>
+        private async Task<bool> PersistAsync(PosOrder order)
         {
             // Saves are done one at a time. Without the lock, two overlapping confirms or edits
             // could write the same row at once, and a new order could get two daily ids.
             await _saveLock.WaitAsync().ConfigureAwait(true);
-            _persistFailed = false;
             try
             {
                 // Routing goes by the tab, not by order.Takeout:
@@ -429,7 +426,7 @@ namespace PellaVex.ViewModels
                     {
                         card.Refresh();
                     }
-                    return;
+                    return true;
                 }
                 if (order.Takeout || IsTakeoutTab)
                 {
@@ -443,7 +440,7 @@ namespace PellaVex.ViewModels
                     // without any notice.
                     if (takeout == null)
                     {
-                        return;
+                        return true;
                     }
                     var takeoutOrder = GetCurrentOrder(false) ?? order;
                     takeoutOrder.Takeout = true;
@@ -460,7 +457,7 @@ namespace PellaVex.ViewModels
                     await _local.SaveTakeoutOrderAsync(takeout, takeoutOrder).ConfigureAwait(true);
                     takeout.Order = takeoutOrder;
                     RefreshTakeoutCards();
-                    return;
+                    return true;
                 }
                 var sourceTable = Floor.GetSourceTable(order.RefId);
                 if (sourceTable == null)
@@ -471,7 +468,7 @@ namespace PellaVex.ViewModels
                 // selection, nothing is saved.
                 if (sourceTable == null)
                 {
-                    return;
+                    return true;
                 }
                 var tableOrder = GetCurrentOrder(false) ?? order;
                 if (tableOrder.Id <= 0 && tableOrder.Items.Count > 0)
@@ -491,11 +488,12 @@ namespace PellaVex.ViewModels
                 // A table with no items reports 0. Otherwise the rounded amount due is reported.
                 ReportTableStatus(sourceTable.Id,
                     tableOrder.Items.Count == 0 ? 0m : tableOrder.AmountDue);
+                return true;
             }
             catch (Exception ex)
             {
                 AppLog.Error("[DB] Persist failed: " + ex.Message);
-                _persistFailed = true;
+                return false;
             }
             finally
             {
