@@ -2,7 +2,7 @@ namespace PellaVex.Services;
 
 /// <summary>
 /// The counts of a close in progress, so a cashier who leaves the close screen comes back to
-/// them: the drawer by denomination and the non-cash counts by payment name.
+/// them: the drawer by denomination, the expense and the non-cash counts by payment name.
 /// </summary>
 public sealed class ClosingCashDraft
 {
@@ -17,5 +17,6 @@ public sealed class ClosingCashDraft
     public int Count20Rm { get; set; }
     public int Count50Rm { get; set; }
     public int Count100Rm { get; set; }
+    public decimal Expense { get; set; }
     public Dictionary<string, int> ECashes { get; set; } = new();
 }

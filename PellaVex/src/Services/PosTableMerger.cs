@@ -36,9 +36,17 @@ public static class PosTableMerger
                 prevByLine[prev.Line] = prev;
         }
 
+        // Previous lines that no incoming line names are matched by item key, each one once.
+        var sentLines = incoming.Items.Select(i => i.Line).ToHashSet();
+        var prevByKey = prevByLine.Values.Where(p => !sentLines.Contains(p.Line))
+            .GroupBy(OrderCalc.ItemKitchenFingerprint)
+            .ToDictionary(g => g.Key, g => new Queue<PosOrderItem>(g));
+
         var rebuilt = new List<PosOrderItem>();
         foreach (var item in incoming.Items)
         {
+            if (item.Line == 0 && prevByKey.TryGetValue(OrderCalc.ItemKitchenFingerprint(item), out var sameKey) && sameKey.Count > 0)
+                item.Line = sameKey.Dequeue().Line;
             if (prevByLine.TryGetValue(item.Line, out var prev))
             {
                 var oldQty = prev.Count;

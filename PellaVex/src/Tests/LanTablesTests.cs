@@ -126,8 +126,9 @@ public sealed class LanTablesTests
         Assert.That((await second.ExpectAsync(200)).GetProperty("table").GetProperty("id").GetInt32(), Is.EqualTo(5));
     }
 
-    [Test]
-    public async Task AWholeTableEditKeepsSavedLinesAndAddsTheExtraAsANewLine()
+    [TestCase(false)]
+    [TestCase(true)]
+    public async Task AWholeTableEditKeepsSavedLinesAndAddsTheExtraAsANewLine(bool dropLineNumbers)
     {
         var tablet = await ConnectAsync();
         await tablet.SendAsync(107, 4);
@@ -139,6 +140,9 @@ public sealed class LanTablesTests
 
         // The tablet raises the saved line from 2 to 3 and sends the whole table back.
         order.Items[0].Count = 3;
+        // A client that sends its lines without their numbers has them matched by item.
+        if (dropLineNumbers)
+            order.Items[0].Line = 0;
         await tablet.SendAsync(100, WireTable(4, order));
         await tablet.ExpectAsync(201);
 

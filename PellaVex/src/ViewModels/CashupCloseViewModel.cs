@@ -587,6 +587,7 @@ namespace PellaVex.ViewModels
             _count20Rm = draft.Count20Rm;
             _count50Rm = draft.Count50Rm;
             _count100Rm = draft.Count100Rm;
+            _expense = draft.Expense;
 
             foreach (var row in NonCashRows)
             {
@@ -611,7 +612,8 @@ namespace PellaVex.ViewModels
                 Count10Rm = _count10Rm,
                 Count20Rm = _count20Rm,
                 Count50Rm = _count50Rm,
-                Count100Rm = _count100Rm
+                Count100Rm = _count100Rm,
+                Expense = _expense
             };
             foreach (var row in NonCashRows)
             {

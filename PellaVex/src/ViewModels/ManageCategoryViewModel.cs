@@ -266,7 +266,9 @@ public sealed class ManageCategoryViewModel : ViewModelBase
         // refresh.
         if (isNew)
         {
-            // A new category is kept locally with no id from the response.
+            // A new category keeps the id from the response, so a later edit or delete reaches it.
+            if (res.Response.ValueKind == JsonValueKind.Object)
+                category.CategoryId = JsonSerializer.Deserialize<Category>(res.Response.GetRawText(), JsonOptions.Default)!.ResolvedId;
             _source.Add(category);
             NewName = "";
             NewPriority = "";

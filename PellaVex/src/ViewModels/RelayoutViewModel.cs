@@ -130,6 +130,9 @@ public sealed class RelayoutViewModel : ViewModelBase
             // A column is never narrower than ColumnCount. Narrower sub-columns are widened to it
             // before padding.
             int width = Math.Max(ColumnCount, column.GridColumns);
+            // Widening keeps each table in its row and column.
+            if (column.GridColumns < width)
+                RestoreFullWidth(column);
             // This rounds up to whole rows. For example, 13 slots at width 10 is 2 rows.
             int used = column.Slots.Count == 0 ? 0 : (column.Slots.Count + width - 1) / width;
             int target = Math.Max(rows, used);
@@ -572,6 +575,7 @@ public sealed class RelayoutViewModel : ViewModelBase
             return;
         List<RelayoutSlotViewModel> moved = new();
         List<RelayoutSlotViewModel> remaining = new();
+        List<RelayoutSlotViewModel> overflow = new();
         for (int row = 0; row < sourceRows; row++)
         {
             int start = row * sourceWidth;
@@ -583,13 +587,17 @@ public sealed class RelayoutViewModel : ViewModelBase
                 RelayoutSlotViewModel slot = source.Slots[start + column];
                 if (row < movableRows && column == takeColumn)
                     moved.Add(slot);
+                // Full rows below the moved ones give up the same cell too, kept after the grid,
+                // so every row fits the narrower width.
+                else if (column == takeColumn && count == sourceWidth)
+                    overflow.Add(slot);
                 else
                     remaining.Add(slot);
             }
         }
         source.Slots.Clear();
         source.GridColumns = sourceWidth - 1;
-        foreach (RelayoutSlotViewModel slot in remaining)
+        foreach (RelayoutSlotViewModel slot in remaining.Concat(overflow))
             source.Slots.Add(slot);
         List<RelayoutSlotViewModel> oldTarget = target.Slots.ToList();
         int width = targetWidth + 1;

@@ -707,6 +707,6 @@ public sealed class SalesListViewModel : ViewModelBase
         if (DialogChrome.Show(dlg) != true)
             return false;
         // A dialog closed or cancelled counts as a failed password, the same as a wrong one.
-        return dlg.Result == SaleListRules.VoidPassword();
+        return PosPassword.Matches(dlg.Result, _branch.Pospw);
     }
 }

@@ -13,9 +13,6 @@ namespace PellaVex.ViewModels;
 /// <summary>Staff management tab — role tabs + today's attendance log + admin lock.</summary>
 public sealed class StaffAttendanceViewModel : ViewModelBase
 {
-    // Admin unlock PIN.
-    private const string AdminPin = "0305";
-
     private readonly RestApiService _api;
     private readonly SessionService _session;
     private readonly SystemOption _options;
@@ -124,7 +121,8 @@ public sealed class StaffAttendanceViewModel : ViewModelBase
             return;
         }
         var prompt = new Views.TextPromptWindow("Admin Lock", "Password", "", isPassword: true);
-        if (DialogChrome.Show(prompt) == true && prompt.Result == AdminPin)
+        // The branch's POS password unlocks, as it does for the cash drawer.
+        if (DialogChrome.Show(prompt) == true && PosPassword.Matches(prompt.Result, _session.CurrentBranch?.Pospw))
             AdminUnlocked = true;
         else
             Notice = "Admin lock";
